@@ -1,0 +1,52 @@
+using Torridor.Business.BO;
+using Torridor.Business.DTO.Commands;
+using Microsoft.AspNetCore.Mvc;
+using Torridor.Api.Services.auth;
+
+namespace Torridor.Api.Controllers
+{
+    /// <summary>
+    /// A plain class with no controller base type; its routes are found through the attributes, and
+    /// results are returned as they are, without IActionResult wrapping.
+    /// </summary>
+    [Produces("application/json")]
+    [Route("api/commands")]
+    [TorridorAuth]
+    public class CommandController
+    {
+        public ICommandBusinessObject BO
+        {
+            get; private set;
+        }
+
+        public CommandController(ICommandBusinessObject bo)
+        {
+            BO = bo;
+        }
+
+        [HttpPost]
+        [Route("{commandId:guid}/undo")]
+        public async Task<SavePoint> Undo(Guid commandId)
+        {
+            var result = await BO.UndoCommand(commandId);
+            return result;
+        }
+
+        [HttpPost]
+        [Route("{commandId:guid}/redo")]
+        public async Task<SavePoint> Redo(Guid commandId)
+        {
+            var result = await BO.RedoCommand(commandId);
+            return result;
+        }
+
+        [HttpGet]
+        [Route("{projectId:guid}/savePoint")]
+        public async Task<SavePoint> GetProjectSavePoint(Guid projectId)
+        {
+            var result = await BO.GetSavePoint(projectId);
+            return result;
+        }
+
+    }
+}
