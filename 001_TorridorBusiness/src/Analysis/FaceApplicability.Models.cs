@@ -111,7 +111,7 @@ namespace Torridor.Business.Analysis
 
                 var defaultPresent = sideDefaults.Any(d => active.Contains(d.Id));
                 var coveredByCustom = sideCustoms.Any(c => Replaces(c,
-                    new FaceRuleInput(Guid.Empty, FacilityFaceType.Default, criteria, side),
+                    new FaceRuleInput(Guid.Empty, FacilityFaceType.Default, criteria, side, null, false),
                     scheme.IsPerimeter));
 
                 var covered = defaultPresent || coveredByCustom;

@@ -1,7 +1,7 @@
 using NetTopologySuite.Geometries;
 using NetTopologySuite.IO;
 using Torridor.Business.DomainEntities.Facilities;
-using Torridor.Business.DTO.Features.FeatureDetails;
+using static Torridor.Business.DTO.Features.FeatureDetails;
 
 namespace Torridor.Business.Analysis
 {

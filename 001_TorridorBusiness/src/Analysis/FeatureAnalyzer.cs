@@ -355,7 +355,7 @@ namespace Torridor.Business.Analysis
                         analyzedFaceIds.Add(face.Id);
                     }
                     else if (side == FaceApplicability.SideCheck.NoSide ||
-                        side == FaceApplicability.SideCheck.TypeMismatch)
+                        side == FaceApplicability.SideCheck.OutOfScheme)
                     {
                         errors.Add(SideSkipError(analysisFeature, feature, face.Criteria,
                             SideSkipMessage("Face", face.Name, face.FaceType,
@@ -1017,7 +1017,7 @@ namespace Torridor.Business.Analysis
             var reason = side == FaceApplicability.SideCheck.NoSide
                 ? "it has no analysis side"
                 : "its analysis side is not a side of this facility's type";
-            var remedy = faceType == FeatureFace.FacilityFaceType.Crown
+            var remedy = faceType == FeatureFace.FacilityFaceType.Default
                 ? "edit and save the facility so its sides are rebuilt from the criteria"
                 : "choose Analyze As";
             return $"{subject} '{SafeName(faceName)}' was not analyzed: {reason} ({remedy}).";

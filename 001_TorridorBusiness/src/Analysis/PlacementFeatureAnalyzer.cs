@@ -69,7 +69,7 @@ public class PlacementFeatureAnalyzer : IPlacementFeatureAnalyzer, IDisposable
     /// </para>
     /// </summary>
     public async Task<DateTime?> AnalyzeAsync(Guid placementAnalysisSetId, Guid projectId, List<string> criteria,
-        IProgress<(int done, int total)> progress = null, CancellationToken ct = default)
+        IProgress<(int processed, int total)> progress = null, CancellationToken ct = default)
     {
         // This becomes true only once the old result rows are deleted. The catch block uses it to
         // mark the set stale only when results were actually lost.

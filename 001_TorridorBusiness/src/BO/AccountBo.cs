@@ -11,7 +11,6 @@ using Torridor.Business.Services;
 using Torridor.Business.Services.Auth;
 using System.Linq;
 using System.Threading.Tasks;
-using static Torridor.Business.Services.Helpers.TorridorPredicates;
 
 namespace Torridor.Business.BO
 {

@@ -247,7 +247,7 @@ namespace Torridor.Business.BO
             // itself, so the details mapping has that data.
             Customer entity = await _repo.Get<Customer>(
                 nameof(Customer.Users) + $".{nameof(User.Logins)}",
-                nameof(Customer.Users) + $".{nameof(User.Projects)}" + $".{nameof(UserProject.Project)}"
+                nameof(Customer.Users) + $".{nameof(User.Projects)}" + $".{nameof(ProjectUser.Project)}"
                         )
                 .FirstOrDefaultAsync(c => c.Id == id) ?? throw new KeyNotFoundException($"Customer {id} not found.");
             return _mapper.Map<CustomerDetailsDto>(entity);

@@ -51,7 +51,7 @@ namespace Torridor.Business.BO
             // Users is loaded so the members can be notified after the save. An unknown id gives
             // null here, and the next line then throws.
             Project dbProject = this.repo.Get<Project>("Users").Where(p => p.Id == Id).FirstOrDefault();
-            dbProject.Status = Active ? ProjectState.Live : ProjectState.Inactive;
+            dbProject.Status = Active ? ProjectState.Active : ProjectState.Archived;
             this.repo.Update(dbProject);
             await repo.SaveChangesAsync();
 

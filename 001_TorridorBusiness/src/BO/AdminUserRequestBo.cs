@@ -60,7 +60,7 @@ public class AdminUserRequestBo : IAdminUserRequestBo {
         {
             Id = Guid.NewGuid(),
             DateCreated = DateTime.UtcNow,
-            DefaultUnits = UnitSystem.Imperial,
+            DefaultUnits = UnitSystem.US,
             Email = Registration.email,
             Organization = Registration.organization,
             CustomerId = customerId,

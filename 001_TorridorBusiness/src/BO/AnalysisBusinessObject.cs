@@ -176,7 +176,7 @@ public class AnalysisBusinessObject : IAnalysisBusinessObject
                 HostProjectId = authProject.ProjectId,
                 RequestDate = DateTime.UtcNow,
                 SpatialOnly = analysisParams.SpatialOnly,
-                AnalysisDefaultValues = authProject.Project.AnalysisDefaultValues,
+                AnalysisDefaultValues = authProject.Project.AnalysisDefaultValues ?? AnalysisDefault.None,
                 Features = analysisParams.FeatureIds.Select(f => new AnalysisFeature() { FeatureId = f }).ToList(),
                 Criteria = analysisParams.Criteria.Select(c => new AnalysisCriteria() { Criteria = c }).ToList()
             };

@@ -2,7 +2,7 @@ using AutoMapper;
 using System.Linq.Expressions;
 using Torridor.Business.DomainEntities;
 using Torridor.Business.DomainEntities.Reference;
-using Torridor.Business.DTO.Projects.ProjectDetailsDto;
+using static Torridor.Business.DTO.Projects.ProjectDetailsDto;
 using Torridor.Business.Services;
 using Torridor.Business.Services.Auth;
 

@@ -151,9 +151,9 @@ public class DecorationBo(IAuthService AuthService, ITorridorRepository Repo, IM
         if (NameGenerator != null && NameGenerator.IsEntityNameTemplate(targetMarkup.Name, out string baseName))
         {
             targetMarkup.Name = NameGenerator.GetNextEntityName(
-               prefix: baseName,
-               siblingNames: GetDrawingSiblingNames(HostProjectId),
-               numberFormat: this.MarkupNumberingFormat);
+               baseName,
+               GetDrawingSiblingNames(HostProjectId),
+               this.MarkupNumberingFormat);
         }
         else
         {

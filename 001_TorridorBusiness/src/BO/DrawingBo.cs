@@ -172,9 +172,9 @@ public class DrawingBo(INotificationService NotificationService, IAuthService Au
         if (NameGenerator != null && NameGenerator.IsEntityNameTemplate(targetDrawing.Name, out string templateText))
         {
             targetDrawing.Name = NameGenerator.GetNextEntityName(
-               prefix: templateText,
-               siblingNames: GetDrawingSiblingNames(HostProjectId),
-               numberFormat: this.DrawingNumberingFormat);
+               templateText,
+               GetDrawingSiblingNames(HostProjectId),
+               this.DrawingNumberingFormat);
         }
         else
         {

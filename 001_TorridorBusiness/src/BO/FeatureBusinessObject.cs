@@ -282,7 +282,7 @@ namespace Torridor.Business.BO
             // The stamp is written in bulk, outside change tracking, so tracked entities still
             // hold their old AnalysisEditTimestamp at this point.
             await AnalysisEditStamp.StampFeatures(_repo, pu.ProjectId, editedPartnerIds,
-                editTimestamp, projectScoped: false);
+                editTimestamp, alsoEditTimestamp: false);
 
             // Reload the stamped timestamps so the tracked entities carry the committed values
             // into the response mapping.
@@ -407,11 +407,11 @@ namespace Torridor.Business.BO
             {
                 features = features.Where(f => f.Name.Contains(SearchParams.NameFilter));
             }
-            // SortOrder is a flag set; when both NameSorted and LayerSorted are set, name wins.
+            // SortOrder is a flag set; when both Feature and Layer are set, the feature name wins.
             // With neither set, no ordering is applied.
-            if ((SearchParams.SortOrder & SearchOrder.NameSorted) > 0)
+            if ((SearchParams.SortOrder & FeatureSearchParameters.SortBy.Feature) > 0)
             {
-                if ((SearchParams.SortOrder & SearchOrder.Desc) > 0)
+                if ((SearchParams.SortOrder & FeatureSearchParameters.SortBy.Descending) > 0)
                 {
                     features = features.OrderByDescending(f => f.Name);
                 }
@@ -420,9 +420,9 @@ namespace Torridor.Business.BO
                     features = features.OrderBy(f => f.Name);
                 }
             }
-            else if ((SearchParams.SortOrder & SearchOrder.LayerSorted) > 0)
+            else if ((SearchParams.SortOrder & FeatureSearchParameters.SortBy.Layer) > 0)
             {
-                if ((SearchParams.SortOrder & SearchOrder.Desc) > 0)
+                if ((SearchParams.SortOrder & FeatureSearchParameters.SortBy.Descending) > 0)
                 {
                     features = features.OrderByDescending(f => f.Layer.Name);
                 }

@@ -115,7 +115,7 @@ namespace Torridor.Business.BO
             // length check does not require.
             fileStream.Position = 0;
 
-            var capability = await _gdalCapability.DetectAsync();
+            var capability = _gdalCapability;
             var format = HostedImageryFormat.DirectCog;
             var initialStatus = HostedImageryStatus.Pending;
             // Without GDAL the file cannot be converted, so it is only accepted when it is already
@@ -124,7 +124,7 @@ namespace Torridor.Business.BO
             if (!capability.IsAvailable)
             {
                 var validation = await _cogValidator.ValidateAsync(fileStream);
-                if (!validation.IsCog)
+                if (!validation.IsValid)
                 {
                     throw new TorridorValidationException(
                         "This server can't reshape GeoTIFFs, so the upload must already be a valid Cloud-Optimized GeoTIFF. " +
@@ -215,7 +215,7 @@ namespace Torridor.Business.BO
             // whose row is not yet visible.
             if (initialStatus == HostedImageryStatus.Pending)
             {
-                _conversionQueue.Enqueue(newId);
+                await _conversionQueue.EnqueueAsync(newId);
             }
 
             // Reloads with UploadedBy included so MapToInfo can fill UploadedByName.

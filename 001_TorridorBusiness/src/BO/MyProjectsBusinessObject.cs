@@ -448,7 +448,7 @@ namespace Torridor.Business.BO
             if (stampIds.Any())
             {
                 var editedAt = DateTime.UtcNow;
-                await AnalysisEditStamp.StampFeatures(this.repo, template.Project.Id, stampIds, editedAt);
+                await AnalysisEditStamp.StampFeatures(this.repo, template.Project.Id, stampIds, editedAt, alsoEditTimestamp: false);
 
                 // mirror the stamp onto the loaded features so the
                 // notification below carries it without a reload

@@ -10,7 +10,6 @@ using Torridor.Business.Exceptions;
 using Torridor.Business.lib;
 using Torridor.Business.Helpers;
 using Torridor.Business.Services.NotificationHub;
-using Torridor.Business.Services.Avatars;
 using Torridor.Business.DTO.Users;
 using Microsoft.Extensions.Options;
 using Microsoft.EntityFrameworkCore;

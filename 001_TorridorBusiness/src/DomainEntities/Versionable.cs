@@ -1,4 +1,3 @@
-using Torridor.Common.Json;
 using System;
 
 namespace Torridor.Business.DomainEntities

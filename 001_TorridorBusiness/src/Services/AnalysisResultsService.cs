@@ -2,8 +2,6 @@ using AutoMapper;
 using Torridor.Business.DTO.Features;
 using Torridor.Business.DomainEntities.Analysis;
 using Torridor.Business.DomainEntities.Facilities;
-using Torridor.Business.Extensions;
-using Torridor.Business.Repositories;
 using Torridor.Business.Analysis;
 using Microsoft.Extensions.Options;
 using System.Data.Common;
@@ -55,13 +53,13 @@ namespace Torridor.Business.Services
         {
             // The flag test uses <= 0, so a kind counts as unrequested when the AND of the bits is
             // zero.
-            var encumberanceInfos = (ResultTypes & AnalysisResultTypes.SpatialAnalysis) <= 0 ? Enumerable.Empty<EncumberanceInfo>().AsQueryable()
+            var encumberanceInfos = (ResultTypes & AnalysisResultTypes.Spatial) <= 0 ? Enumerable.Empty<EncumberanceInfo>().AsQueryable()
                 : GetResults<EncumberanceResult, EncumberanceInfo>(e => FeatureIds.Contains(e.PesId));
 
-            var calculationInfos = (ResultTypes & AnalysisResultTypes.CalculateDistances) <= 0 ? Enumerable.Empty<CalculationInfo>().AsQueryable()
+            var calculationInfos = (ResultTypes & AnalysisResultTypes.PesEs) <= 0 ? Enumerable.Empty<CalculationInfo>().AsQueryable()
                 : GetResults<PesEsCalculationResult, CalculationInfo>(e => FeatureIds.Contains(e.PesId));
 
-            var planningInfos = (ResultTypes & AnalysisResultTypes.CalculatePlanning) <= 0 ? Enumerable.Empty<CalculationInfo>().AsQueryable()
+            var planningInfos = (ResultTypes & AnalysisResultTypes.Planning) <= 0 ? Enumerable.Empty<CalculationInfo>().AsQueryable()
                 : GetResults<PlanningCalculationResult, CalculationInfo>(e => FeatureIds.Contains(e.PesId));
 
             var errors = (ResultTypes & AnalysisResultTypes.Errors) <= 0 ? Enumerable.Empty<AnalysisErrorInfo>().AsQueryable()
@@ -69,8 +67,8 @@ namespace Torridor.Business.Services
             
             // The only query run here. It is null when spatial results are not requested, and also
             // when no rows match, since Max over a nullable timestamp of an empty set gives null.
-            var lastAnalysisAt = (ResultTypes & AnalysisResultTypes.SpatialAnalysis) <= 0 ? null
-                : Repo.Get<EncumberanceResult>().Where(e => FeatureIds.Contains(e.PesId)).Select(e => e.AnalysisTimestamp).Max();
+            var lastAnalysisAt = (ResultTypes & AnalysisResultTypes.Spatial) <= 0 ? null
+                : Repo.Get<EncumberanceResult>().Where(e => FeatureIds.Contains(e.PesId)).Select(e => (DateTime?)e.AnalysisTimestamp).Max();
                 
             return Task.FromResult(new AnalysisResults
             {
@@ -87,20 +85,20 @@ namespace Torridor.Business.Services
         /// </summary>
         public Task<AnalysisResults> GetResultsForProject(AnalysisResultTypes ResultTypes, Guid HostProjectId)
         {
-            var encumberanceInfos = (ResultTypes & AnalysisResultTypes.SpatialAnalysis) <= 0 ? Enumerable.Empty<EncumberanceInfo>().AsQueryable()
+            var encumberanceInfos = (ResultTypes & AnalysisResultTypes.Spatial) <= 0 ? Enumerable.Empty<EncumberanceInfo>().AsQueryable()
                 : GetResults<EncumberanceResult, EncumberanceInfo>(e => e.ProjectId == HostProjectId);
 
-            var calculationInfos = (ResultTypes & AnalysisResultTypes.CalculateDistances) <= 0 ? Enumerable.Empty<CalculationInfo>().AsQueryable()
+            var calculationInfos = (ResultTypes & AnalysisResultTypes.PesEs) <= 0 ? Enumerable.Empty<CalculationInfo>().AsQueryable()
                 : GetResults<PesEsCalculationResult, CalculationInfo>(e => e.ProjectId == HostProjectId);
 
-            var planningInfos = (ResultTypes & AnalysisResultTypes.CalculatePlanning) <= 0 ? Enumerable.Empty<CalculationInfo>().AsQueryable()
+            var planningInfos = (ResultTypes & AnalysisResultTypes.Planning) <= 0 ? Enumerable.Empty<CalculationInfo>().AsQueryable()
                 : GetResults<PlanningCalculationResult, CalculationInfo>(e => e.ProjectId == HostProjectId);
 
             var errors = (ResultTypes & AnalysisResultTypes.Errors) <= 0 ? Enumerable.Empty<AnalysisErrorInfo>().AsQueryable()
                 : GetErrorResults(e => e.ProjectId == HostProjectId);
 
-            var lastAnalysisAt = (ResultTypes & AnalysisResultTypes.SpatialAnalysis) <= 0 ? null
-                : Repo.Get<EncumberanceResult>().Where(e => e.ProjectId == HostProjectId).Select(e => e.AnalysisTimestamp).Max();
+            var lastAnalysisAt = (ResultTypes & AnalysisResultTypes.Spatial) <= 0 ? null
+                : Repo.Get<EncumberanceResult>().Where(e => e.ProjectId == HostProjectId).Select(e => (DateTime?)e.AnalysisTimestamp).Max();
                 
             return Task.FromResult(new AnalysisResults
             {

@@ -1,4 +1,3 @@
-using Torridor.Business.Services.ServiceInterfaces;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Torridor.Business.Services

@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Torridor.Business.DomainEntities.Facilities;
 using Torridor.Business.DomainEntities.Projects;
-using Torridor.Business.DomainEntities.VectorTiles;
 using Torridor.Business.DTO.Features;
 using Torridor.Business.Exceptions;
 using Torridor.Common.Extensions;

@@ -1,22 +1,12 @@
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Torridor.Business.Analysis;
-using Torridor.Business.Configuration.Model;
-using Torridor.Business.DomainEntities.Deployment;
-using Torridor.Business.DomainEntities.Equipment;
 using Torridor.Business.DomainEntities.Facilities;
-using Torridor.Business.DomainEntities.Metadata;
 using Torridor.Business.DTO;
 using Torridor.Business.DTO.Analysis;
 using Torridor.Business.DTO.Features;
 using Torridor.Business.DTO.Projects;
-using Torridor.Business.DTO.Providers;
 using Torridor.Business.Exceptions;
-using Torridor.Business.Export;
-using Torridor.Business.Import;
-using Torridor.Business.Overlap;
-using Torridor.Business.Queries;
-using Torridor.Business.Results;
 using Torridor.Common.Extensions;
 using System;
 using System.Collections.Generic;
@@ -308,8 +298,8 @@ public partial class FeatureEditService : IFeatureEditService
 
         // Returns true when results went stale or any face geometry is invalid, so the caller
         // knows the facility needs attention.
-        return stale || faces.Any(f => !adq.GeomsValid(f.Geom,
-            f.WidthGeom));
+        return stale || faces.Any(f => !adq.GeomsValid(f.FaceShape,
+            f.CrownShape));
 
         FeatureFace OwnedFace(FeatureFace face)
             => before != null

@@ -1,15 +1,7 @@
 using AutoMapper;
-using ProfanityFilter.Interfaces;
-using Torridor.Business.Configuration;
 using Torridor.Business.DTO.Features;
 using Torridor.Business.DomainEntities.Facilities;
 using Torridor.Business.DomainEntities.Projects;
-using Torridor.Business.DomainEntities.Tasks;
-using Torridor.Common.Results;
-using Torridor.Common.Services;
-using Torridor.Business.DTO.Attributes;
-using Torridor.Business.DTO.Catlogs;
-using Torridor.Business.Validation;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -59,7 +51,7 @@ namespace Torridor.Business.Services
             var faceQuery = adp.Get<FeatureFace>().AsNoTracking()
                 .Where(f => f.ParentFeature.HostProjectId == projectId
                     && criteria.Contains(f.Criteria)
-                    && f.ParentFeature.Layer.LayerType == MapLayerType.Pes
+                    && f.ParentFeature.Layer.LayerType == MapLayerType.FacilityShapes
                     && f.ParentFeature.Explosives.Any()
                     && f.PesSearchZoneShape != null)
                 .Where(f => f.PesSearchZoneShape.Intersects(area));
@@ -86,10 +78,10 @@ namespace Torridor.Business.Services
                 .Select(c => new { c.HostFeatureId, c.Criteria, c.Cat })
                 .ToList()
                 .ToLookup(c => (c.HostFeatureId, c.Criteria), c => c.Cat);
-            // Keeps only (PES, criteria) pairs whose categories pass PesAnalysable; the lookup
+            // Keeps only (PES, criteria) pairs whose categories can act as PES; the lookup
             // yields an empty sequence for a pair with no category rows, and that empty set is
-            // what PesAnalysable then judges.
-            return candidates.Where(cat => Analysability.PesAnalysable(cats[cat])).ToList();
+            // what CanActAsPes then judges.
+            return candidates.Where(cat => adq.CanActAsPes(cat.Criteria, cats[cat])).ToList();
         }
 
         // A search zone whose intersection test fails with a topology error is
@@ -276,22 +268,22 @@ namespace Torridor.Business.Services
         {
             var includes = new List<string>();
 
-            // Each flag adds its own paths; the Relationships flag adds both directions. With no
+            // Each flag adds its own paths; the Relations flag adds both directions. With no
             // flags set, the list is empty.
-            if ((Including & FeatureInclude.FeatureCats) > 0)
+            if ((Including & FeatureInclude.Cats) > 0)
                 includes.Add("Cats");
-            if ((Including & FeatureInclude.FeatureAttributes) > 0)
+            if ((Including & FeatureInclude.Attributes) > 0)
                 includes.Add("Attributes");
-            if ((Including & FeatureInclude.ExplosiveAttributes) > 0)
+            if ((Including & FeatureInclude.Explosives) > 0)
                 includes.Add("Explosives.Attributes");
-            if ((Including & FeatureInclude.FeatureFaces) > 0)
+            if ((Including & FeatureInclude.Faces) > 0)
                 includes.Add("Faces");
-            if ((Including & FeatureInclude.Relationships) > 0)
+            if ((Including & FeatureInclude.Relations) > 0)
             {
                 includes.Add("RelationsAsPes");
                 includes.Add("RelationsAsEs");
             }
-            if ((Including & FeatureInclude.OperatingLineAssignments) > 0)
+            if ((Including & FeatureInclude.OperatingLines) > 0)
                 includes.Add("OperatingLineAssignments");
 
             return includes;

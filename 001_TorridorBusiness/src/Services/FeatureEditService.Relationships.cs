@@ -3,41 +3,16 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Torridor.Business.Analysis;
-using Torridor.Business.Analysis.HazardIncompatibility;
-using Torridor.Business.Analysis.PesEsEncumberance;
-using Torridor.Business.Analysis.PlacementAnalysis;
-using Torridor.Business.Analysis.QdArea;
-using Torridor.Business.Analysis.LineOfSite;
-using Torridor.Business.Analysis.StructureMass;
-using Torridor.Business.Analysis.Structures.Capability;
-using Torridor.Business.Analysis.PlacementAnalysis.Specifications;
 using Torridor.Business.DomainEntities;
-using Torridor.Business.DomainEntities.Agreement;
-using Torridor.Business.DomainEntities.Agreement.Email;
 using Torridor.Business.DomainEntities.Analysis;
-using Torridor.Business.DomainEntities.Analysis.QdAreaCalcs;
-using Torridor.Business.DomainEntities.Catalog;
-using Torridor.Business.DomainEntities.Catalog.UserStructureDesigns;
 using Torridor.Business.DomainEntities.Facilities;
-using Torridor.Business.DomainEntities.FileStorage;
-using Torridor.Business.DomainEntities.Structures;
-using Torridor.Business.DomainEntities.Transports;
 using Torridor.Business.DTO;
-using Torridor.Business.DTO.Agreement;
 using Torridor.Business.DTO.Analysis;
-using Torridor.Business.DTO.Facilities;
-using Torridor.Business.DTO.Exposive;
-using Torridor.Business.DTO.Structures;
-using Torridor.Business.DTO.Transport;
-using Torridor.Business.DTO.UserObjects;
-using Torridor.Business.DTO.UserAuthentication;
 using Torridor.Business.DTO.Projects;
-using Torridor.Business.DTO.Persons;
 using Torridor.Business;
 using Torridor.Business.Services;
 using Torridor.Business.Exceptions;
 using Torridor.Common.Extensions;
-using Torridor.Common.Models;
 using Torridor.Common;
 using System;
 using System.Collections.Generic;
@@ -406,12 +381,11 @@ namespace Torridor.Business.Services
             {
                 return oldScheme == newScheme;
             }
-            // The key is CategoryId and Marking, with null treated as "", so a null marking and an
-            // empty one compare equal. For example, two A:x cats and one B cat give "A:xx2,B:x1".
+            // The key is the cat. For example, two A cats and one B cat give "Ax2,Bx1".
             // Ordinal ordering makes the string independent of the input order.
             static string Multiset(IEnumerable<FeatureCat> cats) =>
                 string.Join(',', cats.GroupBy(
-                        c => $"{c.CategoryId}:{c.Marking ?? ""}")
+                        c => c.Cat)
                     .OrderBy(g => g.Key,
                         StringComparer.Ordinal)
                     .Select(g => $"{g.Key}x{g.Count()}"));

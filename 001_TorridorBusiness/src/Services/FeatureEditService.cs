@@ -1,7 +1,6 @@
 namespace Torridor.Business.Services;
 
 using AutoMapper;
-using Common.Utilities;
 using DomainEntities;
 using DomainEntities.Analysis;
 using DomainEntities.Facilities;
@@ -50,7 +49,23 @@ public partial class FeatureEditService : IFeatureEditService
 
   private readonly HashSet<Guid> stalePlacementSetIds = new HashSet<Guid>();
 
+  // The partial files read the three services above as adp, adq and ado.
+  private ITorridorRepository adp => repository;
+
+  private ICriteriaDictionary adq => criteriaDictionary;
+
+  private IEntityNameGenerator ado => entityNameGenerator;
+
   #endregion
+
+  public FeatureEditService(IEntityNameGenerator EntityNameGenerator, ITorridorRepository Repository, ICriteriaDictionary CriteriaDictionary)
+  {
+    entityNameGenerator = EntityNameGenerator;
+    repository = Repository;
+    criteriaDictionary = CriteriaDictionary;
+    shapeReader = new WKTReader();
+    FeatureNumberingFormat = "000";
+  }
 
   #region Public Methods
 

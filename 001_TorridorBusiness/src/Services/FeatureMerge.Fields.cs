@@ -1,4 +1,4 @@
-using Torridor.Business.DomainEntities.Facilities.FeatureFace;
+using static Torridor.Business.DomainEntities.Facilities.FeatureFace;
 using Torridor.Business.DTO;
 using Torridor.Business.DTO.Features;
 using Torridor.Business.Exceptions;
@@ -285,7 +285,7 @@ internal sealed partial class FeatureMerge
         // row's reference.
         Dictionary<FeatureDetails.FeatureCatInfo, FeatureDetails.FeatureCatInfo> ByStored(
             Dictionary<FeatureDetails.FeatureCatInfo, FeatureDetails.FeatureCatInfo> match) =>
-            match.ToDictionary(pair => pair.Value, pair => pair.Key, ReferenceEqualityComparer.Instance);
+            match.ToDictionary(pair => pair.Value, pair => pair.Key, (IEqualityComparer<FeatureDetails.FeatureCatInfo>)ReferenceEqualityComparer.Instance);
         // Base rows matched to stored rows are the reference for each stored section's notes.
         var baseMatched = MatchRows(b.Cats, cById, cByPair);
         var editMatched = compareCats ? MatchRows(e.Cats, cById, cByPair) : baseMatched;

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Torridor.Business.DomainEntities.Facilities.FeatureFace;
+using static Torridor.Business.DomainEntities.Facilities.FeatureFace;
 using Torridor.Business.DTO.Features;
 using Torridor.Business.Exceptions;
 using Torridor.Common.Extensions;

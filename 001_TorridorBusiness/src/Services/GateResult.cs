@@ -1,4 +1,3 @@
-using Torridor.Business.DomainEntities.Shared;
 using Torridor.Business.DTO.Features;
 
 namespace Torridor.Business.Services;

@@ -20,5 +20,10 @@ namespace Torridor.Business.Services
         /// </summary>
         bool? IsPesCat(string criteria, string cat);
         SideScheme SideScheme(string criteria, string cat);
+
+        /// <summary>
+        /// False when either face geometry is present and not valid; a missing one counts as valid.
+        /// </summary>
+        bool GeomsValid(NetTopologySuite.Geometries.Geometry faceShape, NetTopologySuite.Geometries.Geometry crownShape);
     }
 }

@@ -126,7 +126,7 @@ namespace Torridor.Business.Services
         /// <summary>
         /// The PES features of a project that reach the given faces.
         /// </summary>
-        System.Collections.Generic.List<(System.Guid PesId, string PesNumber)> PesFacesReaching(System.Guid projectId, System.Collections.Generic.IReadOnlyCollection<FeatureFace> faces, bool unanalyzedOnly = false);
+        System.Collections.Generic.List<(System.Guid PesId, string Criteria)> PesFacesReaching(System.Guid projectId, System.Collections.Generic.IReadOnlyCollection<FeatureFace> faces, bool unanalyzedOnly = false);
 
         /// <summary>The navigation paths loaded with a feature's full details.</summary>
         System.Collections.Generic.IEnumerable<string> FeatureDetailRelations { get; }

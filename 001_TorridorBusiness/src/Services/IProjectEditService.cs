@@ -1,5 +1,4 @@
 using Torridor.Business.DomainEntities;
-using Torridor.Business.DTO.FeatureMap;
 using Torridor.Business.DTO.Projects;
 using Torridor.Business.DTO.Users;
 

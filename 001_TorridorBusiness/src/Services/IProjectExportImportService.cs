@@ -1,6 +1,5 @@
 using Torridor.Business.DomainEntities;
 using Torridor.Business.DTO.Projects;
-using Torridor.Common.MapObjectGeometry;
 
 namespace Torridor.Business.Services
 {

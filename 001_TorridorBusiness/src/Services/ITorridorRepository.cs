@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Torridor.Common.MapObjectGeometry;
 
 namespace Torridor.Business.Services
 {
@@ -24,8 +23,12 @@ namespace Torridor.Business.Services
         /// </summary>
         IQueryable<T> Get<T>(params string[] includes) where T : class;
         T Add<T>(T template) where T : class;
+        Task<T> AddAsync<T>(T template) where T : class;
         T Update<T>(T template) where T : class;
+        // A list or query matches both overloads; the priority makes it delete its items.
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         void Delete<T>(IEnumerable<T> items) where T : class;
+        void Delete<T>(T single) where T : class;
 
         /// <summary>
         /// Set-based DELETE FROM the entity's table — matching rows never round-trip through C#.

@@ -14,7 +14,6 @@ using Torridor.Business.Services.Auth;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using NetTopologySuite.IO;
-using Torridor.Business.Services.Interfaces;
 using Torridor.Common;
 using Torridor.Common.Extensions;
 using Torridor.Common.Units;
@@ -69,7 +68,7 @@ namespace Torridor.Business.Services
             repo.Get<Project>()
                 .Where(p => p.Users.Any(u => u.User.Id == TheUserId
                     && u.User.Status.HasFlag(UserState.Active)
-                    && u.Role > ProjectRole.Observer
+                    && u.Role > ProjectRole.None
                     && u.Project.Status.HasFlag(ProjectState.Active)))
                 .Select(p => p.Name)
                 .OrderBy(name => name);
@@ -179,7 +178,7 @@ namespace Torridor.Business.Services
             // nothing tracked.
             await ValidateHostedBasemapAsync(template, existing: null);
             ValidateDecorationStyles(template.DecorationStyles);
-            LabelFieldLimits.ValidateFeatureLabels(template.FeatureLabels, existing: null);
+            LabelFieldLimits.ValidateFeatureLabels(template.FeatureLabels, stored: null);
             var nonMetre = UnitRegistry.NonMetreProjectionReason(template.ProjectionDef, template.Srid);
             if (nonMetre != null)
                 throw new TorridorValidationException(UnitRegistry.NonMetreProjectionMessage(nonMetre));
@@ -219,13 +218,13 @@ namespace Torridor.Business.Services
 
             SyncCriteria(template, project);
 
-            // Project writers and admins start as Manager of their own project, and everyone else
-            // as ViewAndEdit. A missing user row also falls to ViewAndEdit.
+            // Project writers and admins start with every role on their own project, and everyone else
+            // as a reader and writer. A missing user row also falls to reader and writer.
             var creatorRole = (creatingUser != null
                 && (creatingUser.SystemRole.HasFlag(SystemRole.ProjectWriter)
                     || creatingUser.SystemRole.HasFlag(SystemRole.ProjectAdmin)))
-                ? ProjectRole.Manager
-                : ProjectRole.ViewAndEdit;
+                ? ProjectRole.All
+                : ProjectRole.ProjectUser;
             var projectUser = new ProjectUser
             {
                 Id = Guid.NewGuid(),
@@ -273,7 +272,7 @@ namespace Torridor.Business.Services
             var location = dbProjectGraph.ProjectLocation;
             var organization = dbProjectGraph.Organization;
             var contactValues = SubmittalContactLimits.Fields.ToDictionary(f => f, f => f.FromEntity(dbProjectGraph));
-            if (metadata != ProjectMetadataUpdate.Leave)
+            if (metadata != ProjectMetadataUpdate.Preserve)
             {
                 var isRestore = metadata == ProjectMetadataUpdate.Restore;
                 // With no baseline, any non-null posted value counts as a change, and null means
@@ -578,20 +577,20 @@ namespace Torridor.Business.Services
             var mapBehavior = PreferenceDocument.ReadOrNull<MapBehaviorPreferencesDto>(
                 userPreferences.FirstOrDefault(p => p.Section == "mapBehavior")?.Document);
             // Stored preference documents may hold numbers outside the enum. Anything undefined,
-            // or a missing document, falls back to Metric.
+            // or a missing document, falls back to SI.
             returnVal.DataMeasurementUnits = mapBehavior?.WorkingUnits is { } workingUnits && System.Enum.IsDefined(workingUnits)
                 ? workingUnits
-                : UnitSystem.Metric;
+                : UnitSystem.SI;
 
             var preferences = PreferenceDocument.ReadOrNull<NewProjectPreferencesDto>(
                 userPreferences.FirstOrDefault(p => p.Section == "newProject")?.Document);
-            // Undefined is a defined member, so it is excluded explicitly. Anything else invalid
-            // falls back to Generic.
+            // None is a defined member, so it is excluded explicitly. Anything else invalid
+            // falls back to Conservative.
             returnVal.AnalysisDefaultValues = preferences?.AnalysisDefaultValues is { } analysisDefaultValues
                 && System.Enum.IsDefined(analysisDefaultValues)
-                && analysisDefaultValues != AnalysisDefault.Undefined
+                && analysisDefaultValues != AnalysisDefault.None
                     ? analysisDefaultValues
-                    : AnalysisDefault.Generic;
+                    : AnalysisDefault.Conservative;
 
             // The user's preferred basemap applies only when it is usable as a default.
             // Missing, stale or unusable values fall back to the public default;

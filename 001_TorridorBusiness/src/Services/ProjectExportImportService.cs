@@ -480,7 +480,7 @@ namespace Torridor.Business.Services
                 if (BaseMapTypes.TryParseHostedImageryId(project.BaseMapUrl, out var imageryId))
                 {
                     var decision = await _imageryBo.GetAttachDecisionAsync(imageryId);
-                    if (decision == BO.ImageryAttachDecision.Attachable)
+                    if (decision == BO.ImageryAttachDecision.Allowed)
                     {
                         // The URL is rewritten to the canonical form of the parsed id.
                         project.BaseMapUrl = imageryId.ToString();
@@ -601,9 +601,9 @@ namespace Torridor.Business.Services
                 // points back to the project it came from.
                 template.Project.ParentId = template.Project.Id;
                 template.Project.Id = NewProjectId;
-                // ConvertToFeature skips the free-name search. Only Import keeps the resolved name
+                // Copy skips the free-name search. Only Import keeps the resolved name
                 // as final and preserves the archived status and creation date.
-                template.Project.Name = Mode == ImportNameMode.ConvertToFeature
+                template.Project.Name = Mode == ImportNameMode.Copy
                     ? $"[{template.Project.Name} Copy ]"
                     : ResolveImportName(template.Project.Name, OwnerId);
 

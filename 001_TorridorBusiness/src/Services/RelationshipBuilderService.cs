@@ -461,7 +461,7 @@ public class RelationshipBuilderService : IRelationshipBuilderService
                         projectId,
                         affectedFeatureIds,
                         DateTime.UtcNow,
-                        isFullAnalysis: true);
+                        alsoEditTimestamp: true);
                     await stampTx.CommitAsync();
                 }
             }
@@ -536,9 +536,9 @@ public class RelationshipBuilderService : IRelationshipBuilderService
     /// <summary>
     /// Tie-break: among the lines shared by both endpoints, the one with the
     /// lowest priority value wins; when either endpoint sits on several lines
-    /// this is reported as ConflictKind.ResolvedByPriority. Without a shared
+    /// this is reported as ConflictKind.BestSharedLine. Without a shared
     /// line the first line of each endpoint wins, and several memberships on
-    /// either endpoint surface ConflictKind.TiedAmbiguous.
+    /// either endpoint surface ConflictKind.TopOfEachAmbiguous.
     /// </summary>
     private static (Guid pesWinner, Guid esWinner, ConflictKind conflict) Resolve(
         List<Guid> pesLines,
@@ -551,14 +551,14 @@ public class RelationshipBuilderService : IRelationshipBuilderService
             // Ties in priority keep the order of pesLines, since OrderBy is stable.
             var pick = shared.OrderBy(id => linePriority.TryGetValue(id, out var p) ? p : int.MaxValue).First();
             var ambiguous = pesLines.Count > 1 || esLines.Count > 1;
-            return (pick, pick, ambiguous ? ConflictKind.ResolvedByPriority : ConflictKind.None);
+            return (pick, pick, ambiguous ? ConflictKind.BestSharedLine : ConflictKind.None);
         }
 
         // Both lists are non-empty, because the caller skips features with no lines. Index 0 is
         // each endpoint's highest-priority line.
         return (pesLines[0], esLines[0],
             pesLines.Count > 1 || esLines.Count > 1
-                ? ConflictKind.TiedAmbiguous
+                ? ConflictKind.TopOfEachAmbiguous
                 : ConflictKind.None);
     }
 

@@ -50,8 +50,8 @@ public class UserDetailsService : IUserDetailsService
     private static readonly string[] detailIncludes =
     [
         nameof(User.Logins),
-        $"{nameof(User.Projects)}.{nameof(UserProject.Project)}",
-        $"{nameof(User.AccessRequests)}.{nameof(UserPendingRegistration.Project)}",
+        $"{nameof(User.Projects)}.{nameof(ProjectUser.Project)}",
+        $"{nameof(User.AccessRequests)}.{nameof(DomainEntities.Projects.ProjectAccessRequest.Project)}",
         nameof(User.Customer)
     ];
 }

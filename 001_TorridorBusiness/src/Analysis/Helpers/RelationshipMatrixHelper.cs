@@ -219,13 +219,13 @@ namespace Torridor.Business.Analysis.Helpers
                 // either side makes it Multiple, even though the shared line was still chosen.
                 var kind = (pesLines.Count <= 1 && esLines.Count <= 1)
                     ? ConflictKind.None
-                    : ConflictKind.Multiple;
+                    : ConflictKind.BestSharedLine;
                 return (best, best, kind);
             }
 
             // No shared line: take the first line of each side
             var crossKind = (pesLines.Count > 1 || esLines.Count > 1)
-                ? ConflictKind.Unshared
+                ? ConflictKind.TopOfEachAmbiguous
                 : ConflictKind.None;
 
             // Indexing [0] needs both lists to be non-empty; the context overload checks this

@@ -94,11 +94,11 @@ namespace Torridor.Business.Commands.Feature
             {
                 try
                 {
-                    await Repository.LockProjectFeatures(HostProjectId, lockFiles: true);
+                    await Repository.LockProjectFeatures(HostProjectId, interactive: true);
 
-                    // newFeature is false on the first add and true on Redo, so FeatureBo.Add can
+                    // restoring is false on the first add and true on Redo, so FeatureBo.Add can
                     // treat re-creating stored features differently from adding new ones.
-                    addResult = await FeatureBo.Add(HostProjectId, TemplateFeatures, newFeature: false, sendEvents: true);
+                    addResult = await FeatureBo.Add(HostProjectId, TemplateFeatures, restoring: false, notify: true);
                     var ResultFeatures = addResult.Features;
                     // The result features are stored, not the input templates, so the saved ids
                     // are the ones FeatureBo assigned.
@@ -139,7 +139,7 @@ namespace Torridor.Business.Commands.Feature
             {
                 try
                 {
-                    await Repository.LockProjectFeatures(HostProjectId, lockFiles: true);
+                    await Repository.LockProjectFeatures(HostProjectId, interactive: true);
                     touchedPartners = await FeatureBo.Delete(HostProjectId, ResultFeatureIds, true);
                     await transaction.CommitAsync();
                 }
@@ -163,9 +163,9 @@ namespace Torridor.Business.Commands.Feature
             {
                 try
                 {
-                    await Repository.LockProjectFeatures(HostProjectId, lockFiles: true);
+                    await Repository.LockProjectFeatures(HostProjectId, interactive: true);
 
-                    addResult = await FeatureBo.Add(HostProjectId, TemplateFeatures, newFeature: true, sendEvents: true);
+                    addResult = await FeatureBo.Add(HostProjectId, TemplateFeatures, restoring: true, notify: true);
 
                     await transaction.CommitAsync();
                 }

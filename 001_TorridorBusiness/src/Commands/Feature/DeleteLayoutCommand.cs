@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static Torridor.Business.Services.Helpers.TorridorPredicates;
 
 namespace Torridor.Business.Commands.Feature
 {

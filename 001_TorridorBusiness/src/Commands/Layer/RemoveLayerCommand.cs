@@ -1,6 +1,6 @@
 using Torridor.Business.BO;
 using Torridor.Business.DTO.Features;
-using Torridor.Business.DTO.Projects.ProjectDetailsDto;
+using static Torridor.Business.DTO.Projects.ProjectDetailsDto;
 using Torridor.Business.Exceptions;
 using Torridor.Business.Services;
 using Torridor.Common.Extensions;
@@ -67,7 +67,7 @@ namespace Torridor.Business.Commands.Layer
                 {
                     // The project's features and files are locked inside the transaction, so the
                     // snapshot taken below and the removal see the same state.
-                    await Repository.LockProjectFeatures(HostProjectId, lockFiles: true);
+                    await Repository.LockProjectFeatures(HostProjectId, interactive: true);
                     
                     var searchParams = new FeatureSearchParameters()
                     {
@@ -77,7 +77,7 @@ namespace Torridor.Business.Commands.Layer
                     };
 
                     var LayerGraph = await LayerBo.GetLayerDetails(LayerId);
-                    var FeatureGraps = FeatureBo.SearchFeatures(searchParams).Items;
+                    var FeatureGraps = FeatureBo.SearchFeatures(searchParams, null, null).Items;
 
                     // The snapshot must be written before RemoveLayer runs; after removal the
                     // layer details and features can no longer be read.
@@ -119,7 +119,7 @@ namespace Torridor.Business.Commands.Layer
             {
                 try
                 {
-                    await Repository.LockProjectFeatures(HostProjectId, lockFiles: true);
+                    await Repository.LockProjectFeatures(HostProjectId, interactive: true);
                     var NewData = new NewLayerDto
                     {
                         Features = RestoreFeatures,
@@ -148,7 +148,7 @@ namespace Torridor.Business.Commands.Layer
             {
                 try
                 {
-                    await Repository.LockProjectFeatures(HostProjectId, lockFiles: true);
+                    await Repository.LockProjectFeatures(HostProjectId, interactive: true);
                     await LayerBo.RemoveLayer(HostProjectId, ResultLayer.Id);
                     await transaction.CommitAsync();
                 }

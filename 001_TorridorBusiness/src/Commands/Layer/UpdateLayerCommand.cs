@@ -1,5 +1,5 @@
 using Torridor.Business.BO;
-using Torridor.Business.DTO.Projects.ProjectDetailsDto;
+using static Torridor.Business.DTO.Projects.ProjectDetailsDto;
 using Torridor.Business.Services;
 using System.Threading.Tasks;
 using Torridor.Business.DomainEntities.Projects;

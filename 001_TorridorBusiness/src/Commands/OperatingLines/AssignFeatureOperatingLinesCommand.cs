@@ -1,4 +1,3 @@
-using Torridor.Business.Attributes;
 using Torridor.Business.BO;
 using Torridor.Business.Commands;
 using Torridor.Business.DTO.OperatingLines;

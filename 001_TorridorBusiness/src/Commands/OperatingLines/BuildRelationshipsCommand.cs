@@ -1,5 +1,7 @@
+using Microsoft.Extensions.Logging;
 using Torridor.Business.BO;
 using Torridor.Business.Services;
+using NotificationHub = Torridor.Business.Services.NotificationHub;
 
 namespace Torridor.Business.Commands.OperatingLines;
 
@@ -89,7 +91,7 @@ public class BuildRelationshipsCommand(
         {
             // Taken before loading snapshots so the rows read and the rows written come from the
             // same locked state of the project.
-            await Repository.LockProjectFeatures(HostProjectId, isExclusive: true);
+            await Repository.LockProjectFeatures(HostProjectId, interactive: true);
 
             var snapshots = Repository.Get<Torridor.Business.DomainEntities.OperatingLines.RelationshipBuildSnapshot>()
                 .Where(s => s.BuildRunId == BuildRunId)
@@ -155,7 +157,7 @@ public class BuildRelationshipsCommand(
             if (touchedFeatureIds.Any())
             {
                 await Torridor.Business.Services.AnalysisEditStamp.StampFeatures(
-                    Repository, HostProjectId, touchedFeatureIds, DateTime.UtcNow, forceParsedBump: true);
+                    Repository, HostProjectId, touchedFeatureIds, DateTime.UtcNow, alsoEditTimestamp: true);
                 await PlacementAnalysisBo.MarkProjectAnalysesStaleAsync(HostProjectId);
             }
 
@@ -179,7 +181,7 @@ public class BuildRelationshipsCommand(
 
         try
         {
-            await Repository.LockProjectFeatures(HostProjectId, isExclusive: true);
+            await Repository.LockProjectFeatures(HostProjectId, interactive: true);
 
             var snapshots = Repository.Get<Torridor.Business.DomainEntities.OperatingLines.RelationshipBuildSnapshot>()
                 .Where(s => s.BuildRunId == BuildRunId)
@@ -263,7 +265,7 @@ public class BuildRelationshipsCommand(
             if (touchedFeatureIds.Any())
             {
                 await Torridor.Business.Services.AnalysisEditStamp.StampFeatures(
-                    Repository, HostProjectId, touchedFeatureIds, DateTime.UtcNow, forceParsedBump: true);
+                    Repository, HostProjectId, touchedFeatureIds, DateTime.UtcNow, alsoEditTimestamp: true);
                 await PlacementAnalysisBo.MarkProjectAnalysesStaleAsync(HostProjectId);
             }
 

@@ -1,5 +1,6 @@
 using Torridor.Business.BO;
 using Torridor.Business.Services;
+using NotificationHub = Torridor.Business.Services.NotificationHub;
 
 namespace Torridor.Business.Commands.OperatingLines;
 
@@ -53,7 +54,7 @@ public class ResetAllRelationshipsCommand(
         using var trans = Repository.BeginTransaction("do-reset-all-relationships");
         try
         {
-            await Repository.LockProjectFeatures(HostProjectId, isExclusive: true);
+            await Repository.LockProjectFeatures(HostProjectId, interactive: true);
 
             // Snapshot every non-Note relationship currently in the host project.
             string note = Torridor.Business.DomainEntities.Facilities.RelationshipTypeConstants.Note;
@@ -117,7 +118,7 @@ public class ResetAllRelationshipsCommand(
         using var trans = Repository.BeginTransaction("undo-reset-all-relationships");
         try
         {
-            await Repository.LockProjectFeatures(HostProjectId, isExclusive: true);
+            await Repository.LockProjectFeatures(HostProjectId, interactive: true);
 
             // Rows are re-added with their original Ids; this relies on the rebuilt rows holding
             // those Ids no longer, otherwise SaveChangesAsync fails and the whole Undo rolls back.
@@ -169,7 +170,7 @@ public class ResetAllRelationshipsCommand(
         using var trans = Repository.BeginTransaction("redo-reset-all-relationships");
         try
         {
-            await Repository.LockProjectFeatures(HostProjectId, isExclusive: true);
+            await Repository.LockProjectFeatures(HostProjectId, interactive: true);
             // No snapshot is re-taken here; the one stored by Do still describes the state this
             // Redo replaces.
             await OperatingLineBo.ResetAllRelationships(HostProjectId);

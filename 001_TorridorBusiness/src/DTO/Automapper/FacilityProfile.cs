@@ -1,11 +1,10 @@
 using AutoMapper;
 using Torridor.Business.DomainEntities.Facilities;
-using Torridor.Business.DomainEntities.Milestones;
 using Torridor.Business.DomainEntities.OperatingLines;
 using Torridor.Business.DomainEntities.Projects;
 using Torridor.Business.DTO.Features;
-using Torridor.Business.DTO.Milestones;
 using Torridor.Business.DTO.Projects;
+using Torridor.Common.Extensions;
 
 namespace Torridor.Business.DTO.Automapper;
 
@@ -21,7 +20,7 @@ public class FacilityProfile : Profile
         CreateMap<MapFeature, FeatureDetails>()
             .ForMember(dto => dto.wkt, opt => opt.MapFrom(src => src.Shape == null ? null : src.Shape.ToString()))
             .ForMember(dto => dto.Id, opt => opt.MapFrom(src => src.Id))
-            .ForMember(dto => dto.CustomStyle, opt => opt.MapFrom(src => src.Style))
+            .ForMember(dto => dto.CustomStyle, opt => opt.MapFrom(src => src.CustomStyle == null ? null : src.CustomStyle.DeserializeToObject<FacilityStyleDef>()))
             .ForMember(dto => dto.Attributes, opt =>
             {
                 // When the source collection is null the member is skipped, so the transfer object

@@ -115,7 +115,7 @@ namespace Torridor.Business.DTO.Automapper
                 .ForMember(dest => dest.SubmittalMailingAddress, opt => opt.MapFrom(src => src.Project.SubmittalMailingAddress))
                 .ForMember(dest => dest.ProjectStatus, opt => opt.MapFrom(src => src.Project.Status));
 
-            CreateMap<Login, UserLoginInfo>().ReverseMap();
+            CreateMap<DomainEntities.Users.Login, UserLoginInfo>().ReverseMap();
 
             CreateMap<BaseMap, ProjectDetailsDto.BasemapInfo>()
                 .ReverseMap();

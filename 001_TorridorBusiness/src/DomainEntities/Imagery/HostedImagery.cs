@@ -14,6 +14,10 @@ namespace Torridor.Business.DomainEntities.Imagery
         public Customer Customer { get; set; }
 
         public string OriginalFileName { get; set; }
+        public string? DisplayName { get; set; }
+        public HostedImageryFormat Format { get; set; }
+        /// <summary>SHA-256 of the uploaded file, as lower-case hex.</summary>
+        public string Checksum { get; set; }
         public string StoragePath { get; set; }
         public long FileSizeBytes { get; set; }
 

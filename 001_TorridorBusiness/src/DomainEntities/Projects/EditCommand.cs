@@ -1,4 +1,3 @@
-using Torridor.Common.Json;
 using Torridor.Business.Commands;
 using System;
 using System.Collections.Generic;

@@ -13,10 +13,10 @@ public static class BaseMapTypes
     /// These can be shown in admin listings but never count as "the" default.
     /// </summary>
     public static bool IsCustom(BaseMapType type) => type is
-        BaseMapType.custom2 or
-        BaseMapType.custom3 or
-        BaseMapType.custom4 or
-        BaseMapType.custom;
+        BaseMapType.customWms or
+        BaseMapType.customArcgisRest or
+        BaseMapType.customGeotiff or
+        BaseMapType.customXyz;
 
     /// <summary>True for map types whose BaseMapUrl is a hosted imagery UUID rather than a URL or file path.</summary>
     public static bool IsHosted(BaseMapType type) => type == BaseMapType.hosted;

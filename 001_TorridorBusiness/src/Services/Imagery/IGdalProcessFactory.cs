@@ -8,11 +8,6 @@ namespace Torridor.Business.Services.Imagery
     /// </summary>
     public enum GdalRunOutcome { Exited, StartFailed, TimedOut, Cancelled }
 
-    /// <summary>
-    /// Captured result of a bounded GDAL invocation. <paramref name="StdErr"/> is the command's stderr.
-    /// </summary>
-    public record GdalRunResult(GdalRunOutcome Outcome, int ExitCode, string StdErr);
-
     public interface IGdalProcessFactory
     {
         ProcessStartInfo CreateStartInfo();
