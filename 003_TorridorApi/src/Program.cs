@@ -327,11 +327,6 @@ public class Program
 
         builder.Services.AddAutoMapper(config =>
         {
-            var key = builder.Configuration["AutoMapper:LicenseKey"];
-            if (!string.IsNullOrWhiteSpace(key))
-            {
-                config.LicenseKey = key;
-            }
             config.AddProfile<Torridor.Business.DTO.Automapper.ProjectProfile>();
             config.AddProfile<Torridor.Business.DTO.Automapper.FacilityProfile>();
             config.AddProfile(new AnalysisResultProfile(UseWkt));
@@ -904,15 +899,15 @@ public class Program
 
 
 
-        // Start with full SystemAdmin rights.
-        SystemRole defaultRole = SystemRole.SystemAdmin;
+        // Start with every system role.
+        SystemRole defaultRole = SystemRole.All;
         TorridorLicense? license = await licensingService.GetCustomerLicenseDetailsAsync(defaultCustomer.Id);  // get the license for the current customer
-        // The Editor role is removed when there is no license or the editor seats are full. For
+        // The ProjectWriter (editor) role is removed when there is no license or the editor seats are full. For
         // example, with MaxEditors 5 and 5 current editors, the new SA is created without editing
         // rights.
         if (license is null || license.CurrentEditors.Count() >= license.MaxEditors) //if not licensed or too many editors already.
         {
-            defaultRole -= SystemRole.Editor; //make sure this user isn't an editor
+            defaultRole -= SystemRole.ProjectWriter; //make sure this user isn't an editor
         }
 
 
@@ -921,7 +916,7 @@ public class Program
             Name = UserName,
             Status = UserState.Active,
             SystemRole = defaultRole,
-            DefaultUnits = Torridor.Common.Units.UnitSystem.Metric,
+            DefaultUnits = Torridor.Common.Units.UnitSystem.SI,
             CustomerId = defaultCustomer.Id
         };
 

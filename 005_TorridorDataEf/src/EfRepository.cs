@@ -148,6 +148,11 @@ namespace Torridor.DataEf
             TorridorDbContext.Set<T>().RemoveRange(items);
         }
 
+        public void Delete<T>(T single) where T : class
+        {
+            TorridorDbContext.Set<T>().Remove(single);
+        }
+
         /// <summary>
         /// Save the changes
         /// </summary>

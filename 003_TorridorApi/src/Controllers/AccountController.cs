@@ -323,7 +323,7 @@ namespace Torridor.Api.Controllers
             return BadRequest(result.ErrorMessage);
           }
 
-          var userInfo = AccountBo.AuthenticateLogin(result.ObjectGuid, UserLoginType.AD);
+          var userInfo = AccountBo.AuthenticateLogin(result.ObjectGuid, UserLoginType.ActiveDirectory);
           if (userInfo != null)
           {
             var token = AuthManager.CreateSecurityToken(userInfo.Name, userInfo.Id);
@@ -352,7 +352,7 @@ namespace Torridor.Api.Controllers
           }
 
           userRequest.idToken = result.ObjectGuid;
-          userRequest.loginType = UserLoginType.AD;
+          userRequest.loginType = UserLoginType.ActiveDirectory;
 
           if (AccountBo.ValidateUserRequest(userRequest, out string message))
           {

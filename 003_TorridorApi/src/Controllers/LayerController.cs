@@ -119,14 +119,8 @@ public class LayerController : Controller
     [Route("{LayerId:guid}/toggle")]
     public async Task<bool> ToggleLayer(Guid LayerId, [FromBody] bool Visible)
     {
-        // The command object is resolved here rather than injected per action, unlike the other
-        // write actions; ToggleLayer gets no [FromServices] parameters.
-        var commandBo = ServiceProvider.GetService<ICommandBusinessObject>();
-        // The host project is looked up before authorisation, so an unknown layer id throws from
-        // getHostProjectId and the toggle never runs.
-        var result = await commandBo.DoAuthorizedCommand(
-            getHostProjectId(LayerId),
-            () => BO.ToggleLayer(LayerId, Visible));
-        return result;
+        // Visibility is not an undoable command: ToggleLayer authorises the layer's writer and
+        // notifies the project itself.
+        return await BO.ToggleLayer(LayerId, Visible);
     }
 }

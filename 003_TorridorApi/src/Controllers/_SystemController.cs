@@ -5,7 +5,6 @@ using Torridor.Api.Services;
 using Torridor.Api.Services.auth;
 using Torridor.Business.DTO;
 using Torridor.Business.Process.Statistics;
-using Torridor.Business.Projects.State;
 using Torridor.Business.Services.Auth;
 using Torridor.DataEf;
 
@@ -106,7 +105,7 @@ namespace Torridor.Api.Controllers
             [FromServices] Torridor.Business.Services.NotificationHub.INotificationService notificationService, 
             [FromBody] Torridor.Business.DTO.SystemMessage Message)
         {
-            AuthService.AuthorizeSystemUser();
+            AuthService.AuthorizeSystemUser(Torridor.Business.DomainEntities.SystemRole.Administrator);
             if (Message is null)
             {
                 SystemStateService.SystemMessage = null;
@@ -154,7 +153,7 @@ namespace Torridor.Api.Controllers
             [FromServices] IAuthService AuthService,
             [FromServices] IProcessStats statsProvider)
         {
-            AuthService.AuthorizeSystemUser();
+            AuthService.AuthorizeSystemUser(Torridor.Business.DomainEntities.SystemRole.Administrator);
             return Task.FromResult(statsProvider.Statistics);
         }
 
@@ -168,7 +167,7 @@ namespace Torridor.Api.Controllers
             [FromServices] IAuthService AuthService,
             [FromServices] IProcessStats statsProvider)
         {
-            AuthService.AuthorizeSystemUser();
+            AuthService.AuthorizeSystemUser(Torridor.Business.DomainEntities.SystemRole.Administrator);
             statsProvider.Statistics.Clear();
             return Task.CompletedTask;
         }

@@ -47,10 +47,10 @@ namespace Torridor.Api.Services
                 try
                 {
                     //Handle batch cancellations that have not yet been started
-                    if (analysis.Status == AnalysisSet.AnalysisStatus.Cancelling)
+                    if (analysis.Status == AnalysisSet.AnalysisStatus.Canceling)
                     {
                         analysis.EndDate = DateTime.UtcNow;
-                        analysis.Status = AnalysisSet.AnalysisStatus.Cancelled;
+                        analysis.Status = AnalysisSet.AnalysisStatus.Canceled;
                         await updateBatchRecord(scopedRepo, analysis);
                         await notifier.NotifyAnalysisProgress(analysis.ProjectId, analysis);
 
@@ -64,7 +64,7 @@ namespace Torridor.Api.Services
                     //Setup Analysis Batch
                     analysis.StartDate = DateTime.UtcNow;
                     analysis.CompletedAnalyses = 0;
-                    analysis.Status = AnalysisSet.AnalysisStatus.Running;
+                    analysis.Status = AnalysisSet.AnalysisStatus.Active;
                     await updateBatchRecord(scopedRepo, analysis);
                     await notifier.NotifyAnalysisProgress(analysis.ProjectId, analysis); //batch started
 
@@ -97,10 +97,10 @@ namespace Torridor.Api.Services
                         return;
                     }
                     //Handle batch cancellations that have already been started
-                    else if (analysis.Status == AnalysisSet.AnalysisStatus.Cancelling)
+                    else if (analysis.Status == AnalysisSet.AnalysisStatus.Canceling)
                     {
                         analysis.EndDate = DateTime.UtcNow;
-                        analysis.Status = AnalysisSet.AnalysisStatus.Cancelled;
+                        analysis.Status = AnalysisSet.AnalysisStatus.Canceled;
                         await updateBatchRecord(scopedRepo, analysis);
                         await notifier.NotifyAnalysisProgress(analysis.ProjectId, analysis);
 
@@ -110,7 +110,7 @@ namespace Torridor.Api.Services
                     {
                         //Complete Analysis Batch
                         analysis.EndDate = DateTime.UtcNow;
-                        analysis.Status = AnalysisSet.AnalysisStatus.Completed;
+                        analysis.Status = AnalysisSet.AnalysisStatus.Succeeded;
 
                         //count resulting errors for this batch
                         List<int> analysisFeatureIds = analysis.Features.Select(f => f.AnalysisId).ToList();

@@ -290,6 +290,9 @@ public class CriteriaDictionary(IOptionsMonitor<Torridor.Business.Analysis.Analy
             : null;
     }
 
+    public bool GeomsValid(NetTopologySuite.Geometries.Geometry faceShape, NetTopologySuite.Geometries.Geometry crownShape)
+        => (faceShape?.IsValid ?? true) && (crownShape?.IsValid ?? true);
+
     /// <summary>
     /// Order matters: planning types and dictionaries are fetched per entry of CriteriaTypes, which
     /// the first step sets.

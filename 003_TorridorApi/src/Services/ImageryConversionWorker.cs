@@ -232,9 +232,9 @@ public class ImageryConversionWorker : BackgroundService
 			// strings on the customer's screen.
 			string friendly = result.Outcome switch
 			{
-				GdalRunOutcome.FailedToStart => ConverterStartFailedReason,
+				GdalRunOutcome.StartFailed => ConverterStartFailedReason,
 				GdalRunOutcome.TimedOut => "Conversion took longer than the server's time limit. Try a smaller file.",
-				GdalRunOutcome.ForceKilled => InterruptedReason,
+				GdalRunOutcome.Cancelled => InterruptedReason,
 				_ => "The file could not be converted. It may be damaged or not a supported raster format.",
 			};
 			string detail = string.IsNullOrWhiteSpace(result.StdErrTail)
@@ -303,7 +303,7 @@ public class ImageryConversionWorker : BackgroundService
 		// file that was written.
 		row.StoragePath = cogRelative;
 		row.FileSizeBytes = new System.IO.FileInfo(cogAbs).Length;
-		row.Status = HostedImageryStatus.Ready;
+		row.Status = HostedImageryStatus.Active;
 		row.ConversionCompletedAt = DateTime.UtcNow;
 		row.FailureReason = null;
 		repo.Update(row);

@@ -1,6 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Torridor.Business.Analysis;
-using Torridor.Business.DomainEntities.Analysis.AnalysisSet;
+using static Torridor.Business.DomainEntities.Analysis.AnalysisSet;
 using Torridor.Business.DomainEntities.PlacementAnalysis;
 using Torridor.Business.DTO.PlacementAnalysis;
 using Torridor.Business.Services;
@@ -62,10 +62,10 @@ namespace Torridor.Api.Services
                 {
                     // An entry cancelled while still queued is marked Cancelled without ever
                     // running.
-                    if (progress.Status == AnalysisStatus.Cancelling)
+                    if (progress.Status == AnalysisStatus.Canceling)
                     {
                         progress.EndDate = DateTime.UtcNow;
-                        progress.Status = AnalysisStatus.Cancelled;
+                        progress.Status = AnalysisStatus.Canceled;
                         await updateAnalysisRecord(scopedRepo, progress);
                         await notifier.NotifyPlacementAnalysisProgress(progress.HostProjectId, progress);
                         return;
@@ -74,7 +74,7 @@ namespace Torridor.Api.Services
                     progress.StartDate = DateTime.UtcNow;
                     // Resets the count so a re-run entry does not report stale progress.
                     progress.CompletedCalculations = 0;
-                    progress.Status = AnalysisStatus.Running;
+                    progress.Status = AnalysisStatus.Active;
                     await updateAnalysisRecord(scopedRepo, progress);
                     await notifier.NotifyPlacementAnalysisProgress(progress.HostProjectId, progress);
 
@@ -111,17 +111,17 @@ namespace Torridor.Api.Services
                     }
 
                     // Cancellation flag flipped mid-run.
-                    if (progress.Status == AnalysisStatus.Cancelling)
+                    if (progress.Status == AnalysisStatus.Canceling)
                     {
                         progress.EndDate = DateTime.UtcNow;
-                        progress.Status = AnalysisStatus.Cancelled;
+                        progress.Status = AnalysisStatus.Canceled;
                         await updateAnalysisRecord(scopedRepo, progress);
                         await notifier.NotifyPlacementAnalysisProgress(progress.HostProjectId, progress);
                         return;
                     }
 
                     progress.EndDate = DateTime.UtcNow;
-                    progress.Status = AnalysisStatus.Completed;
+                    progress.Status = AnalysisStatus.Succeeded;
                     await updateAnalysisRecord(scopedRepo, progress);
                     await notifier.NotifyPlacementAnalysisProgress(progress.HostProjectId, progress);
 

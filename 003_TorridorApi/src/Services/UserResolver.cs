@@ -19,7 +19,7 @@ namespace Torridor.Api.Services
         public Guid GetUserId()
         {
             // HttpContext is null outside a request, so this must be called during one.
-            return AuthExtensions.GetGuidUserIdFromClaims(_context.HttpContext.User);
+            return Torridor.Api.Services.auth.AuthExtensions.GetGuidUserIdFromClaims(_context.HttpContext.User);
         }
 
     }

@@ -30,7 +30,7 @@ namespace Torridor.Business.DomainEntities.Users
         /// V2 license: the signed license document (JSON) for this customer. Null means the
         /// customer was never licensed, distinct from an invalid or expired card.
         /// </summary>
-        public string LicenseData { get; set; }
+        public string? LicenseData { get; set; }
 
         /// <summary>Last time the license validation daemon verified or observed it. Null means never checked.</summary>
         public DateTime? LicenseLastChecked { get; set; }

@@ -15,7 +15,7 @@ namespace Torridor.Business.DomainEntities.Users
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
-        public string Email { get; set; }
+        public string? Email { get; set; }
         /// <summary>
         /// Unit system shown to this user by default; projects keep their own DataMeasurementUnits.
         /// </summary>
@@ -29,7 +29,7 @@ namespace Torridor.Business.DomainEntities.Users
 
         public DateTime DateCreated { get; set; }
         public UserState Status { get; set; }
-        public string Organization { get; set; }
+        public string? Organization { get; set; }
 
         /// <summary>
         /// Per-project memberships, each carrying its own ProjectRole, so a user can hold different

@@ -79,13 +79,13 @@ public class StandardLicensingService : ILicensingService
         if (license == null) return Task.FromResult<TorridorLicense>(null);
 
         var activeUsers = repository.Get<Torridor.Business.DomainEntities.Users.User>()
-            .Where(u => u.CustomerId == customerId && u.Status == Torridor.Business.DomainEntities.UserStatus.Active)
+            .Where(u => u.CustomerId == customerId && u.Status == Torridor.Business.DomainEntities.UserState.Active)
             .Select(u => new { u.Id, u.SystemRole })
             .ToList();
 
-        license.CurrentEditors = activeUsers.Where(u => u.SystemRole.HasFlag(SystemRole.Editor)).Select(u => u.Id).ToList();
+        license.CurrentEditors = activeUsers.Where(u => u.SystemRole.HasFlag(SystemRole.ProjectWriter)).Select(u => u.Id).ToList();
         // Every active user with any system role counts as a user, so editors appear in both
-        // lists; only users with the Editor flag count against the editor limit.
+        // lists; only users with the ProjectWriter flag count against the editor limit.
         license.CurrentUsers = activeUsers.Where(u => u.SystemRole > 0).Select(u => u.Id).ToList();
 
         return Task.FromResult(license);

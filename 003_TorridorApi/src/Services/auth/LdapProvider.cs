@@ -115,7 +115,8 @@ public class LdapProvider
 
             var entry = searchResponse.Entries[0];
             var guidAttr = entry.Attributes["objectGUID"];
-            var guidBytes = guidAttr?[0] as byte[];
+            // The indexer gives a string whenever the 16 bytes happen to be valid UTF-8.
+            var guidBytes = guidAttr?.GetValues(typeof(byte[]))[0] as byte[];
             var objectGuid = guidBytes != null ? new Guid(guidBytes) : Guid.Empty;
             var mail = entry.Attributes["mail"]?[0]?.ToString();
             var displayName = entry.Attributes["displayName"]?[0]?.ToString();
@@ -223,13 +224,9 @@ public class LdapProvider
             return null;
 
         var match = Regex.Match(serverErrorMessage, "data\\s+([0-9a-fA-F]+)");
+        // The sub-codes are hexadecimal, as the switch above lists them.
         if (match.Success)
-        {
-            var hex = match.Groups[1].Value;
-            if (int.TryParse(hex, NumberStyles.HexNumber, null, out var code))
-                return code.ToString();
-            return hex;
-        }
+            return match.Groups[1].Value.ToLowerInvariant();
 
         return null;
     }
