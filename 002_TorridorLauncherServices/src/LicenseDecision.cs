@@ -54,9 +54,9 @@ public static class LicenseDecision
                 "database unreadable; using cached license, not seeding");
         }
 
-        // Only a Licensed state with a non-blank blob counts as a database license; every other
+        // Only a Found state with a non-blank blob counts as a database license; every other
         // state is treated like an empty database.
-        var dbBlob = db.State == DbLicenseState.Licensed && !string.IsNullOrWhiteSpace(db.Blob)
+        var dbBlob = db.State == DbLicenseState.Found && !string.IsNullOrWhiteSpace(db.Blob)
             ? db.Blob
             : null;
 

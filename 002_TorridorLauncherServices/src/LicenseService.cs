@@ -90,19 +90,19 @@ public sealed class LicenseService
                     if (info is null) continue;
                     Log.Debug("License file {File} ({Time:u}): {Info}", path, time, info);
                     candidates.Add(new LicenseCandidate(
-                        $"Downloads ({Path.GetFileName(path)})", blob, info, time, IsCacheOrSeed: false));
+                        $"Downloads ({Path.GetFileName(path)})", blob, info, time, IsCache: false));
                 }
 
                 if (cacheBefore is not null)
                 {
                     var cacheInfo = TryValidate(validator, cacheBefore, "license.slic cache");
                     if (cacheInfo is not null)
-                        candidates.Add(new LicenseCandidate("license.slic cache", cacheBefore, cacheInfo, null, IsCacheOrSeed: true));
+                        candidates.Add(new LicenseCandidate("license.slic cache", cacheBefore, cacheInfo, null, IsCache: true));
                 }
             }
 
             var decision = LicenseDecision.Decide(
-                db, dbInfo, candidates, cacheBefore, validatorAvailable: validator is not null, utcNow: DateTime.UtcNow);
+                db, dbInfo, candidates, cacheBefore, validatorAvailable: validator is not null, nowUtc: DateTime.UtcNow);
             Log.Information("License decision: {Reason}", decision.Reason);
 
             var resultBlob = decision.EffectiveBlob;

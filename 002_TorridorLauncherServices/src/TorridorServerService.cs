@@ -19,7 +19,10 @@ public class TorridorServerService : IMonitoredService
     /// Null-safe: false before StartAsync has created a process, and false once it has exited.
     /// </summary>
     public bool IsRunning => _process?.HasExited == false;
-    public string HealthCheckUrl => _appUrl;
+    /// <summary>
+    /// The API's anonymous status route, which answers whether or not the bundled client is served.
+    /// </summary>
+    public string HealthCheckUrl => _appUrl.TrimEnd('/') + "/api/health/status";
 
     public TorridorServerService(
         string basePath,
@@ -56,7 +59,7 @@ public class TorridorServerService : IMonitoredService
 
     public Task StartAsync(CancellationToken cancellationToken = default)
     {
-        var apiPath = Path.Combine(_basePath, "Torridor.Api", "Torridor.Api.exe");
+        var apiPath = Path.Combine(_basePath, "Torridor.Api", OperatingSystem.IsWindows() ? "Torridor.Api.exe" : "Torridor.Api");
 
         // Checked up front so a missing install surfaces as FileNotFoundException with the path,
         // not a Win32 error from Start.
@@ -80,7 +83,10 @@ public class TorridorServerService : IMonitoredService
                 Environment =
                 {
                     ["ASPNETCORE_URLS"] = _appUrl,
-                    ["PUFFERFISH_URL"] = $"http://localhost:{_pufferfishPort}",
+                    // The API reads the engine's address from AnalysisOptions (criteria dictionary and
+                    // analysis clients alike).
+                    ["AnalysisOptions__AnalysisUrl"] = $"http://localhost:{_pufferfishPort}/",
+                    ["AnalysisOptions__DictionaryUrl"] = $"http://localhost:{_pufferfishPort}/",
                     ["ASPNETCORE_ENVIRONMENT"] = "Production"
                 }
             }
@@ -146,7 +152,7 @@ public class TorridorServerService : IMonitoredService
 
             try
             {
-                var response = await client.GetAsync(_appUrl, cancellationToken);
+                var response = await client.GetAsync(HealthCheckUrl, cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
                     Log.Information("Torridor.Api is ready");
