@@ -2162,7 +2162,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("character varying(50)");
 
                     b.Property<string>("ContactEmail")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime>("DateCreated")
@@ -2182,14 +2181,12 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("integer");
 
                     b.Property<string>("LdapServer")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool?>("LdapUseSsl")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Notes")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("OrganizationName")
@@ -2208,7 +2205,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("character varying(255)");
 
                     b.Property<string>("UpnSuffix")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");

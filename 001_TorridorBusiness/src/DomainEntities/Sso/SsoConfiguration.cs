@@ -30,13 +30,13 @@ namespace Torridor.Business.DomainEntities.Sso
         /// carries nulls there.
         /// </summary>
         public string OrganizationName { get; set; } = string.Empty;
-        public string Notes { get; set; }
+        public string? Notes { get; set; }
 
         /// <summary>
         /// Support-contact email shown to users with problems logging in. Required before the
         /// login-screen "Use SSO" toggle can be enabled.
         /// </summary>
-        public string ContactEmail { get; set; }
+        public string? ContactEmail { get; set; }
 
         // Microsoft Entra ID settings (when SsoType == "EntraId")
         public string CloudType { get; set; } = string.Empty;
@@ -53,7 +53,7 @@ namespace Torridor.Business.DomainEntities.Sso
         public string EmailDomains { get; set; } = string.Empty;
 
         // LDAP settings (when SsoType == "Ldap")
-        public string LdapServer { get; set; }
+        public string? LdapServer { get; set; }
 
         /// <summary>
         /// Null port or SSL flag means no explicit value was set for this LDAP server.
@@ -66,7 +66,7 @@ namespace Torridor.Business.DomainEntities.Sso
         /// credential path it is appended to the typed username as "username@suffix". Null means
         /// the username is sent as typed.
         /// </summary>
-        public string UpnSuffix { get; set; }
+        public string? UpnSuffix { get; set; }
 
         /// <summary>
         /// DateModified stays null until the first edit after creation.
