@@ -300,7 +300,8 @@ namespace Torridor.Business.BO
             foreach (var uid in userIds)
             {
                 var userDetails = await GetUserDetailsForNotify(uid);
-                await _notificationService.NotifyUserUpdated(userDetails);
+                // Users deleted with their customer have no details left to send.
+                if (userDetails != null) await _notificationService.NotifyUserUpdated(userDetails);
             }
         }
 
