@@ -230,7 +230,7 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     {
         var admin = await api.SignIn();
         Assert.False(((SystemRole)(await admin.GetFromJsonAsync<JsonElement>("/api/user/details")).GetProperty("systemRole").GetInt32()).HasFlag(SystemRole.ProjectWriter));
-        (await api.CreateClient().PostAsJsonAsync("/account/RegisterNoAuth/", new { handle = "i10editor", email = "e@example.com", idToken = "i10editor", organization = "Acme" })).EnsureSuccessStatusCode();
+        (await api.CreateClient().PostAsJsonAsync("/account/RegisterNoAuth/", new { handle = "i10editor", email = "e@example.com", idToken = "i10editor" })).EnsureSuccessStatusCode();
         var request = (await Pending(admin)).Single(r => r.GetProperty("handle").GetString() == "i10editor");
 
         var many = await admin.PostAsJsonAsync("/api/admin/registrations/approve/4", new[] { request.GetProperty("id").GetGuid() });

@@ -64,7 +64,7 @@ namespace Torridor.DataEf.Migrations
                     Handle = table.Column<string>(type: "text", nullable: false),
                     Email = table.Column<string>(type: "text", nullable: false),
                     DateCreated = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
-                    Organization = table.Column<string>(type: "text", nullable: false),
+                    Organization = table.Column<string>(type: "text", nullable: true),
                     AccountType = table.Column<int>(type: "integer", nullable: false),
                     LoginData = table.Column<string>(type: "text", nullable: false)
                 },

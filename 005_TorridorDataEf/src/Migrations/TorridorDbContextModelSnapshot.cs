@@ -2385,7 +2385,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("text");
 
                     b.Property<string>("Organization")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");

@@ -13,7 +13,7 @@ namespace Torridor.Business.DomainEntities.Users
         public string Handle { get; set; }
         public string Email { get; set; }
         public DateTime DateCreated { get; set; }
-        public string Organization { get; set; }
+        public string? Organization { get; set; }
         public UserLoginType AccountType { get; set; }
         /// <summary>
         /// Meaning depends on AccountType, as on Login.LoginData.
