@@ -774,9 +774,6 @@ public class Program
             logger.LogInformation("Created default customer.");
         }
 
-        // The shipped base maps (new-project default, hosted imagery) kept in step with the list.
-        dbContext.SeedRefData();
-        await dbContext.SaveChangesAsync();
 
 
 
