@@ -948,7 +948,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<string>("ResolvedValue")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.HasKey("Id");

@@ -125,7 +125,7 @@ namespace Torridor.Business.DomainEntities.OperatingLines
         public Guid ResolvedFromLineId { get; set; }
         public Guid ResolvedToLineId { get; set; }
 
-        public string ResolvedValue { get; set; }
+        public string? ResolvedValue { get; set; }
 
         /// <summary>
         /// Kind of conflict found.
