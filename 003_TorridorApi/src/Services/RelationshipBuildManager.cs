@@ -378,6 +378,16 @@ public RelationshipBuildManager(IServiceScopeFactory scopeFactory, ILogger<Relat
             using (var scope = this.ScopeFactory.CreateScope())
             using (var repo = scope.ServiceProvider.GetRequiredService<ITorridorRepository>())
             {
+                // A run still Pending here never started: it was cancelled before the build took it.
+                var run = await repo.Get<RelationshipBuildRun>()
+                    .FirstOrDefaultAsync(r => r.Id == request.BuildRunId && r.Status == BuildRunStatus.Pending);
+                if (run != null)
+                {
+                    run.Status = BuildRunStatus.Cancelled;
+                    run.CompletedAt = DateTime.UtcNow;
+                    await repo.SaveChangesAsync();
+                }
+
                 var project = await repo.Get<Business.DomainEntities.Projects.Project>()
                     .FirstOrDefaultAsync(p => p.Id == request.ProjectId);
                 // Only clear the pin if it still points at this run, leaving a newer run's pin
