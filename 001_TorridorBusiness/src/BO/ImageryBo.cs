@@ -171,10 +171,10 @@ namespace Torridor.Business.BO
                     _repo.Add(imagery);
                     await _repo.SaveChangesAsync();
 
-                    // Files awaiting conversion end in plain ".tif"; files served as uploaded keep
-                    // the ".upload.tif" suffix. For example, an Id-named file becomes
-                    // "imagery/{customer}/{id}.tif" when queued.
-                    var extension = format == HostedImageryFormat.Cog ? ".tif" : UploadSuffix;
+                    // Files awaiting conversion end in ".upload.tif", which the conversion worker
+                    // strips for its COG; files served as uploaded end in plain ".tif". For example,
+                    // an Id-named file becomes "imagery/{customer}/{id}.upload.tif" when queued.
+                    var extension = format == HostedImageryFormat.Cog ? UploadSuffix : ".tif";
                     // Sanitize the user-supplied filename: use a GUID for the on-disk name entirely. The original
                     // filename is kept in DB (OriginalFileName) for display and extension detection only.
                     storagePath = $"{StorageCategory}/{user.CustomerId}/{imagery.Id}{extension}";

@@ -288,8 +288,8 @@ public class ImageryConversionWorker : BackgroundService
 
 		try
 		{
-			// Runs only after the COG is in place; if the upload path has no ".upload.tif" suffix,
-			// input and COG paths are equal and this step deletes the new COG.
+			// Runs only after the COG is in place; the upload's ".upload.tif" path differs from the
+			// COG's ".tif".
 			System.IO.File.Delete(inputAbs);
 		}
 		catch (Exception ex)
