@@ -163,6 +163,7 @@ namespace Torridor.Business.BO
                         Format = format,
                         FileSizeBytes = fileSize,
                         Checksum = checksum,
+                        UploadedAt = DateTime.UtcNow,
                         Status = initialStatus
                     };
 
