@@ -486,6 +486,8 @@ public class Program
 
                 app.Logger.LogInformation("DB: {0}", devDb.Database.GetDbConnection().Database);
                 MigrateDb(devDb, builder.Configuration, app.Logger);
+                devDb.SeedRefData();   // the built-in base maps, which projects' BasemapId refers to
+                devDb.SaveChanges();
                 await CreateStandardDataIfRequired(devDb, licensing, app.Logger);   // seed the default customer
                 await SeedSuperAdminAsync(devDb, builder.Configuration, licensing, app.Logger);  // bootstrap SA login/user
                 app.Logger.LogDebug("test of a debug statement");
