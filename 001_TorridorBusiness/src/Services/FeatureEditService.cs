@@ -64,6 +64,7 @@ public partial class FeatureEditService : IFeatureEditService
     repository = Repository;
     criteriaDictionary = CriteriaDictionary;
     shapeReader = new WKTReader();
+    DefaultName = "Facility";
     FeatureNumberingFormat = "000";
   }
 
