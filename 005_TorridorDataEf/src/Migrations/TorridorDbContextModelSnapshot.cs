@@ -560,18 +560,15 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("text");
 
                     b.Property<Geometry>("CrownShape")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<Geometry>("EsSearchZoneShape")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<int>("Exposure")
                         .HasColumnType("integer");
 
                     b.Property<Geometry>("FaceShape")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<int>("FaceType")
@@ -603,7 +600,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<Geometry>("PesSearchZoneShape")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<float?>("RightAngle")
@@ -1712,18 +1708,15 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<string>("Calcs")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<DateTime?>("CreationDate")
                         .HasColumnType("timestamp with time zone");
 
                     b.Property<string>("CustomGraphics")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<string>("Encumberances")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<Guid>("HostProjectId")
@@ -1740,7 +1733,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<string>("RendererDef")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<bool>("Visible")

@@ -56,10 +56,10 @@ namespace Torridor.Business.DomainEntities.Facilities
         public float? XOffset { get; set; }
         public float? YOffset{ get; set; }
 
-        public Geometry FaceShape { get; set; }
-        public Geometry CrownShape { get; set; }
-        public Geometry PesSearchZoneShape { get; set; }
-        public Geometry EsSearchZoneShape { get; set; }
+        public Geometry? FaceShape { get; set; }
+        public Geometry? CrownShape { get; set; }
+        public Geometry? PesSearchZoneShape { get; set; }
+        public Geometry? EsSearchZoneShape { get; set; }
 
         public bool? Barricaded { get; set; }
         public bool? Included { get; set; }

@@ -20,9 +20,9 @@ namespace Torridor.Business.DomainEntities.Projects
         /// </summary>
         public bool Visible { get; set; }
         //CSV, JSON, and WKT strings
-        public string RendererDef { get; set; }
-        public string CustomGraphics { get; set; }
-        public string Calcs { get; set; }
-        public string Encumberances { get; set; }
+        public string? RendererDef { get; set; }
+        public string? CustomGraphics { get; set; }
+        public string? Calcs { get; set; }
+        public string? Encumberances { get; set; }
     }
 }
