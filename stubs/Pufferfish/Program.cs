@@ -4,6 +4,7 @@
 //   GET  criteria/planningtypes?critID=<id>  -> [{ criteria, type_code, exposure_type }]
 //   GET  criteria/definition?critID=<id>     -> the criteria object of criteria.json (featureCats, segments, ...)
 //   POST calculate/mass                      -> the posted Calculation array, each explosive given results
+//                                               (req_dist, and max_neq_dq: the quantity the actual distance allows)
 //   POST calculate/analysisdistance          -> the posted DistanceCalculation array with resultValue/resultUnits
 //   GET  /, /health, /healthz, /ready        -> 200 status for launcher/readiness probes
 // Every answer is computed from the request against criteria.json (D = K * factor * W^(1/3)); nothing is canned.
@@ -255,9 +256,10 @@ static class Engine
             var sideFactor = (pesFace.Num("factor") ?? 1) * (esFace.Num("factor") ?? 1);
 
             string Side(JsonObject? face, int seg) => face.Str("sideName") ?? $"side {seg}";
-            pes["analysis_code"] = $"{pesCat.Str("type_code")}:{Side(pesFace, pesSeg)}";
+            // Short codes (type code and side id): Torridor stores them in 10-character columns.
+            pes["analysis_code"] = $"{pesCat.Str("type_code")}-{pesSeg}";
             pes["analysisPath"] = JsonExt.Strings([$"PES {pesCat.Str("displayName")} ({pesCat.Str("type_code")})", $"PES side {pesSeg} {Side(pesFace, pesSeg)}, factor {F(pesFace.Num("factor") ?? 1)}"]);
-            es["analysis_code"] = $"{esCode}:{Side(esFace, esSeg)}";
+            es["analysis_code"] = $"{esCode}-{esSeg}";
             es["analysisPath"] = JsonExt.Strings([$"ES {esCat.Str("displayName") ?? esCode} ({esCode}), exposure {exposureType}", $"ES side {esSeg} {Side(esFace, esSeg)}, factor {F(esFace.Num("factor") ?? 1)}"]);
 
             foreach (var explosive in (pair["explosives"] as JsonArray)?.OfType<JsonObject>() ?? [])
@@ -287,6 +289,21 @@ static class Engine
                 result["analysisPath"] = JsonExt.Strings(path);
                 result["criteriaPath"] = JsonExt.Strings([$"{crit.Id} {crit.Str("version")}", $"{exposureType}: {exposure.Str("reference")}", $"K = {F(k)} {crit.DistanceUnits}/{crit.WeightUnits}^(1/3)", "D = K * explosive factor * side factor * W^(1/3)"]);
                 explosive["results"] = new JsonArray(result);
+                // The quantity the actual distance allows, W = (D / (K * factors))^3: a "dq" (distance to quantity)
+                // result, only meaningful for a real PES-ES distance; the violation stays with req_dist.
+                if (weight != null && k > 0)
+                {
+                    var divisor = k * (crit.Item("explosives", "id", explosive.Str("id")).Num("factor") ?? 1) * sideFactor;
+                    var allowed = Math.Pow(crit.DistanceUnits == "ft" ? actM * FtPerM : actM, 3) / Math.Pow(divisor, 3);
+                    (explosive["results"] as JsonArray)!.Add(new JsonObject
+                    {
+                        ["id"] = "max_neq_dq", ["exposure_type"] = exposureType, ["displayName"] = $"Quantity allowed at {F(actM)} m ({exposureType})",
+                        ["value"] = F(allowed), ["is_violation"] = false, ["units"] = crit.WeightUnits,
+                        ["governingCriteria"] = result["governingCriteria"]?.DeepClone(), ["criteriaVersion"] = crit.Str("version"),
+                        ["analysisPath"] = JsonExt.Strings([$"W = ({F(actM)} m in {crit.DistanceUnits} / {F(divisor)})^3 = {F(allowed)} {crit.WeightUnits}"]),
+                        ["criteriaPath"] = result["criteriaPath"]!.DeepClone(),
+                    });
+                }
             }
         }
     }

@@ -692,7 +692,10 @@ namespace Torridor.Business.Analysis
 
         private async Task CleanFail(int AnalysisFeatureId, Guid projectId, Guid PesId, string msg)
         {
+            // The rows the failed run left tracked are dropped, so only the failure row is saved.
+            repo.ClearChangeTracker();
             await repo.AddAsync(new AnalysisError { FeatureId = AnalysisFeatureId, Message = msg, ProjectId = projectId, PesId = PesId });
+            await repo.SaveChangesAsync();
         }
 
         /// <summary>
@@ -1253,11 +1256,11 @@ namespace Torridor.Business.Analysis
                             };
 
                             // This finds the PES face whose in-memory encumberance list holds this
-                            // id. It depends on RunSpatialAnalysis having set EncumberancesAsPes
-                            // on this same entity instance. In GetAnalysisTextDetails those lists
-                            // are never filled, so First throws there.
-                            var encumberanceFace = analysisFeature.Feature.Faces.First(f => f.EncumberancesAsPes != null && f.EncumberancesAsPes.Any(e => e.Id == dbResult.EncumberanceiD));
-                            dbResult.Shape = evalResultArc(analysisFeature.Feature, encumberanceFace, explosiveResult.value, explosiveResult.units);
+                            // id: RunSpatialAnalysis sets EncumberancesAsPes in a run. In
+                            // GetAnalysisTextDetails no face may hold it, and the row then gets no
+                            // shape, which the text details do not use.
+                            var encumberanceFace = analysisFeature.Feature.Faces.FirstOrDefault(f => f.EncumberancesAsPes != null && f.EncumberancesAsPes.Any(e => e.Id == dbResult.EncumberanceiD));
+                            dbResult.Shape = encumberanceFace == null ? null : evalResultArc(analysisFeature.Feature, encumberanceFace, explosiveResult.value, explosiveResult.units);
                             return dbResult; 
                         })
                         )

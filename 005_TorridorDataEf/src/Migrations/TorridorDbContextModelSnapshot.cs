@@ -55,14 +55,12 @@ namespace Torridor.DataEf.Migrations
                     NpgsqlPropertyBuilderExtensions.UseIdentityByDefaultColumn(b.Property<int>("Id"));
 
                     b.PrimitiveCollection<Guid[]>("AffectedEsIds")
-                        .IsRequired()
                         .HasColumnType("uuid[]");
 
                     b.Property<bool>("Checked")
                         .HasColumnType("boolean");
 
                     b.Property<string>("Criteria")
-                        .IsRequired()
                         .HasColumnType("text");
 
                     b.Property<Guid?>("EsId")
@@ -231,14 +229,12 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("character varying(10)");
 
                     b.Property<Geometry>("DimensionLine")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<int?>("DimensionLinePosition")
                         .HasColumnType("integer");
 
                     b.Property<string>("DimensionText")
-                        .IsRequired()
                         .HasMaxLength(120)
                         .HasColumnType("character varying(120)");
 
@@ -289,7 +285,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<Geometry>("Shape")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<Guid?>("SitedExplosiveId")
@@ -344,14 +339,12 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("character varying(10)");
 
                     b.Property<Geometry>("DimensionLine")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<int?>("DimensionLinePosition")
                         .HasColumnType("integer");
 
                     b.Property<string>("DimensionText")
-                        .IsRequired()
                         .HasMaxLength(120)
                         .HasColumnType("character varying(120)");
 
@@ -406,7 +399,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("boolean");
 
                     b.Property<Geometry>("Shape")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<Guid?>("SitedExplosiveId")

@@ -132,25 +132,25 @@ public class AnalysisResultProfile: Profile
         .ForMember(dto => dto.EsFaceShape, opt => opt.MapFrom(src => Convert.ToBase64String(src.EsFace.FaceShape.ToBinary())))
         .ForMember(dto => dto.PesFaceShape, opt => opt.MapFrom(src => Convert.ToBase64String(src.PesFace.FaceShape.ToBinary())));
       
-      // These members call ToBinary with no null check on measurement, dimension or arc geometry.
-      // This differs from the text branch above.
+      // As in the text branch, each null measurement, dimension or arc geometry maps to a null
+      // string.
       resultProjection.ForMember(dto => dto.MeasurementShape,
-          opt => opt.MapFrom(src => Convert.ToBase64String(src.Encumberance.MeasurementLine.ToBinary())))
+          opt => opt.MapFrom(src => src.Encumberance.MeasurementLine != null ? Convert.ToBase64String(src.Encumberance.MeasurementLine.ToBinary()) : null))
         .ForMember(dto => dto.EsFaceShape, opt => opt.MapFrom(src => Convert.ToBase64String(src.Encumberance.EsFace.FaceShape.ToBinary())))
         .ForMember(dto => dto.PesFaceShape,
           opt => opt.MapFrom(src => Convert.ToBase64String(src.Encumberance.PesFace.FaceShape.ToBinary())))
         .ForMember(dto => dto.DimensionLineShape,
-          opt => opt.MapFrom(src => Convert.ToBase64String(src.DimensionLine.ToBinary())))
+          opt => opt.MapFrom(src => src.DimensionLine != null ? Convert.ToBase64String(src.DimensionLine.ToBinary()) : null))
         .ForMember(dto => dto.ArcShape,
-          opt => opt.MapFrom(src => Convert.ToBase64String(src.Shape.ToBinary())));
+          opt => opt.MapFrom(src => src.Shape != null ? Convert.ToBase64String(src.Shape.ToBinary()) : null));
       
       // Planning results use the same base64 form for the source face and the result geometries.
       resultPlanningProjection.ForMember(dto => dto.PesFaceShape,
           opt => opt.MapFrom(src => Convert.ToBase64String(src.PesFace.FaceShape.ToBinary())))
         .ForMember(dto => dto.DimensionLineShape,
-          opt => opt.MapFrom(src => Convert.ToBase64String(src.DimensionLine.ToBinary())))
+          opt => opt.MapFrom(src => src.DimensionLine != null ? Convert.ToBase64String(src.DimensionLine.ToBinary()) : null))
         .ForMember(dto => dto.ArcShape,
-          opt => opt.MapFrom(src => Convert.ToBase64String(src.Shape.ToBinary())));
+          opt => opt.MapFrom(src => src.Shape != null ? Convert.ToBase64String(src.Shape.ToBinary()) : null));
     }
     
     // This is an ordinary map rather than a projection, so it is applied to loaded entities in

@@ -13,7 +13,7 @@ namespace Torridor.Business.DomainEntities.Analysis
 
         public int FeatureId { get; set; }
         public AnalysisFeature Feature { get; set; }
-        public string Criteria { get; set; }
+        public string? Criteria { get; set; }
 
         
         public string Message { get; set; }
@@ -21,7 +21,7 @@ namespace Torridor.Business.DomainEntities.Analysis
         public bool Checked { get; set; }
         public Guid? EsId { get; set; }
 
-        public Guid[] AffectedEsIds { get; set; }
+        public Guid[]? AffectedEsIds { get; set; }
 
         /// <summary>
         /// Starts at 1, since a new error stands for its first occurrence.

@@ -59,11 +59,11 @@ namespace Torridor.Business.DomainEntities.Analysis
         /// <summary>
         /// Optional drawing geometry for showing the result on the map.
         /// </summary>
-        public Geometry Shape { get; set; }
+        public Geometry? Shape { get; set; }
 
-        public Geometry DimensionLine { get; set; }
+        public Geometry? DimensionLine { get; set; }
         public int? DimensionLinePosition { get; set; }
-        public string DimensionText { get; set; }
+        public string? DimensionText { get; set; }
         public int? DimensionTextPosition { get; set; }
     }
 }

@@ -58,11 +58,11 @@ namespace Torridor.Business.DomainEntities.Analysis
         public string[] ESAnalysisPath { get; set; }
 
 
-        public Geometry Shape { get; set; }
+        public Geometry? Shape { get; set; }
 
-        public Geometry DimensionLine { get; set; }
+        public Geometry? DimensionLine { get; set; }
         public int? DimensionLinePosition { get; set; }
-        public string DimensionText { get; set; }
+        public string? DimensionText { get; set; }
         public int? DimensionTextPosition { get; set; }
     }
 }
