@@ -12,6 +12,10 @@ using AutoMapper;
 using Torridor.Business.DomainEntities.Analysis;
 using Torridor.Business.DTO.Analysis;
 using Torridor.Business.Services.Analysis;
+using Torridor.Business.Services.PlacementAnalysis;
+using Torridor.Business.DomainEntities.OperatingLines;
+using Torridor.Business.DomainEntities.PlacementAnalysis;
+using Torridor.Business.DTO.PlacementAnalysis;
 using NetTopologySuite.IO;
 using Torridor.Business.DomainEntities;
 using Torridor.Business.DomainEntities.Projects;
@@ -385,5 +389,74 @@ public class AnalysisJobTests(AnalysisFixture fx) : IClassFixture<AnalysisFixtur
         var results = await Results(client, projectId);
         Assert.Contains(results.AnalysisErrors!, e => e.PesId == ids["Magazine"] && e.Error!.StartsWith("Unable to complete process 'QD Analysis.PesEs Analysis'"));
         Assert.Empty(results.PesEsCalculationResults!);
+    }
+
+    [Fact]
+    public async Task PlacementAnalysisBuildsRelationshipsRunsInBatchesToTheEngineAndIsReadOverHttp()
+    {
+        var (client, userId) = await NewUser();
+        var (projectId, ids) = await Project(client, userId, Facility("Magazine", "AGM", 0, 0, ("HD1.1", "1000")), Facility("Office", "IB", 100));
+        var events = new List<(string, JsonElement)>();
+        await using var hub = await Hub(client, projectId, events);
+        var set = new PlacementAnalysisSet { Name = "Option 1", HostProjectId = projectId, RequestDate = DateTime.UtcNow, IsStale = true };
+        using (var scope = Behind(userId))
+        {
+            // What Create and Update store after their authorisation: the set and its placement
+            // feature (an AGM with 500 lb of HD1.1), both on one operating line with Magazine.
+            var repo = scope.ServiceProvider.GetRequiredService<ITorridorRepository>();
+            var line = repo.Add(new OperatingLine { Id = Guid.NewGuid(), ProjectId = projectId, Name = "Line 1", Priority = 1 });
+            repo.Add(new OperatingLineCell { Id = Guid.NewGuid(), FromOperatingLineId = line.Id, ToOperatingLineId = line.Id, Criteria = "DESR", Value = "related" });
+            repo.Add(new FeatureOperatingLine { Id = Guid.NewGuid(), FeatureId = ids["Magazine"], OperatingLineId = line.Id, ProjectId = projectId });
+            repo.Add(set);
+            await repo.SaveChangesAsync();
+            var placement = repo.Add(new PlacementFeature
+            {
+                Id = Guid.NewGuid(), PlacementAnalysisSetId = set.Id, Name = "Option 1",
+                Cats = [new PlacementFeatureCat { Id = Guid.NewGuid(), Cat = "AGM", Criteria = "DESR" }],
+                Explosives = [new PlacementSitedExplosive { Id = Guid.NewGuid(), Criteria = "DESR", Name = "HD1.1", DisplayName = "HD1.1",
+                    Attributes = [new PlacementExplosiveAttribute { Id = Guid.NewGuid(), Name = "neq", Value = "500" }] }],
+                Faces = [new PlacementFeatureFace { Id = Guid.NewGuid(), Name = "Perimeter", Criteria = "DESR", Segment = 0, FaceShape = new WKTReader().Read("POINT(50 50)") }],
+                OperatingLineAssignments = [new PlacementFeatureOperatingLine { Id = Guid.NewGuid(), ProjectId = projectId, OperatingLineId = line.Id }],
+            });
+            await repo.SaveChangesAsync();
+            set.PlacementFeatureId = placement.Id;
+            await repo.SaveChangesAsync();
+
+            // Build relationships and Run after their authorisation: the resolver, then the queue.
+            Assert.Equal(2, await scope.ServiceProvider.GetRequiredService<IPlacementRelationshipResolver>().ResolveAsync(set.Id));
+            scope.ServiceProvider.GetRequiredService<PlacementAnalysisQueue>().AddAnalysis(scope.ServiceProvider.GetRequiredService<IMapper>().Map<PlacementAnalysisProgress>(set));
+        }
+        await Status(events, "PlacementAnalysisProgress", 3);
+
+        Assert.Contains((await client.GetFromJsonAsync<List<PlacementAnalysisInfo>>($"/api/placement-analysis/list/{projectId}"))!, i => i.Id == set.Id);
+        Assert.Equal(AnalysisSet.AnalysisStatus.Succeeded, (await client.GetFromJsonAsync<PlacementAnalysisInfo>($"/api/placement-analysis/{set.Id}"))!.Status);
+        var feature = await client.GetFromJsonAsync<PlacementFeatureInfo>($"/api/placement-analysis/{set.Id}/feature");
+        Assert.All(feature!.Relationships!, r => Assert.Equal("related", r.Value));
+        var results = (await client.GetFromJsonAsync<PlacementResults>($"/api/placement-analysis/{set.Id}/results"))!.CalculationResults!;
+        // Forward: the placement against both facilities' faces; reverse: Magazine's explosive against the placement.
+        // The engine's "dq" results are dropped.
+        Assert.Equal(3, results.Count);
+        Assert.All(results, r => Assert.Equal("req_dist", r.Name));
+        Assert.Equal("317.48", results.Single(r => r.OpposingFeatureId == ids["Office"]).Value); // 40 x 500^(1/3) ft
+        Assert.Equal("110", results.Single(r => r.Direction == PlacementCalculationDirection.Reverse).Value);
+        var details = await client.GetFromJsonAsync<PlacementCalculationDetails>($"/api/placement-analysis/{set.Id}/calculations/{results[0].Id}/details");
+        Assert.NotEmpty(details!.AnalysisPath!);
+
+        using (var scope = Behind(userId))
+        {
+            // Cancel after its authorisation flips the queued run; the worker ends it Canceled.
+            lock (events) events.Clear();
+            var queue = scope.ServiceProvider.GetRequiredService<PlacementAnalysisQueue>();
+            var run = scope.ServiceProvider.GetRequiredService<IMapper>().Map<PlacementAnalysisProgress>(set);
+            queue.AddAnalysis(run);
+            queue.GetAnalysis(set.Id).Status = AnalysisSet.AnalysisStatus.Canceling;
+            await Status(events, "PlacementAnalysisProgress", 5);
+
+            // Delete after its authorisation.
+            var repo = scope.ServiceProvider.GetRequiredService<ITorridorRepository>();
+            repo.Delete(repo.Get<PlacementAnalysisSet>().Single(s => s.Id == set.Id));
+            await repo.SaveChangesAsync();
+        }
+        Assert.DoesNotContain((await client.GetFromJsonAsync<List<PlacementAnalysisInfo>>($"/api/placement-analysis/list/{projectId}"))!, i => i.Id == set.Id);
     }
 }

@@ -1184,7 +1184,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("uuid");
 
                     b.Property<string>("PlacementRendererDef")
-                        .IsRequired()
                         .HasColumnType("jsonb");
 
                     b.Property<DateTime>("RequestDate")

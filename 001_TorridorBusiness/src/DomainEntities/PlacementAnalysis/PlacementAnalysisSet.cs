@@ -37,7 +37,7 @@ namespace Torridor.Business.DomainEntities.PlacementAnalysis
 
         public DateTime? EndDate { get; set; }
 
-        public string PlacementRendererDef { get; set; }
+        public string? PlacementRendererDef { get; set; }
 
         public virtual List<PlacementCalculationResult> CalculationResults { get; set; }
 
