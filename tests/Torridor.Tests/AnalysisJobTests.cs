@@ -414,7 +414,7 @@ public class AnalysisJobTests(AnalysisFixture fx) : IClassFixture<AnalysisFixtur
                 Cats = [new PlacementFeatureCat { Id = Guid.NewGuid(), Cat = "AGM", Criteria = "DESR" }],
                 Explosives = [new PlacementSitedExplosive { Id = Guid.NewGuid(), Criteria = "DESR", Name = "HD1.1", DisplayName = "HD1.1",
                     Attributes = [new PlacementExplosiveAttribute { Id = Guid.NewGuid(), Name = "neq", Value = "500" }] }],
-                Faces = [new PlacementFeatureFace { Id = Guid.NewGuid(), Name = "Perimeter", Criteria = "DESR", Segment = 0, FaceShape = new WKTReader().Read("POINT(50 50)") }],
+                Faces = [new PlacementFeatureFace { Id = Guid.NewGuid(), Name = "Perimeter", Criteria = "DESR", Segment = 0 }],
                 OperatingLineAssignments = [new PlacementFeatureOperatingLine { Id = Guid.NewGuid(), ProjectId = projectId, OperatingLineId = line.Id }],
             });
             await repo.SaveChangesAsync();

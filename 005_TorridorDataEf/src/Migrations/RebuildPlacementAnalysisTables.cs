@@ -138,7 +138,7 @@ public class RebuildPlacementAnalysisTables : Migration
                 FaceType = table.Column<int>(type: "integer", nullable: false),
                 Criteria = table.Column<string>(type: "text", nullable: true),
                 Segment = table.Column<int>(type: "integer", nullable: true),
-                FaceShape = table.Column<Geometry>(type: "geometry", nullable: false),
+                FaceShape = table.Column<Geometry>(type: "geometry", nullable: true),
                 CrownShape = table.Column<Geometry>(type: "geometry", nullable: true),
                 PesSearchZoneShape = table.Column<Geometry>(type: "geometry", nullable: true),
                 EsSearchZoneShape = table.Column<Geometry>(type: "geometry", nullable: true),

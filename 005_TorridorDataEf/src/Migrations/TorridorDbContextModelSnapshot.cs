@@ -1467,7 +1467,6 @@ namespace Torridor.DataEf.Migrations
                         .HasColumnType("integer");
 
                     b.Property<Geometry>("FaceShape")
-                        .IsRequired()
                         .HasColumnType("geometry");
 
                     b.Property<int>("FaceType")

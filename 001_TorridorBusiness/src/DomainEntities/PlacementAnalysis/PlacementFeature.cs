@@ -149,9 +149,10 @@ namespace Torridor.Business.DomainEntities.PlacementAnalysis
         public int? Segment { get; set; }
 
         /// <summary>
-        /// Required face geometry; crown and search-zone shapes may be null.
+        /// Face geometry; the placement update stores faces without one, and crown and
+        /// search-zone shapes may be null too.
         /// </summary>
-        public Geometry FaceShape { get; set; }
+        public Geometry? FaceShape { get; set; }
 
         //the crown WKT (may be null)
         public Geometry? CrownShape { get; set; }
