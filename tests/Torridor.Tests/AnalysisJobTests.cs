@@ -36,7 +36,6 @@ public sealed class Engine : IDisposable
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Torridor.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
         var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/'))!);
-        Process.Start("dotnet", ["build", Path.Combine(root, "stubs/Pufferfish"), "-c", configuration, "-v", "q", "-nologo"]).WaitForExit();
         var port = FreePort();
         Url = $"http://127.0.0.1:{port}/";
         process = Process.Start("dotnet", [Path.Combine(root, "stubs/Pufferfish/bin", configuration, "net10.0/pufferfish.dll"), "--port", port.ToString()]);
