@@ -458,36 +458,8 @@ public class RebuildPlacementAnalysisTables : Migration
             new AddPlacementAnalysis { ActiveProvider = migrationBuilder.ActiveProvider }.UpOperations);
     }
 
+    // The same tables, in the same children-first order, that AddPlacementAnalysis.Down drops.
     private static void DropPlacementTables(MigrationBuilder migrationBuilder)
-    {
-        migrationBuilder.DropTable(
-            name: "PlacementCalculationResults");
-
-        migrationBuilder.DropTable(
-            name: "PlacementExplosiveAttributes");
-
-        migrationBuilder.DropTable(
-            name: "PlacementFeatureAttributes");
-
-        migrationBuilder.DropTable(
-            name: "PlacementFeatureCats");
-
-        migrationBuilder.DropTable(
-            name: "PlacementFeatureOperatingLines");
-
-        migrationBuilder.DropTable(
-            name: "PlacementFeatureRelationships");
-
-        migrationBuilder.DropTable(
-            name: "PlacementFeatureFaces");
-
-        migrationBuilder.DropTable(
-            name: "PlacementSitedExplosives");
-
-        migrationBuilder.DropTable(
-            name: "PlacementFeatures");
-
-        migrationBuilder.DropTable(
-            name: "PlacementAnalysisSets");
-    }
+        => migrationBuilder.Operations.AddRange(
+            new AddPlacementAnalysis { ActiveProvider = migrationBuilder.ActiveProvider }.DownOperations);
 }
