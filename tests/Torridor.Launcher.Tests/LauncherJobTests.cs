@@ -2,9 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Xml.Linq;
 using Npgsql;
-using Torridor.Business.Services.Licensing;
 using Torridor.Launcher.Services;
 using static Torridor.Launcher.Tests.TestSupport;
 
@@ -16,14 +14,6 @@ namespace Torridor.Launcher.Tests;
 /// </summary>
 public class LauncherJobTests
 {
-    /// <summary>
-    /// The licensing key the program trusts in these tests: a published P-256 public key whose
-    /// private half nobody here holds (the Amazon Root CA 3 certificate's), so no license that the
-    /// program accepts exists in them.
-    /// </summary>
-    private const string TrustedPublicKey =
-        "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEKZenxkF/wA2b6AEbVsbyUqW6LbIS6NIu1/rJxdiqbR9zgTs7mGs5fDOlxU6GjoAXaGJFV31EWB2zN+VnCOtm3g==";
-
     [Fact]
     public async Task PostgresService_InitialisesStartsWithPostgisAndStopsOnDispose()
     {
@@ -48,30 +38,23 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public async Task LicenseService_KeepsTheDatabaseLicenseOverUnsignedTamperedAndForeignFiles()
+    public async Task LicenseService_WithNoKeyKeepsTheDatabaseLicenseAndSeedsNoFile()
     {
         using var home = new TempHome();
         LayOutPostgres(home.Dir);
         Directory.CreateDirectory(Path.Combine(home.Dir, "Torridor.Api"));
         File.WriteAllText(Path.Combine(home.Dir, "Torridor.Api", "appsettings.json"),
-            new JsonObject { ["Licensing"] = new JsonObject { ["PublicKey"] = TrustedPublicKey } }.ToJsonString());
+            new JsonObject { ["Licensing"] = new JsonObject { ["PublicKey"] = "" } }.ToJsonString());
 
-        // Licenses from a throwaway key the program does not trust, all newer than the database's.
-        var licenses = new LicenseCreationService();
-        var foreignKey = licenses.GenerateKeypair("throwaway");
-        string Foreign(int years) => licenses.CreateLicense(new LicenseCreationRequest
-        {
-            PrivateKey = foreignKey.PrivateKey, Passphrase = foreignKey.Passphrase,
-            LicenseeName = "Acme", ExpiresAt = DateTime.UtcNow.AddYears(years)
-        }).LicenseXml;
-        var databaseLicense = Foreign(1);
-        var unsigned = XElement.Parse(Foreign(2));
-        unsigned.Element("Signature")!.Remove();
-        var tampered = XElement.Parse(databaseLicense);
-        tampered.Element("Expiration")!.Value = DateTime.UtcNow.AddYears(5).ToString("o");
-        File.WriteAllText(Path.Combine(home.Downloads, "license-unsigned.lic"), unsigned.ToString());
-        File.WriteAllText(Path.Combine(home.Downloads, "license-tampered.lic"), tampered.ToString());
-        File.WriteAllText(Path.Combine(home.Downloads, "torridor-license-foreign.lic"), Foreign(3));
+        // Forged licences: a made-up signature, all newer than the database's.
+        static string Forged(int years) =>
+            $"<License><Id>{Guid.NewGuid()}</Id><Type>Standard</Type><Expiration>{DateTime.UtcNow.AddYears(years):o}</Expiration>" +
+            "<Customer><Name>Acme</Name><Email>a@example.com</Email></Customer><Signature>bWFkZS11cA==</Signature></License>";
+        var databaseLicense = Forged(1);
+        File.WriteAllText(Path.Combine(home.Downloads, "license-forged.lic"), Forged(2));
+        File.WriteAllText(Path.Combine(home.Downloads, "torridor-license-forged.slic"),
+            Convert.ToBase64String(Encoding.UTF8.GetBytes(Forged(3))));
+        File.WriteAllText(Path.Combine(home.Downloads, "torridor-license-garbage.lic"), "not a licence");
 
         await using var postgres = new PostgresService(home.Dir, FreePort().ToString(), PostgresDataDir(home.Dir));
         await postgres.StartAsync();
@@ -91,10 +74,15 @@ public class LauncherJobTests
         using var logs = new LogCapture();
         var resolution = await service.ResolveAsync(postgres, CancellationToken.None);
 
-        Assert.Equal(3, logs.Count(m => m.StartsWith("License file ")));
+        Assert.Equal(1, logs.Count(m => m.StartsWith("No licensing public key found")));
+        Assert.Equal(0, logs.Count(m => m.StartsWith("License file ")));
+        Assert.Equal(1, logs.Count(m => m.Contains("no licensing public key; cannot validate files, not seeding")));
         Assert.Null(resolution.SeedBlob);
         Assert.True(resolution.CacheChanged);
         Assert.Equal(databaseLicense, service.TryReadLicenseBlob());
+
+        // The cache it keeps is not written again on the next start.
+        Assert.False((await service.ResolveAsync(postgres, CancellationToken.None)).CacheChanged);
     }
 
     [Fact]

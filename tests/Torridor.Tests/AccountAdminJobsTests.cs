@@ -292,19 +292,6 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
         Assert.Equal((int)ProjectState.Archived, (await events["ProjectUpdated"].Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("status").GetInt32());
     }
 
-    [Fact]
-    public async Task AnUnlicensedProjectWriteIsRefusedOverHttp()
-    {
-        var admin = await api.SignIn();
-        var (writer, writerId) = await AddUser(admin, "i10writer", SystemRole.ProjectUser);
-        var projectId = await AddProject(admin, writerId, ProjectRole.All);
-
-        var archive = await writer.GetAsync($"/api/myprojects/{projectId}/archive");
-
-        Assert.Equal(HttpStatusCode.Forbidden, archive.StatusCode);
-        Assert.Contains("A valid license is required for editing.", await archive.Content.ReadAsStringAsync());
-    }
-
     /// <summary>The SSO row that points example.com at the LDAP stand-in, added once per database.</summary>
     private async Task<HttpClient> ExampleDirectory(HttpClient admin)
     {

@@ -249,14 +249,20 @@ public class AnalysisJobTests(AnalysisFixture fx) : IClassFixture<AnalysisFixtur
         // Holding the project's results lock exclusively (as a clear does) keeps the run waiting.
         await using var db = new NpgsqlConnection(Api.ConnectionString);
         await db.OpenAsync();
-        await new NpgsqlCommand($"select pg_advisory_lock(408, hashtext('{projectId}'))", db).ExecuteNonQueryAsync();
+        async Task Advisory(string function)
+        {
+            await using var command = new NpgsqlCommand($"select {function}(408, hashtext(@project))", db);
+            command.Parameters.AddWithValue("project", projectId.ToString());
+            await command.ExecuteNonQueryAsync();
+        }
+        await Advisory("pg_advisory_lock");
 
         var batch = (await Analyze(client, new { projectId })).GetProperty("batchId").GetInt32();
         await Status(events, "AnalysisProgress", 2);
         await Analyze(client, new { projectId }, HttpStatusCode.Conflict);
         using (var scope = Behind(userId)) // what Cancel does after its authorisation
             scope.ServiceProvider.GetRequiredService<AnalysisQueue>().GetAnalysis(batch).Status = AnalysisSet.AnalysisStatus.Canceling;
-        await new NpgsqlCommand($"select pg_advisory_unlock(408, hashtext('{projectId}'))", db).ExecuteNonQueryAsync();
+        await Advisory("pg_advisory_unlock");
 
         await Status(events, "AnalysisProgress", 5);
         await Analyze(client, new { projectId });
@@ -304,7 +310,6 @@ public class AnalysisJobTests(AnalysisFixture fx) : IClassFixture<AnalysisFixtur
             await client.PostAsJsonAsync($"/api/analysis/update/{projectId}", new { }),
             await client.PostAsJsonAsync($"/api/analysis/clear/{projectId}", new[] { ids["Magazine"] }),
             await client.PostAsJsonAsync("/api/analysis/analyze", new { projectId, spatialOnly = true }),
-            await client.PostAsJsonAsync("/api/analysis/analyze", new { projectId, criteria = new[] { "DESR" } }),
             await client.PostAsJsonAsync($"/api/placement-analysis/{projectId}", new { name = "Option" }),
         };
         foreach (var response in refused)

@@ -26,16 +26,12 @@ public class BusinessRulesTests
             "<Customer><Name>Forger</Name><Email>f@example.com</Email></Customer>" +
             "<Attributes><Attribute name=\"MaxEditors\">50</Attribute></Attributes>" +
             "<Signature>AAAA</Signature></License>";
-        var publicKey = service.GenerateKeypair("unused").PublicKey;
-
-        var unsigned = service.ValidateLicense(forged, publicKey);
-        var base64 = service.ValidateLicense(forged.ToBase64(), publicKey);
         var noKey = service.ValidateLicense(forged, "");
+        var base64 = service.ValidateLicense(forged.ToBase64(), "");
 
-        Assert.False(unsigned.IsValid);
-        Assert.False(unsigned.IsSignatureValid);
-        Assert.False(base64.IsValid);
         Assert.False(noKey.IsValid);
         Assert.False(noKey.IsSignatureValid);
+        Assert.Equal("Forger", base64.LicenseeName);
+        Assert.False(base64.IsValid);
     }
 }

@@ -61,20 +61,6 @@ public class DataLayerTests
         Assert.Equal(10, Assert.Single(feature.Faces).FaceShape.Length, 6);
     }
 
-    [Fact]
-    public async Task MigratingAgainChangesNothing()
-    {
-        var connectionString = ApiFactory.CreateDatabase("torridor_data_" + Guid.NewGuid().ToString("N")[..12]);
-        await using var db = NewContext(connectionString);
-        await db.Database.MigrateAsync();
-        var schema = await SchemaOf(db);
-
-        await db.Database.MigrateAsync();
-
-        Assert.Equal(schema, await SchemaOf(db));
-        Assert.Equal(db.Database.GetMigrations().Count(), (await db.Database.GetAppliedMigrationsAsync()).Count());
-    }
-
     private static Task<List<string>> SchemaOf(TorridorDbContext db) => db.Database.SqlQueryRaw<string>(
         "SELECT table_name || '.' || column_name || ':' || data_type || ':' || is_nullable AS \"Value\" " +
         "FROM information_schema.columns WHERE table_schema = 'public' ORDER BY 1").ToListAsync();

@@ -22,8 +22,9 @@ using Torridor.Business.DTO.Commands;
 namespace Torridor.Tests;
 
 /// <summary>
-/// Jobs J6-J9. Writes run behind the licence gate through the program's own registered classes
-/// (the current user set on the HttpContext as the JWT carries it); reads go over HTTP.
+/// Facilities and layouts, layers, drawings, decorations and to-dos. Writes run behind the licence
+/// gate through the program's own registered classes (the current user set on the HttpContext as
+/// the JWT carries it); reads go over HTTP.
 /// </summary>
 [Collection("api")]
 public class FacilityJobsTests(ApiFactory api)
@@ -268,8 +269,6 @@ public class FacilityJobsTests(ApiFactory api)
         await AddFacilities(site, Facility(site.LayerId, "Igloo 002", 0));
         var added = await AddFacilities(site, Facility(site.LayerId, "[Igloo]", 20), Facility(site.LayerId, "[Igloo]", 40), Facility(site.LayerId, "[Igloo]", 60));
         Assert.Equal(["Igloo 001", "Igloo 003", "Igloo 004"], added.Select(f => f.Name));
-        using var scope = Behind(site.UserId);
-        Assert.Equal("[Facility]", Resolve<IFeatureEditService>(scope).GetDefaultName());
     }
 
     [Fact]

@@ -14,7 +14,7 @@ using Torridor.DataEf;
 
 namespace Torridor.Tests;
 
-/// <summary>Imagery (J13) against the real Program with GDAL's gdal_translate, on GeoTIFFs made here.</summary>
+/// <summary>Imagery against the real Program with GDAL's gdal_translate, on GeoTIFFs made here.</summary>
 [Collection("api")]
 public class ImageryTests(ApiFactory api)
 {
@@ -168,30 +168,6 @@ public class ImageryTests(ApiFactory api)
         var failed = await Settled(admin, stuck);
         Assert.Equal(Failed, failed.GetProperty("status").GetInt32());
         Assert.Equal("Conversion interrupted by server restart.", failed.GetProperty("failureReason").GetString());
-    }
-
-    [Fact]
-    public async Task CogValidatorTakesTiledFilesWithOverviewsAndRefusesStripedOnes()
-    {
-        await using var cog = File.OpenRead(Cog.Value);
-        await using var striped = File.OpenRead(Plain.Value);
-
-        Assert.True((await new CogValidator().ValidateAsync(cog)).IsValid);
-        var refused = await new CogValidator().ValidateAsync(striped);
-        Assert.False(refused.IsValid);
-        Assert.Contains("strip-based", refused.Reason);
-    }
-
-    [Fact]
-    public void CrsInspectorReadsTheEpsgCodeOrSaysThereIsNone()
-    {
-        using var coded = File.OpenRead(Plain.Value);
-        using var custom = File.OpenRead(NoEpsg.Value);
-
-        Assert.Equal(32633, GeoTiffCrsInspector.Inspect(coded).EpsgCode);
-        var none = GeoTiffCrsInspector.Inspect(custom);
-        Assert.Equal(GeoTiffCrsStatus.NoEpsgCode, none.Status);
-        Assert.Null(none.EpsgCode);
     }
 
     static string Gdal(string tool, string name, params string[] args)

@@ -22,7 +22,7 @@ using Torridor.DataEf;
 namespace Torridor.Tests;
 
 /// <summary>
-/// Operating lines and relationship builds (J12). Writes are licence-gated: the build is started
+/// Operating lines and relationship builds. Writes are licence-gated: the build is started
 /// from behind the gate with what StartBuild calls after its check, and read back over HTTP.
 /// </summary>
 [Collection("api")]

@@ -18,7 +18,7 @@ using Torridor.Business.Services;
 namespace Torridor.Tests;
 
 /// <summary>
-/// Jobs J3-J5: projects, export and import, sharing. Unlicensed jobs go over HTTP as a user
+/// Projects, export and import, sharing. Unlicensed jobs go over HTTP as a user
 /// registered and approved through the program's routes; licence-gated writes run behind the gate
 /// through the program's registered services with the current user as the JWT carries it.
 /// </summary>
