@@ -214,7 +214,8 @@ public class ServiceOrchestrator
 
         UpdateStatus("Starting Torridor API...");
         var blob = license?.SeedBlob;
-        var serverService = new TorridorServerService(_basePath, _config.AppUrl, _config.PufferfishPort, blob);
+        var serverService = new TorridorServerService(_basePath, _config.AppUrl, _config.PufferfishPort,
+            _postgresService.GetConnectionString("siterdb"), blob);
 
         _services.Add(serverService);
         _monitoredServices.Add(serverService);

@@ -11,6 +11,7 @@ public class TorridorServerService : IMonitoredService
     private readonly string _basePath;
     private readonly string _appUrl;
     private readonly string _pufferfishPort;
+    private readonly string _connectionString;
     private readonly string? _seedLicenseBlob;
     private Process? _process;
 
@@ -28,11 +29,13 @@ public class TorridorServerService : IMonitoredService
         string basePath,
         string appUrl,
         string pufferfishPort,
+        string connectionString,
         string? seedLicenseBlob = null)
     {
         _basePath = basePath;
         _appUrl = appUrl;
         _pufferfishPort = pufferfishPort;
+        _connectionString = connectionString;
         _seedLicenseBlob = seedLicenseBlob;
     }
 
@@ -87,6 +90,8 @@ public class TorridorServerService : IMonitoredService
                     // analysis clients alike).
                     ["AnalysisOptions__AnalysisUrl"] = $"http://localhost:{_pufferfishPort}/",
                     ["AnalysisOptions__DictionaryUrl"] = $"http://localhost:{_pufferfishPort}/",
+                    // The database the launcher's PostgreSQL runs, not the one appsettings.json names.
+                    ["ConnectionStrings__TORRIDOR_DB"] = _connectionString,
                     ["ASPNETCORE_ENVIRONMENT"] = "Production"
                 }
             }

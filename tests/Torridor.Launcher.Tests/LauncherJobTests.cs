@@ -164,42 +164,34 @@ public class LauncherJobTests
     }
 
     [Fact]
-    public async Task TorridorServerService_StartsTheApiWithTheEngineAddressAndItsProbeAnswers()
+    public async Task TorridorServerService_StartsTheApiOnTheLaunchersDatabaseWithTheEngineAddress()
     {
         var engine = Built("stubs/Pufferfish", "pufferfish");
         var builtApi = Built("003_TorridorApi", "Torridor.Api");
         using var home = new TempHome();
+        LayOutPostgres(home.Dir);
         Directory.CreateSymbolicLink(Path.Combine(home.Dir, "Pufferfish"), engine);
-        var apiDir = Path.Combine(home.Dir, "Torridor.Api");
-        CopyDirectory(builtApi, apiDir);
-
-        // The packaged appsettings.json names the database; here a new one on the test server.
-        var database = "launcher_api_" + Guid.NewGuid().ToString("N")[..12];
-        await ExecuteAsync(Server, $"CREATE DATABASE \"{database}\"");
+        CopyDirectory(builtApi, Path.Combine(home.Dir, "Torridor.Api"));
         using var logs = new LogCapture();
-        try
-        {
-            var connectionString = new NpgsqlConnectionStringBuilder(Server) { Database = database }.ConnectionString;
-            await ExecuteAsync(connectionString, "CREATE EXTENSION postgis");
-            var settings = JsonNode.Parse(File.ReadAllText(Path.Combine(apiDir, "appsettings.json")))!;
-            settings["ConnectionStrings"]!["TORRIDOR_DB"] = connectionString;
-            File.WriteAllText(Path.Combine(apiDir, "appsettings.json"), settings.ToJsonString());
 
-            var enginePort = FreePort().ToString();
-            await using var pufferfish = new PufferfishService(home.Dir, enginePort);
-            await pufferfish.StartAsync();
-            await pufferfish.WaitForReadyAsync();
-            await using var api = new TorridorServerService(home.Dir, $"http://127.0.0.1:{FreePort()}", enginePort);
-            await api.StartAsync();
-            await api.WaitForReadyAsync();
+        await using var postgres = new PostgresService(home.Dir, FreePort().ToString(), PostgresDataDir(home.Dir));
+        await postgres.StartAsync();
+        await postgres.WaitForReadyAsync();
+        var enginePort = FreePort().ToString();
+        await using var pufferfish = new PufferfishService(home.Dir, enginePort);
+        await pufferfish.StartAsync();
+        await pufferfish.WaitForReadyAsync();
+        var database = postgres.GetConnectionString("siterdb");
+        await using var api = new TorridorServerService(home.Dir, $"http://127.0.0.1:{FreePort()}", enginePort, database);
+        await api.StartAsync();
+        await api.WaitForReadyAsync();
 
-            Assert.True(await api.CheckHealthAsync());
-            Assert.Equal(1, logs.Count(m => m.Contains($"Analysis Engine at http://localhost:{enginePort}/ supports")));
-        }
-        finally
-        {
-            NpgsqlConnection.ClearAllPools();
-            await ExecuteAsync(Server, $"DROP DATABASE IF EXISTS \"{database}\" WITH (FORCE)");
-        }
+        Assert.True(await api.CheckHealthAsync());
+        Assert.Equal(1, logs.Count(m => m.Contains($"Analysis Engine at http://localhost:{enginePort}/ supports")));
+        // The API migrated the launcher's database and made its default customer there.
+        await using var conn = new NpgsqlConnection(database);
+        await conn.OpenAsync();
+        await using var customers = new NpgsqlCommand("SELECT count(*) FROM \"Customers\" WHERE \"IsDefault\"", conn);
+        Assert.Equal(1L, await customers.ExecuteScalarAsync());
     }
 }

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using Npgsql;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;
@@ -66,9 +65,6 @@ public sealed class LogCapture : ILogEventSink, IDisposable
 
 public static class TestSupport
 {
-    public static readonly string Server = Environment.GetEnvironmentVariable("TORRIDOR_TEST_PG")
-        ?? "Host=127.0.0.1;Port=5432;Username=postgres;Password=postgres";
-
     private static readonly string TestOutput = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
 
     public static readonly string RepoRoot = FindRepoRoot();
@@ -118,14 +114,6 @@ public static class TestSupport
         var dir = Directory.CreateDirectory(Path.Combine(parent, "pg")).FullName;
         File.SetUnixFileMode(dir, (UnixFileMode)0b111_111_111);
         return Path.Combine(dir, "data");
-    }
-
-    public static async Task ExecuteAsync(string connectionString, string sql)
-    {
-        await using var conn = new NpgsqlConnection(connectionString);
-        await conn.OpenAsync();
-        await using var cmd = new NpgsqlCommand(sql, conn);
-        await cmd.ExecuteNonQueryAsync();
     }
 
     public static void CopyDirectory(string from, string to)

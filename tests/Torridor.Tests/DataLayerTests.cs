@@ -1,9 +1,14 @@
+using System.Reflection;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using NetTopologySuite.Geometries;
+using Npgsql;
 using Torridor.Business.DomainEntities;
 using Torridor.Business.DomainEntities.Facilities;
 using Torridor.Business.DomainEntities.Projects;
 using Torridor.DataEf;
+using Torridor.Launcher.Services;
 
 namespace Torridor.Tests;
 
@@ -61,7 +66,33 @@ public class DataLayerTests
         Assert.Equal(10, Assert.Single(feature.Faces).FaceShape.Length, 6);
     }
 
-    private static Task<List<string>> SchemaOf(TorridorDbContext db) => db.Database.SqlQueryRaw<string>(
-        "SELECT table_name || '.' || column_name || ':' || data_type || ':' || is_nullable AS \"Value\" " +
-        "FROM information_schema.columns WHERE table_schema = 'public' ORDER BY 1").ToListAsync();
+    [Fact]
+    public async Task ADatabaseCopiedFromLocalDbMigratesToTheModelAndStarts()
+    {
+        var connectionString = ApiFactory.CreateDatabase("torridor_legacy_" + Guid.NewGuid().ToString("N")[..12]);
+        await using var db = NewContext(connectionString);
+        // A LocalDB copy has InitialCreate's schema, with what DataMigrator adds in its own form.
+        await db.GetService<IMigrator>().MigrateAsync("20260129030358_InitialCreate");
+        await db.Database.ExecuteSqlRawAsync("DROP TABLE \"Customers\", \"PlanningCalculationResults\", \"PesEsCalculationResults\" CASCADE; " +
+            "ALTER TABLE \"Users\" DROP COLUMN \"CustomerId\"");
+        await using (var conn = new NpgsqlConnection(connectionString))
+        {
+            await conn.OpenAsync();
+            foreach (var step in new[] { "AddMissingSchemaAsync", "MarkMigrationsAppliedAsync" })
+                await (Task)typeof(DataMigrator).GetMethod(step, BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .Invoke(new DataMigrator("", connectionString), [conn, CancellationToken.None])!;
+        }
+
+        // The API's start migrates it to the latest and makes the default customer.
+        await using (var api = new ApiFactory(connectionString))
+            await api.SignIn();
+
+        Assert.Empty(await db.Database.GetPendingMigrationsAsync());
+        Assert.Equal(1, await db.Customers!.CountAsync(c => c.IsDefault));
+        var columns = await db.Database.SqlQueryRaw<string>(
+            "SELECT table_name || '.' || column_name AS \"Value\" FROM information_schema.columns WHERE table_schema = 'public'").ToListAsync();
+        foreach (var entity in db.Model.GetEntityTypes())
+            foreach (var property in entity.GetProperties())
+                Assert.Contains($"{entity.GetTableName()}.{property.GetColumnName()}", columns);
+    }
 }

@@ -9,8 +9,8 @@ namespace Torridor.DataEf.Migrations;
 
 /// <summary>
 /// Adds the tables the model maps that no earlier migration created: HostedImagery (with
-/// DisplayName, Format and Checksum), UserPreferences, SsoConfigurations and Layouts, and links
-/// map features to layouts through MapFeatures.LayoutId.
+/// DisplayName, Format and Checksum), UserPreferences, SsoConfigurations and Layouts, the default
+/// customer flag Customers.IsDefault, and links map features to layouts through MapFeatures.LayoutId.
 /// </summary>
 [DbContext(typeof(TorridorDbContext))]
 [Migration("20260915120000_AddHostedImageryPreferencesSsoAndLayouts")]
@@ -130,6 +130,15 @@ public class AddHostedImageryPreferencesSsoAndLayouts : Migration
                     onDelete: ReferentialAction.Cascade);
             });
 
+        // Databases copied from LocalDB start from InitialCreate's schema, which has no default
+        // customer flag; their customers start as not the default.
+        migrationBuilder.AddColumn<bool>(
+            name: "IsDefault",
+            table: "Customers",
+            type: "boolean",
+            nullable: false,
+            defaultValue: false);
+
         // Nullable, so the features already in the table need no value and stay detached.
         migrationBuilder.AddColumn<Guid>(
             name: "LayoutId",
@@ -198,6 +207,10 @@ public class AddHostedImageryPreferencesSsoAndLayouts : Migration
         migrationBuilder.DropColumn(
             name: "LayoutId",
             table: "MapFeatures");
+
+        migrationBuilder.DropColumn(
+            name: "IsDefault",
+            table: "Customers");
 
         migrationBuilder.DropTable(
             name: "HostedImagery");

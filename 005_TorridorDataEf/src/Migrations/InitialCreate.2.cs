@@ -47,7 +47,6 @@ namespace Torridor.DataEf.Migrations
                     Id = table.Column<Guid>(type: "uuid", nullable: false),
                     Name = table.Column<string>(type: "text", nullable: false),
                     Active = table.Column<bool>(type: "boolean", nullable: false),
-                    IsDefault = table.Column<bool>(type: "boolean", nullable: false),
                     LicenseData = table.Column<string>(type: "text", nullable: true),
                     LicenseLastChecked = table.Column<DateTime>(type: "timestamp with time zone", nullable: true)
                 },
