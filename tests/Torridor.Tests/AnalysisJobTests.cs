@@ -309,6 +309,7 @@ public class AnalysisJobTests(AnalysisFixture fx) : IClassFixture<AnalysisFixtur
         {
             await client.PostAsJsonAsync($"/api/analysis/update/{projectId}", new { }),
             await client.PostAsJsonAsync($"/api/analysis/clear/{projectId}", new[] { ids["Magazine"] }),
+            await client.PostAsync($"/api/analysis/clear/{projectId}", null), // the whole project
             await client.PostAsJsonAsync("/api/analysis/analyze", new { projectId, spatialOnly = true }),
             await client.PostAsJsonAsync($"/api/placement-analysis/{projectId}", new { name = "Option" }),
         };

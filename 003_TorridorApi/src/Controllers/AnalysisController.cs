@@ -69,7 +69,7 @@ namespace Torridor.Api.Controllers
         public async Task Clear(
             Guid projectId,
             [FromBody(EmptyBodyBehavior = Microsoft.AspNetCore.Mvc.ModelBinding.EmptyBodyBehavior.Allow)]
-            IEnumerable<Guid> featureIds)
+            IEnumerable<Guid>? featureIds)
         {
             // A body that is present but malformed fails model binding and is rejected here rather
             // than passed on as null.
