@@ -190,7 +190,7 @@ public partial class AddOperatingLines : Migration {
 				EsLineIds = table.Column<Guid[]>(type: "uuid[]", nullable: false),
 				ResolvedFromLineId = table.Column<Guid>(type: "uuid", nullable: false),
 				ResolvedToLineId = table.Column<Guid>(type: "uuid", nullable: false),
-				ResolvedValue = table.Column<string>(type: "text", nullable: false),
+				ResolvedValue = table.Column<string>(type: "text", nullable: true),
 				Kind = table.Column<int>(type: "integer", nullable: false),
 				IsReviewed = table.Column<bool>(type: "boolean", nullable: false),
 				ParentId = table.Column<Guid>(type: "uuid", nullable: true),

@@ -9,8 +9,7 @@ namespace Torridor.DataEf.Migrations;
 
 /// <summary>
 /// Makes optional the analysis columns the analyzer leaves empty: an error's criteria (a failed
-/// run's row has none) and its affected ES ids, a result's arc shape, dimension line and text, and
-/// a placement analysis's style set (created without one unless copied).
+/// run's row has none) and its affected ES ids, and a result's arc shape, dimension line and text.
 /// </summary>
 [DbContext(typeof(TorridorDbContext))]
 [Migration("20260915120700_AnalysisResultOptionalColumns")]
@@ -24,8 +23,6 @@ public class AnalysisResultOptionalColumns : Migration
             oldClrType: typeof(string), oldType: "text");
         migrationBuilder.AlterColumn<Guid[]>(name: "AffectedEsIds", table: "AnalysisErrors", type: "uuid[]", nullable: true,
             oldClrType: typeof(Guid[]), oldType: "uuid[]");
-        migrationBuilder.AlterColumn<string>(name: "PlacementRendererDef", table: "PlacementAnalysisSets", type: "jsonb", nullable: true,
-            oldClrType: typeof(string), oldType: "jsonb");
         foreach (var table in ResultTables)
         {
             migrationBuilder.AlterColumn<Geometry>(name: "Shape", table: table, type: "geometry", nullable: true,
@@ -44,8 +41,6 @@ public class AnalysisResultOptionalColumns : Migration
             oldClrType: typeof(string), oldType: "text", oldNullable: true);
         migrationBuilder.AlterColumn<Guid[]>(name: "AffectedEsIds", table: "AnalysisErrors", type: "uuid[]", nullable: false,
             oldClrType: typeof(Guid[]), oldType: "uuid[]", oldNullable: true);
-        migrationBuilder.AlterColumn<string>(name: "PlacementRendererDef", table: "PlacementAnalysisSets", type: "jsonb", nullable: false,
-            oldClrType: typeof(string), oldType: "jsonb", oldNullable: true);
         foreach (var table in ResultTables)
         {
             migrationBuilder.AlterColumn<Geometry>(name: "Shape", table: table, type: "geometry", nullable: false,

@@ -40,7 +40,7 @@ public class RebuildPlacementAnalysisTables : Migration
                 RequestDate = table.Column<DateTime>(type: "timestamp with time zone", nullable: false),
                 StartDate = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
                 EndDate = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
-                PlacementRendererDef = table.Column<string>(type: "jsonb", nullable: false),
+                PlacementRendererDef = table.Column<string>(type: "jsonb", nullable: true),
                 PlacementFeatureId = table.Column<Guid>(type: "uuid", nullable: true),
                 LastProjectEditTimestamp = table.Column<DateTime>(type: "timestamp with time zone", nullable: true),
                 IsStale = table.Column<bool>(type: "boolean", nullable: false)
