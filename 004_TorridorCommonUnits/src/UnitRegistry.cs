@@ -8,8 +8,8 @@ namespace Torridor.Common.Units
     public static class UnitRegistry
     {
         /// <summary>
-        /// The units named by "+units=" (or a "+to_meter=" factor of 1); null when the definition
-        /// names none that is known here, as a geographic (degree) definition does.
+        /// The units named by "+units="; null when the definition names none that is known, as a
+        /// geographic (degree) definition does.
         /// </summary>
         public static IUnitOfMeasure? GetMapProjectionUnits(string projDef)
         {
@@ -23,11 +23,6 @@ namespace Torridor.Common.Units
                     _ => null
                 };
             }
-
-            var toMeter = Regex.Match(projDef, @"\+to_meter=(\S+)", RegexOptions.IgnoreCase);
-            if (toMeter.Success && double.TryParse(toMeter.Groups[1].Value, System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out double factor) && factor == 1.0)
-                return MeterUnits.Default;
             return null;
         }
 

@@ -6,9 +6,9 @@
 //   POST calculate/mass                      -> the posted Calculation array, each explosive given results
 //                                               (req_dist, and max_neq_dq: the quantity the actual distance allows)
 //   POST calculate/analysisdistance          -> the posted DistanceCalculation array with resultValue/resultUnits
-//   GET  /, /health, /healthz, /ready        -> 200 status for launcher/readiness probes
+//   GET  health                              -> 200 status for the launcher's readiness probe
 // Every answer is computed from the request against criteria.json (D = K * factor * W^(1/3)); nothing is canned.
-// Command line: pufferfish [--port <n> | -p <n> | <n>] [--urls <url;url>] [--data <criteria.json>]
+// Command line: pufferfish [--port <n>]
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -32,10 +32,7 @@ IResult Health() => Json(new JsonObject
     ["status"] = "ok",
     ["criteria"] = new JsonArray(data.All.Select(c => (JsonNode?)JsonValue.Create(c.Id)).ToArray()),
 });
-app.MapGet("/", Health);
 app.MapGet("/health", Health);
-app.MapGet("/healthz", Health);
-app.MapGet("/ready", Health);
 
 app.MapGet("/criteria/list", () => Json(new JsonArray(data.All.Select(c => (JsonNode?)new JsonObject
 {
@@ -95,27 +92,13 @@ static class CommandLine
     public static (string Urls, string DataPath) Parse(string[] args)
     {
         int port = 26667;
-        string? urls = null;
         string data = Path.Combine(AppContext.BaseDirectory, "criteria.json");
         for (int i = 0; i < args.Length; i++)
         {
-            var (key, value) = args[i].Split('=', 2) is [var k, var v] && k.StartsWith('-') ? (k, (string?)v) : (args[i], null);
-            string Next() => value ?? (i + 1 < args.Length ? args[++i] : Fail($"{key} needs a value"));
-            switch (key.ToLowerInvariant())
-            {
-                case "--port" or "-p" or "--pufferfish-port": port = ParsePort(Next()); break;
-                case "--urls" or "--url": urls = Next(); break;
-                case "--data" or "--criteria": data = Path.GetFullPath(Next()); break;
-                case "--help" or "-h" or "-?":
-                    Console.WriteLine("usage: pufferfish [--port <n> | -p <n> | <n>] [--urls <url;url>] [--data <criteria.json>]");
-                    Environment.Exit(0); break;
-                default:
-                    if (int.TryParse(key, out _)) port = ParsePort(key);
-                    else Fail($"unknown argument '{args[i]}'");
-                    break;
-            }
+            if (args[i] == "--port") port = ParsePort(i + 1 < args.Length ? args[++i] : Fail("--port needs a value"));
+            else Fail($"unknown argument '{args[i]}'");
         }
-        return (urls ?? $"http://127.0.0.1:{port}", data);
+        return ($"http://127.0.0.1:{port}", data);
     }
 
     static int ParsePort(string s) =>

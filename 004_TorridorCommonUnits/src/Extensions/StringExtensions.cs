@@ -11,13 +11,9 @@ namespace Torridor.Common.Extensions
     /// </summary>
     public static class StringExtensions
     {
-        private static readonly JsonSerializerOptions Options = CreateOptions(false);
-        private static readonly JsonSerializerOptions IndentedOptions = CreateOptions(true);
-
-        private static JsonSerializerOptions CreateOptions(bool indented) => new()
+        private static readonly JsonSerializerOptions Options = new()
         {
             PropertyNameCaseInsensitive = true,
-            WriteIndented = indented,
             NumberHandling = JsonNumberHandling.AllowReadingFromString,
             Converters = { new JsonStringEnumConverter() }
         };
@@ -30,7 +26,7 @@ namespace Torridor.Common.Extensions
 
         /// <param name="options">Null takes the defaults above.</param>
         public static string SerializeObject(this object value, JsonSerializerOptions? options, bool indented)
-            => JsonSerializer.Serialize(value, value.GetType(), options ?? (indented ? IndentedOptions : Options));
+            => JsonSerializer.Serialize(value, value.GetType(), options ?? Options);
 
         public static T? DeserializeObject<T>(this string json, JsonSerializerOptions? options, bool indented)
             => JsonSerializer.Deserialize<T>(json, options ?? Options);
