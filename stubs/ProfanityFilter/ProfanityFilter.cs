@@ -1,6 +1,5 @@
-// Stand-in for the ProfanityFilter package, which the package registry here does not serve:
-// only the member Torridor calls. Matches a small built-in English word list case-insensitively
-// as substrings, which suits short random codes.
+// Stand-in for the ProfanityFilter package: only the member Torridor calls. Matches a small
+// built-in English word list case-insensitively as substrings, which suits short random codes.
 namespace ProfanityFilter;
 
 public sealed class ProfanityFilter

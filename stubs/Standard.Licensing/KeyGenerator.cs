@@ -1,6 +1,6 @@
-// Stand-in for the Standard.Licensing package, which the package registry here does not serve:
-// only the members Torridor calls. Keys are ECDSA P-256: the private key as base64 encrypted
-// PKCS#8 (AES-256-CBC, SHA-256), the public key as base64 SubjectPublicKeyInfo.
+// Stand-in for the Standard.Licensing package: only the members Torridor calls. Keys are ECDSA
+// P-256: the private key as base64 encrypted PKCS#8 (AES-256-CBC, SHA-256), the public key as
+// base64 SubjectPublicKeyInfo.
 using System.Security.Cryptography;
 
 namespace Standard.Licensing.Security.Cryptography;

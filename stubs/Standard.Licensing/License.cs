@@ -1,5 +1,5 @@
-// Stand-in for the Standard.Licensing package, which the package registry here does not serve:
-// only the members Torridor calls. Signs and verifies for real with ECDSA P-256.
+// Stand-in for the Standard.Licensing package: only the members Torridor calls. Signs and
+// verifies for real with ECDSA P-256.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
