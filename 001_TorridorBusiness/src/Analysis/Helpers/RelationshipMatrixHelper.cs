@@ -79,8 +79,8 @@ namespace Torridor.Business.Analysis.Helpers
                          && lineIds.Contains(c.ToOperatingLineId))
                 .ToListAsync(ct);
 
-            // Stored orientation is kept as is; lookups normalise the pair, so a cell stored with
-            // the larger Guid first is never found by LookupRelationshipCode.
+            // Cells are keyed low-first by Guid, matching how LookupRelationshipCode normalises
+            // the pair.
             var matrix = BuildRelationshipMatrix(cells);
 
             // Query 3: feature-line memberships
@@ -130,12 +130,12 @@ namespace Torridor.Business.Analysis.Helpers
         }
 
         /// <summary>
-        /// Builds the flat matrix dictionary from cell rows. The key preserves the stored
-        /// orientation (from, to); callers should use <see cref="LookupRelationshipCode"/>
+        /// Builds the flat matrix dictionary from cell rows. The key is normalised low-first by
+        /// <see cref="Guid.CompareTo"/>; callers should use <see cref="LookupRelationshipCode"/>
         /// which normalises the pair automatically.
         /// </summary>
         /// <param name="cells">Relationship matrix cells.</param>
-        /// <returns>Flat dictionary keyed by (fromLineId, toLineId, criteria).</returns>
+        /// <returns>Flat dictionary keyed by (lowLineId, highLineId, criteria).</returns>
         public static Dictionary<(Guid, Guid, string), string> BuildRelationshipMatrix(
             IEnumerable<OperatingLineCell> cells)
         {
@@ -145,9 +145,12 @@ namespace Torridor.Business.Analysis.Helpers
 
             var result = new Dictionary<(Guid, Guid, string), string>();
             foreach (var c in cells) {
-                // A later cell with the same (from, to, criteria) key overwrites an earlier one,
-                // so duplicate rows keep the last value read.
-                result[(c.FromOperatingLineId, c.ToOperatingLineId, c.Criteria)] = c.Value;
+                // A later cell with the same normalised (low, high, criteria) key overwrites an
+                // earlier one, so duplicate rows keep the last value read.
+                var key = c.FromOperatingLineId.CompareTo(c.ToOperatingLineId) <= 0
+                    ? (c.FromOperatingLineId, c.ToOperatingLineId, c.Criteria)
+                    : (c.ToOperatingLineId, c.FromOperatingLineId, c.Criteria);
+                result[key] = c.Value;
             }
             return result;
         }
