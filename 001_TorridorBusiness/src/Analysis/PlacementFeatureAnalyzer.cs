@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -468,9 +469,9 @@ public class PlacementFeatureAnalyzer : IPlacementFeatureAnalyzer, IDisposable
 
     private Geometry BuildArc(Torridor.Business.DomainEntities.Facilities.MapFeature oppFeature, FeatureFace oppFace, string value, string units)
     {
-        // double.TryParse uses the current culture, so a decimal separator that differs from the
-        // engine's can fail to parse and yield no arc.
-        if (!double.TryParse(value, out var valueDouble)) return null;
+        // The engine returns dot-decimal values, so parsing uses the invariant culture rather than
+        // the server's culture.
+        if (!double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var valueDouble)) return null;
         if (oppFeature.Shape == null) return null;
         double valueMeter;
         switch (units)
