@@ -210,14 +210,15 @@ public class AnalysisBusinessObject : IAnalysisBusinessObject
         //serialize
         String serializedCalculation = calculation.SerializeFromObject();
         //serialize the calculation and send it to the analysis service
-        HttpClient AnalysisServiceClient = new HttpClient();
+        using HttpClient AnalysisServiceClient = new HttpClient();
         AnalysisServiceClient.BaseAddress = new Uri(AnalysisConfigOptions.CurrentValue.AnalysisUrl);
-        StringContent content = new StringContent(serializedCalculation, Encoding.UTF8, "application/json");
+        using StringContent content = new StringContent(serializedCalculation, Encoding.UTF8, "application/json");
         // Waiting on the response blocks the thread before the body is read; any status other than
         // OK is thrown with the engine's response body as the message.
         using (var response = AnalysisServiceClient.PostAsync(PufferfishConstants.SearchDistance, content)) {
             //get the result out
             response.Wait();
+            using HttpResponseMessage responseMessage = response.Result;
             string result = await response.Result.Content.ReadAsStringAsync();
             if (response.Result.StatusCode != HttpStatusCode.OK) {
                 throw new Exception(result);
