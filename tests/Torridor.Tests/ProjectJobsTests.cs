@@ -391,5 +391,15 @@ public class ProjectJobsTests(ApiFactory api)
         (await requester.PostAsync($"/api/myprojects/share/requests/{request.Id}/cancel", null)).EnsureSuccessStatusCode();
         Assert.Empty((await owner.GetFromJsonAsync<List<AdministrableRequestInfo>>("/api/myprojects/share/requests/administrable", Json))!);
         await AssertRefused(await requester.PostAsJsonAsync($"/api/myprojects/share/requests/{token}/false", "x"), "This project has not already been requested.");
+
+        using (var scope = Behind(api, ownerId))
+        {
+            var repo = api.Resolve<ITorridorRepository>(scope);
+            var stored = repo.Get<Project>().Single(p => p.Id == project.Id);
+            stored.ShareExpires = DateTime.UtcNow - TimeSpan.FromHours(1);
+            repo.Update(stored);
+            await repo.SaveChangesAsync();
+        }
+        await AssertRefused(await requester.PostAsJsonAsync($"/api/myprojects/share/requests/{token}/true", "late"), "This project share has expired.");
     }
 }

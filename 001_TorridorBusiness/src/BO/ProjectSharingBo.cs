@@ -49,6 +49,8 @@ namespace Torridor.Business.BO;
                     .FirstOrDefault(p => p.ShareToken == Token);
             if (p == null)
                 throw new TorridorAuthorizationException("This is not a valid project share.");
+            if (on && (p.ShareExpires == null || p.ShareExpires < DateTime.UtcNow))
+                throw new TorridorAuthorizationException("This project share has expired.");
             if (p.Users.Any(pu => pu.UserId == u.Id))
                 throw new TorridorAuthorizationException("This user already has an account for this project.");
             // The value of on chooses between creating a request (true) and withdrawing it
