@@ -76,7 +76,7 @@ namespace Torridor.Business.BO
             var dbItem = new TodoItem
             {
                 Id = Guid.NewGuid(),
-                ParentId = template.ParentId,
+                ParentId = template.ParentId == Guid.Empty ? null : template.ParentId,
                 HostProjectId = projectId,
                 FeatureId = featureId,
                 FeatureName = template.FeatureName,
