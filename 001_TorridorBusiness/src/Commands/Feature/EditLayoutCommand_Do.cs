@@ -254,8 +254,9 @@ public partial class EditLayoutCommand
             if (created && kind == "path")
             {
                 // undoing a created path layout would delete paths that were added to it later
+                var ownIds = addedIds.Concat(originals.Select(f => f.Id)).ToList();
                 var membersElsewhere = Repository.Get<MapFeature>()
-                    .Any(feature => feature.LayoutId == layoutId && feature.HostProjectId == HostProjectId && !addedIds.Contains(feature.Id));
+                    .Any(feature => feature.LayoutId == layoutId && feature.HostProjectId == HostProjectId && !ownIds.Contains(feature.Id));
                 if (membersElsewhere)
                 {
                     throw new TorridorValidationException(UndoCreateWithOthersMessage);
