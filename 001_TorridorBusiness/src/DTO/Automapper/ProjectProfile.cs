@@ -141,7 +141,7 @@ namespace Torridor.Business.DTO.Automapper
             // no project name and the default status, so it learns nothing about the project until
             // acceptance. The requester details and share fields come from the loaded User and
             // Project navigations.
-            CreateMap<ProjectAccessRequestInfo, ProjectAccessRequest>().ReverseMap()
+            CreateMap<ProjectAccessRequest, ProjectAccessRequestInfo>()
                 .ForMember(dest => dest.UserName, opt => opt.MapFrom(src => src.User.Name))
                 .ForMember(dest => dest.UserEmail, opt => opt.MapFrom(src => src.User.Email))
                 .ForMember(dest => dest.UserOrganizationName, opt => opt.MapFrom(src => src.User.Organization))
@@ -161,8 +161,6 @@ namespace Torridor.Business.DTO.Automapper
 
             CreateMap<TodoItem, TodoItemInfo>()
                 .ReverseMap();
-
-            CreateMap<Drawing, DrawingInfo>().ReverseMap();
 
             // The lists are stored as serialized text. A null list stays null instead of becoming
             // an empty string. The host project link is never taken from the client, so a drawing
