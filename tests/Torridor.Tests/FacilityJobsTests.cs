@@ -108,6 +108,8 @@ public class FacilityJobsTests(ApiFactory api)
         var page = await search.Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(2, page.GetProperty("totalCount").GetInt32());
         Assert.Equal("Magazine 002", page.GetProperty("items")[0].GetProperty("name").GetString());
+        var whole = await (await site.Client.PostAsJsonAsync("/api/mapfeatures/search", new FeatureSearchParameters { ProjectId = site.ProjectId }, Json)).Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal((2, 1, false), (whole.GetProperty("items").GetArrayLength(), whole.GetProperty("pageCount").GetInt32(), whole.GetProperty("hasNextPage").GetBoolean()));
         var package = await site.Client.GetFromJsonAsync<JsonElement>($"/api/packages/{added[0].Id}/new");
         Assert.Equal("Magazine 001", package.GetProperty("sitedFeature").GetProperty("name").GetString());
     }

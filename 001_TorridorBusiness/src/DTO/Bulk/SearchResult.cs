@@ -59,8 +59,8 @@ namespace Torridor.Business.DTO.Bulk
             // more than once.
             this.Items = PageData.ToList();
             this.PageIndex = 0;
-            this.PageCount = PageData.Count();
-            this.TotalCount = this.PageCount;
+            this.TotalCount = PageData.Count();
+            this.PageCount = this.TotalCount > 0 ? 1 : 0;
         }
 
         /// <summary>
