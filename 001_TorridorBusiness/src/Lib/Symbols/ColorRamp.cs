@@ -106,9 +106,9 @@ namespace Torridor.Business.Lib.Symbols
         public static string CreateStyle(string basicHexRgbColor)
         {
             ColorRamp.CheckHexColorFormat(ref basicHexRgbColor);
-            // Only arguments {0} and {1} are supplied, so the caption, key and showLabels
-            // placeholders are left to Substitute.
-            return DefaultStyle.Substitute($"{basicHexRgbColor}{SolidAA}", $"{basicHexRgbColor}{SemiTransparentAA}");
+            // The caption, key and showLabels placeholders are filled the same way as in the
+            // two-colour overload.
+            return DefaultStyle.Substitute($"{basicHexRgbColor}{SolidAA}", $"{basicHexRgbColor}{SemiTransparentAA}", "default", null, true);
         }
     }
 }
