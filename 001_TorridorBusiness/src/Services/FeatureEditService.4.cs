@@ -254,7 +254,9 @@ public partial class FeatureEditService : IFeatureEditService
         var afterActive = FaceApplicability.ActiveFaceIds(faces,
             cats, adq);
         var removedDefaults = before.Faces.Keys.Where(id
-                => !faces.Any(f
+                => before.Faces[id].FaceType
+                    == FeatureFace.FacilityFaceType.Default
+                && !faces.Any(f
                     => f.Id == id
                     && f.FaceType
                         == FeatureFace.FacilityFaceType.Default))
@@ -282,7 +284,8 @@ public partial class FeatureEditService : IFeatureEditService
             // partners are found later in CompleteFaceReconcile.
             var gained = faces
                 .Where(f => !f.Id.IsEmpty()
-                    && OwnedFace(f) is { Included: true }
+                    && OwnedFace(f) is { } owned
+                    && (f.Included ?? owned.Included) == true
                     && afterActive.Contains(f.Id)
                     && !before.Active.Contains(f.Id))
                 .ToList();
