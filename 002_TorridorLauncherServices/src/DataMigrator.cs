@@ -75,8 +75,8 @@ public class DataMigrator
         UpdateStatus("Preparing LocalDB data for migration...");
         await CreateStagingTablesAsync(mssqlConn, ct);
 
-        // A table that fails is logged and recorded, and migration continues. The returned row
-        // count covers only the tables that succeeded.
+        // A table that fails is logged and recorded, and migration continues. The failures are
+        // raised once all remaining steps have run.
         foreach (var table in Tables)
         {
             try
@@ -107,10 +107,12 @@ public class DataMigrator
         UpdateStatus("Marking EF migrations as applied...");
         await MarkMigrationsAppliedAsync(pgConn, ct);
 
-        // Failures are only logged, never thrown, so a caller that sees a row count cannot tell
-        // that some tables are missing.
+        // Failures are logged and then thrown, so a caller can tell that some tables are missing.
         if (failedTables.Count > 0)
+        {
             Log.Warning("Failed tables: {Tables}", string.Join(", ", failedTables));
+            throw new InvalidOperationException($"Failed to migrate tables: {string.Join(", ", failedTables)}");
+        }
 
         return totalRows;
     }
@@ -236,13 +238,13 @@ public class DataMigrator
             var values = new object?[colNames.Count];
             for (var i = 0; i < colNames.Count; i++)
             {
-                // A 16-byte binary value is read as a Guid. Any varbinary column whose values
-                // happen to be exactly 16 bytes long will therefore be written as UUID rather than
+                // A 16-byte binary value is read as a Guid only when its column is a
+                // uniqueidentifier; binary and varbinary values stay as bytes and are written as
                 // BYTEA.
                 var val = reader.IsDBNull(i) ? null : reader.GetValue(i);
                 if (val is Guid g)
                     values[i] = g;
-                else if (val is byte[] b && b.Length == 16)
+                else if (val is byte[] b && b.Length == 16 && columns[i].TypeName.Equals("uniqueidentifier", StringComparison.OrdinalIgnoreCase))
                     values[i] = new Guid(b);
                 else
                     values[i] = val;
