@@ -314,11 +314,18 @@ namespace Torridor.Api.Controllers
                 logger.LogWarning("Archive export exceeded the configured duration limit for user {UserId}.", userId);
                 // Once headers and part of the body have gone out, the status can no longer be
                 // changed. Aborting drops the connection so the client sees a truncated download
-                // rather than a file that looks complete. Before the response starts, the request
-                // just ends with no body.
+                // rather than a file that looks complete. Before the response starts, the partial
+                // headers are cleared and an error status with a message is returned instead.
                 if (Response.HasStarted)
                 {
                     HttpContext.Abort();
+                }
+                else
+                {
+                    Response.Clear();
+                    Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
+                    Response.ContentType = "application/json";
+                    await Response.WriteAsync(JsonSerializer.Serialize(new { message = "The export took too long and was stopped." }));
                 }
             }
             catch (IOException ex) when (ct.IsCancellationRequested)
