@@ -78,6 +78,10 @@ namespace Torridor.Api.Services
                         CancellationToken = stopToken
                     }, async (feat, token) =>
                     {
+                        if (analysis.Status == AnalysisSet.AnalysisStatus.Canceling)
+                        {
+                            return;
+                        }
                         idx++;
                         feat.StartTime = DateTime.UtcNow;
                         // Each feature gets its own scope, so parallel iterations never share an
@@ -86,7 +90,10 @@ namespace Torridor.Api.Services
                         using (IFeatureAnalyzer analyzer = pesScope.ServiceProvider.GetService<IFeatureAnalyzer>())
                         {
                             feat.EndTime = await analyzer.AnalyzeFeature(feat.AnalysisId, analysis.ProjectId, analysis.SpatialOnly);
-                            analysis.CompletedAnalyses += 1;
+                            lock (analysis)
+                            {
+                                analysis.CompletedAnalyses += 1;
+                            }
                             await notifier.NotifyAnalysisProgress(analysis.ProjectId, analysis); //feature completed
                         }
                     });
@@ -121,6 +128,10 @@ namespace Torridor.Api.Services
                     await updateBatchRecord(scopedRepo, analysis);
                     await notifier.NotifyAnalysisProgress(analysis.ProjectId, analysis); //batch completed
                     Console.WriteLine($"Batch Analysis Runtime: {(analysis.EndDate - analysis.StartDate)?.TotalSeconds ?? 0}s for {analysis.Features.Count()} features.");
+                }
+                catch (OperationCanceledException) when (stopToken.IsCancellationRequested)
+                {
+                    return;
                 }
                 catch (Exception ex)
                 {
