@@ -134,7 +134,7 @@ public class MsftProvider
 
         if (string.IsNullOrEmpty(email))
         {
-            email = principal.FindFirst("preferred_username")?.Value;
+            email = principal.FindFirst(ClaimTypes.Upn)?.Value;
         }
 
         return email;
