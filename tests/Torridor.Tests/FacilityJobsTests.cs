@@ -297,7 +297,7 @@ public class FacilityJobsTests(ApiFactory api)
         mine.Cats[0].Cat = "OPB";
         var clash = await Assert.ThrowsAsync<TorridorConflictException>(() => Save(site, [new() { Feature = mine, Base = baseCopy }]));
         var keys = clash.Details!.Conflicts.Single().Items.Select(i => i.Key).Order().ToList();
-        Assert.Equal(["attribute:" + baseCopy.Attributes[0].Id, "attribute:DESR/height", "relation:" + baseCopy.RelationsAsPes[0].Id, "shape"], keys);
+        Assert.Equal(new[] { "attribute:" + baseCopy.Attributes[0].Id, "attribute:DESR/height", "relation:" + baseCopy.RelationsAsPes[0].Id, "shape" }.Order(), keys);
 
         // Each answer settles its unit: theirs keeps the stored value, mine takes the edit.
         var answers = clash.Details.Conflicts.Single().Items.Select(i => new ConflictResolution
