@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using NetTopologySuite.Operation.Distance;
 using NetTopologySuite.Operation.Linemerge;
@@ -1051,7 +1052,7 @@ namespace Torridor.Business.Analysis
             double TempRadius;
             // An unparseable value or a unit other than "ft" or "m" gives no result shape, and the
             // row is stored without one.
-            if (double.TryParse(explosiveResultValue, out TempRadius))
+            if (double.TryParse(explosiveResultValue, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out TempRadius))
             {
                 switch (explosiveResultUnits)
                 {
