@@ -11,7 +11,7 @@ using Torridor.Common.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Task_ = System.Threading.Tasks.Task;
+using System.Threading.Tasks;
 
 
 namespace Torridor.Business.Services;
@@ -319,7 +319,7 @@ public partial class FeatureEditService : IFeatureEditService
                 || owned.Segment != face.Segment;
     }
 
-    public async Task_ CompleteFaceReconcile(
+    public async Task CompleteFaceReconcile(
         FaceReconcileBatch batch,
         ISet<Guid> touchedPartners)
     {
