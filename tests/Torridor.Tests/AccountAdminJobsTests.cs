@@ -47,27 +47,27 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
         var admin = await api.SignIn();
         var anonymous = api.CreateClient();
         Assert.Equal(UserLoginType.NoAuth | UserLoginType.ActiveDirectory, await anonymous.GetFromJsonAsync<UserLoginType>("/account/supportedLogins"));
-        foreach (var name in new[] { "i10one", "i10two", "i10three", "i10four" })
+        foreach (var name in new[] { "acctone", "accttwo", "acctthree", "acctfour" })
             (await anonymous.PostAsJsonAsync("/account/RegisterNoAuth/", new { handle = name, email = $"{name}@example.com", idToken = name, organization = "Acme" })).EnsureSuccessStatusCode();
-        var again = await anonymous.PostAsJsonAsync("/account/RegisterNoAuth/", new { handle = "x", email = "x@example.com", idToken = "i10one", organization = "Acme" });
+        var again = await anonymous.PostAsJsonAsync("/account/RegisterNoAuth/", new { handle = "x", email = "x@example.com", idToken = "acctone", organization = "Acme" });
         Assert.Equal("This login is already registered with this system for approval.", await again.Content.ReadAsStringAsync());
 
         var pending = (await Pending(admin)).ToDictionary(r => r.GetProperty("handle").GetString()!);
         Guid Id(string name) => pending[name].GetProperty("id").GetGuid();
-        (await admin.PostAsJsonAsync("/api/admin/registrations/approve/one/2", pending["i10one"])).EnsureSuccessStatusCode();
-        (await admin.PostAsJsonAsync("/api/admin/registrations/approve/2", new[] { Id("i10two"), Id("i10three") })).EnsureSuccessStatusCode();
-        (await admin.PostAsJsonAsync("/api/admin/registrations/reject", new[] { Id("i10four") })).EnsureSuccessStatusCode();
+        (await admin.PostAsJsonAsync("/api/admin/registrations/approve/one/2", pending["acctone"])).EnsureSuccessStatusCode();
+        (await admin.PostAsJsonAsync("/api/admin/registrations/approve/2", new[] { Id("accttwo"), Id("acctthree") })).EnsureSuccessStatusCode();
+        (await admin.PostAsJsonAsync("/api/admin/registrations/reject", new[] { Id("acctfour") })).EnsureSuccessStatusCode();
 
-        Assert.DoesNotContain(await Pending(admin), r => r.GetProperty("handle").GetString()!.StartsWith("i10"));
-        await api.SignIn("i10two");
-        await api.SignIn("i10three");
-        Assert.Equal(HttpStatusCode.BadRequest, (await anonymous.PostAsJsonAsync("/account/loginNoAuth", new { name = "i10four" })).StatusCode);
-        var one = await api.SignIn("i10one");
+        Assert.DoesNotContain(await Pending(admin), r => r.GetProperty("handle").GetString()!.StartsWith("acct"));
+        await api.SignIn("accttwo");
+        await api.SignIn("acctthree");
+        Assert.Equal(HttpStatusCode.BadRequest, (await anonymous.PostAsJsonAsync("/account/loginNoAuth", new { name = "acctfour" })).StatusCode);
+        var one = await api.SignIn("acctone");
         var id = (await one.GetFromJsonAsync<JsonElement>("/api/user/details")).GetProperty("id").GetGuid();
         (await admin.PostAsync($"/api/admin/users/toggle/{id}/off", null)).EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.BadRequest, (await anonymous.PostAsJsonAsync("/account/loginNoAuth", new { name = "i10one" })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await anonymous.PostAsJsonAsync("/account/loginNoAuth", new { name = "acctone" })).StatusCode);
         (await admin.PostAsync($"/api/admin/users/toggle/{id}/on", null)).EnsureSuccessStatusCode();
-        await api.SignIn("i10one");
+        await api.SignIn("acctone");
     }
 
     [Fact]
@@ -112,7 +112,7 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     [Fact]
     public async Task MyAccountShowsAndUpdatesDetailsPreferencesLicenceAndBasemaps()
     {
-        var (me, _) = await AddUser(await api.SignIn(), "i10me", SystemRole.ProjectReader);
+        var (me, _) = await AddUser(await api.SignIn(), "acctme", SystemRole.ProjectReader);
         var details = (await me.GetFromJsonAsync<JsonObject>("/api/user/details"))!;
         details["email"] = "me@example.org";
         (await me.PostAsJsonAsync("/api/user/update", details)).EnsureSuccessStatusCode();
@@ -139,15 +139,15 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     public async Task AdministratorsListAddUpdateToggleAndDeleteUsers()
     {
         var admin = await api.SignIn();
-        var (_, id) = await AddUser(admin, "i10user", SystemRole.ProjectReader);
+        var (_, id) = await AddUser(admin, "acctuser", SystemRole.ProjectReader);
         Assert.Contains(await admin.GetFromJsonAsync<JsonElement[]>("/api/admin/users"), u => u.GetProperty("id").GetGuid() == id);
 
         var details = (await admin.GetFromJsonAsync<JsonObject>($"/api/admin/users/details/{id}"))!;
-        details["name"] = "i10 Renamed";
+        details["name"] = "acct Renamed";
         (await admin.PostAsJsonAsync("/api/admin/users/update", details)).EnsureSuccessStatusCode();
         (await admin.PostAsync($"/api/admin/users/toggle/{id}/off", null)).EnsureSuccessStatusCode();
         var stored = await admin.GetFromJsonAsync<JsonElement>($"/api/admin/users/details/{id}");
-        Assert.Equal("i10 Renamed", stored.GetProperty("name").GetString());
+        Assert.Equal("acct Renamed", stored.GetProperty("name").GetString());
         Assert.Equal((int)UserState.Inactive, stored.GetProperty("status").GetInt32());
 
         (await admin.PostAsync($"/api/admin/users/delete/{id}", null)).EnsureSuccessStatusCode();
@@ -158,13 +158,13 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     public async Task AdministratorsAddUpdateAndDeleteCustomersWithTheirUsers()
     {
         var admin = await api.SignIn();
-        var customerId = (await Post(admin, "/api/admin/customers/add", new { name = "i10 Customer", active = true })).GetProperty("id").GetGuid();
-        var (_, userId) = await AddUser(admin, "i10member", SystemRole.ProjectReader, customerId);
+        var customerId = (await Post(admin, "/api/admin/customers/add", new { name = "acct Customer", active = true })).GetProperty("id").GetGuid();
+        var (_, userId) = await AddUser(admin, "acctmember", SystemRole.ProjectReader, customerId);
         var user = (await admin.GetFromJsonAsync<JsonElement>($"/api/admin/customers/details/{customerId}")).GetProperty("users").EnumerateArray().Single();
         Assert.Equal(userId, user.GetProperty("id").GetGuid());
 
-        await Post(admin, "/api/admin/customers/update", new { id = customerId, name = "i10 Renamed", active = true, users = new[] { user } });
-        Assert.Contains(await admin.GetFromJsonAsync<JsonElement[]>("/api/admin/customers/list"), c => c.GetProperty("name").GetString() == "i10 Renamed");
+        await Post(admin, "/api/admin/customers/update", new { id = customerId, name = "acct Renamed", active = true, users = new[] { user } });
+        Assert.Contains(await admin.GetFromJsonAsync<JsonElement[]>("/api/admin/customers/list"), c => c.GetProperty("name").GetString() == "acct Renamed");
 
         (await admin.PostAsync($"/api/admin/customers/delete/{customerId}", null)).EnsureSuccessStatusCode();
         Assert.DoesNotContain(await admin.GetFromJsonAsync<JsonElement[]>("/api/admin/customers/list"), c => c.GetProperty("id").GetGuid() == customerId);
@@ -175,7 +175,7 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     public async Task AdministratorsAddUpdateToggleAndDeleteProjects()
     {
         var admin = await api.SignIn();
-        var (_, userId) = await AddUser(admin, "i10projectmember", SystemRole.ProjectReader);
+        var (_, userId) = await AddUser(admin, "acctprojectmember", SystemRole.ProjectReader);
         var projectId = await AddProject(admin, userId, ProjectRole.ProjectReader);
         Assert.Equal(userId, (await admin.GetFromJsonAsync<JsonElement>($"/api/admin/projects/details/{projectId}")).GetProperty("users")[0].GetProperty("userId").GetGuid());
 
@@ -212,7 +212,7 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     [Fact]
     public async Task NonAdministratorsAreRefusedEveryAdministrationRoute()
     {
-        var (reader, id) = await AddUser(await api.SignIn(), "i10plain", SystemRole.ProjectReader);
+        var (reader, id) = await AddUser(await api.SignIn(), "acctplain", SystemRole.ProjectReader);
         string[] reads = ["/api/admin/users", $"/api/admin/users/details/{id}", "/api/admin/customers/list", "/api/admin/projects/list",
             $"/api/admin/licensing/customer/{id}", "/api/admin/licensing/hasSystemLicense", "/api/admin/registrations/get",
             "/api/admin/sso", "/api/admin/sso/callback-urls"];
@@ -230,22 +230,22 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     {
         var admin = await api.SignIn();
         Assert.False(((SystemRole)(await admin.GetFromJsonAsync<JsonElement>("/api/user/details")).GetProperty("systemRole").GetInt32()).HasFlag(SystemRole.ProjectWriter));
-        (await api.CreateClient().PostAsJsonAsync("/account/RegisterNoAuth/", new { handle = "i10editor", email = "e@example.com", idToken = "i10editor" })).EnsureSuccessStatusCode();
-        var request = (await Pending(admin)).Single(r => r.GetProperty("handle").GetString() == "i10editor");
+        (await api.CreateClient().PostAsJsonAsync("/account/RegisterNoAuth/", new { handle = "accteditor", email = "e@example.com", idToken = "accteditor" })).EnsureSuccessStatusCode();
+        var request = (await Pending(admin)).Single(r => r.GetProperty("handle").GetString() == "accteditor");
 
         var many = await admin.PostAsJsonAsync("/api/admin/registrations/approve/4", new[] { request.GetProperty("id").GetGuid() });
         var one = await admin.PostAsJsonAsync("/api/admin/registrations/approve/one/4", request);
 
         Assert.Contains("This is not a licensed operation", await many.Content.ReadAsStringAsync());
         Assert.Contains("This user account is not licensed.", await one.Content.ReadAsStringAsync());
-        Assert.Contains(await Pending(admin), r => r.GetProperty("handle").GetString() == "i10editor");
+        Assert.Contains(await Pending(admin), r => r.GetProperty("handle").GetString() == "accteditor");
     }
 
     [Fact]
     public async Task AdministratorsConfigureListUpdateTestAndDeleteSingleSignOn()
     {
         var admin = await api.SignIn();
-        var row = new { organizationName = "i10 Contoso", ssoType = "microsoft", cloudType = "commercial", tenantId = "t", clientId = "c", emailDomains = new[] { "contoso.test" }, enabled = true };
+        var row = new { organizationName = "acct Contoso", ssoType = "microsoft", cloudType = "commercial", tenantId = "t", clientId = "c", emailDomains = new[] { "contoso.test" }, enabled = true };
         var id = (await Post(admin, "/api/admin/sso/add", row)).GetProperty("id").GetGuid();
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/api/admin/sso/add", row)).StatusCode);
         Assert.Contains(await admin.GetFromJsonAsync<JsonElement[]>("/api/admin/sso"), s => s.GetProperty("id").GetGuid() == id);
@@ -269,8 +269,8 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     public async Task HubConnectionsReceiveTheEventsOfTheirUserCustomerAndProject()
     {
         var admin = await api.SignIn();
-        var customerId = (await Post(admin, "/api/admin/customers/add", new { name = "i10 Hub Customer", active = true })).GetProperty("id").GetGuid();
-        var (member, userId) = await AddUser(admin, "i10hub", SystemRole.ProjectReader, customerId);
+        var customerId = (await Post(admin, "/api/admin/customers/add", new { name = "acct Hub Customer", active = true })).GetProperty("id").GetGuid();
+        var (member, userId) = await AddUser(admin, "accthub", SystemRole.ProjectReader, customerId);
         var projectId = await AddProject(admin, userId, ProjectRole.ProjectReader);
         var token = member.DefaultRequestHeaders.Authorization!.Parameter;
         await using var hub = new HubConnectionBuilder()
@@ -284,11 +284,11 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
         await hub.InvokeAsync("ConnectProject", projectId.ToString());
 
         var user = (await admin.GetFromJsonAsync<JsonElement>($"/api/admin/customers/details/{customerId}")).GetProperty("users")[0];
-        await Post(admin, "/api/admin/customers/update", new { id = customerId, name = "i10 Hub Renamed", active = true, users = new[] { user } });
+        await Post(admin, "/api/admin/customers/update", new { id = customerId, name = "acct Hub Renamed", active = true, users = new[] { user } });
         (await admin.PostAsync($"/api/admin/projects/toggle/{projectId}/off", null)).EnsureSuccessStatusCode();
 
         Assert.Equal(userId, (await events["UserUpdated"].Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("id").GetGuid());
-        Assert.Equal("i10 Hub Renamed", (await events["NotifyCustomerUpdated"].Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("name").GetString());
+        Assert.Equal("acct Hub Renamed", (await events["NotifyCustomerUpdated"].Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("name").GetString());
         Assert.Equal((int)ProjectState.Archived, (await events["ProjectUpdated"].Task.WaitAsync(TimeSpan.FromSeconds(10))).GetProperty("status").GetInt32());
     }
 
@@ -317,7 +317,7 @@ public class AccountAdminJobsTests(ApiFactory api, LdapStubProcess ldap) : IClas
     /// <summary>Adds a project through the admin route, then gives it its one member.</summary>
     private static async Task<Guid> AddProject(HttpClient admin, Guid userId, ProjectRole role)
     {
-        var project = new { id = Guid.NewGuid(), name = "i10 Project", description = "d", status = ProjectState.Active, srid = 32618, projectionDef = Metres,
+        var project = new { id = Guid.NewGuid(), name = "acct Project", description = "d", status = ProjectState.Active, srid = 32618, projectionDef = Metres,
             users = new[] { new { userId, role } }, criteria = Array.Empty<object>(), layers = Array.Empty<object>() };
         await Post(admin, "/api/admin/projects/add", project);
         await Post(admin, "/api/admin/projects/update", project);

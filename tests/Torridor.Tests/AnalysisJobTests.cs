@@ -65,7 +65,7 @@ public sealed class AnalysisFixture : IDisposable
 
     public AnalysisFixture()
     {
-        Api = new ApiFactory(ApiFactory.CreateDatabase("i7_" + Guid.NewGuid().ToString("N")[..12]));
+        Api = new ApiFactory(ApiFactory.CreateDatabase("torridor_analysis_" + Guid.NewGuid().ToString("N")[..12]));
         Api.Settings["AnalysisOptions:AnalysisUrl"] = Engine.Url;
         Api.Settings["AnalysisOptions:DictionaryUrl"] = Engine.Url;
     }
