@@ -28,24 +28,21 @@ namespace Torridor.Api.Controllers
         [Route("{commandId:guid}/undo")]
         public async Task<SavePoint> Undo(Guid commandId)
         {
-            var result = await BO.UndoCommand(commandId);
-            return result;
+            return await BO.UndoCommand(commandId);
         }
 
         [HttpPost]
         [Route("{commandId:guid}/redo")]
         public async Task<SavePoint> Redo(Guid commandId)
         {
-            var result = await BO.RedoCommand(commandId);
-            return result;
+            return await BO.RedoCommand(commandId);
         }
 
         [HttpGet]
         [Route("{projectId:guid}/savePoint")]
         public async Task<SavePoint> GetProjectSavePoint(Guid projectId)
         {
-            var result = await BO.GetSavePoint(projectId);
-            return result;
+            return await BO.GetSavePoint(projectId);
         }
 
     }

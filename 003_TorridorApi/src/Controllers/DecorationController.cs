@@ -37,16 +37,14 @@ namespace Torridor.Api.Controllers
         [Route("add/{projectId:guid}")]
         public async Task<IEnumerable<DecorationInfo>> Add([FromBody] IEnumerable<DecorationInfo> templates, Guid projectId)
         {
-            var result = await BO.Add(projectId, templates);
-            return result;
+            return await BO.Add(projectId, templates);
         }
 
         [HttpPost]
         [Route("update/{projectId:guid}")]
         public async Task<IEnumerable<DecorationInfo>> Update([FromBody] IEnumerable<DecorationInfo> templates, Guid projectId)
         {
-            var result = await BO.Update(projectId, templates);
-            return result;
+            return await BO.Update(projectId, templates);
         }
 
         [HttpPost]
@@ -60,8 +58,7 @@ namespace Torridor.Api.Controllers
         [Route("get/{projectId:guid}/{decorationType:int}")]
         public async Task<IEnumerable<DecorationInfo>> Get(Guid projectId, DecorationType decorationType)
         {
-            var result = await BO.Get(projectId, decorationType);
-            return result;
+            return await BO.Get(projectId, decorationType);
         }
     }
 }

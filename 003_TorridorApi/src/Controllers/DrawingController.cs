@@ -33,16 +33,14 @@ namespace Torridor.Api.Controllers
         [Route("add/{projectId:guid}")]
         public async Task<IEnumerable<DrawingInfo>> Add([FromBody] List<DrawingInfo> templates, Guid projectId)
         {
-            var result = await BO.Add(projectId, templates);
-            return result;
+            return await BO.Add(projectId, templates);
         }
 
         [HttpPost]
         [Route("update/{projectId:guid}")]
         public async Task<IEnumerable<DrawingInfo>> Update([FromBody] List<DrawingInfo> templates, Guid projectId)
         {
-            var result = await BO.Update(projectId, templates);
-            return result;
+            return await BO.Update(projectId, templates);
         }
 
         [HttpPost]
@@ -67,16 +65,14 @@ namespace Torridor.Api.Controllers
         [Route("list/{projectId:guid}")]
         public async Task<IEnumerable<DrawingInfo>> List(Guid projectId)
         {
-            var result = await BO.List(projectId);
-            return result;
+            return await BO.List(projectId);
         }
 
         [HttpGet]
         [Route("details/{drawingId:guid}")]
         public async Task<DrawingInfo> Get(Guid drawingId)
         {
-            var result = await BO.Get(drawingId);
-            return result;
+            return await BO.Get(drawingId);
         }
     }
 }

@@ -57,26 +57,23 @@ namespace Torridor.Api.Controllers
         {
             // DoAuthorizedCommand gets the project id and a deferred lambda, so the command runs
             // only inside that call.
-            var result = await commandsBo.DoAuthorizedCommand(
+            return await commandsBo.DoAuthorizedCommand(
                 projectId,
                 () => cmd.Do(request, projectId));
-            return result;
         }
 
         [HttpGet]
         [Route("layout/{projectId:guid}/{layoutId:guid}")]
         public LayoutDetails GetLayout(Guid projectId, Guid layoutId)
         {
-            var result = BO.GetLayout(projectId, layoutId);
-            return result;
+            return BO.GetLayout(projectId, layoutId);
         }
 
         [HttpGet]
         [Route("layouts/{projectId:guid}")]
         public List<LayoutListItem> ListLayouts(Guid projectId)
         {
-            var result = BO.ListLayouts(projectId);
-            return result;
+            return BO.ListLayouts(projectId);
         }
 
         [HttpPost]
@@ -87,10 +84,9 @@ namespace Torridor.Api.Controllers
             Guid projectId,
             Guid layoutId)
         {
-            var result = await commandsBo.DoAuthorizedCommand(
+            return await commandsBo.DoAuthorizedCommand(
                 projectId,
                 () => cmd.Do(layoutId, projectId));
-            return result;
         }
 
         [HttpPost]
@@ -103,10 +99,9 @@ namespace Torridor.Api.Controllers
         {
             // RequireBody is called inside the lambda, so bad input is caught when the command
             // runs, not before.
-            var result = await commandsBo.DoAuthorizedCommand(
+            return await commandsBo.DoAuthorizedCommand(
                 projectId,
                 () => cmd.Do(RequireBody(templates), projectId));
-            return result;
         }
 
         /// <summary>
@@ -127,10 +122,9 @@ namespace Torridor.Api.Controllers
             [FromBody] FeatureSaveRequest request,
             Guid projectId)
         {
-            var result = await commandsBo.DoAuthorizedCommand(
+            return await commandsBo.DoAuthorizedCommand(
                 projectId,
                 () => cmd.Save(request, projectId));
-            return result;
         }
 
         [HttpPost]
@@ -151,32 +145,28 @@ namespace Torridor.Api.Controllers
         public FeatureDetails GetFeature(Guid ProjectId, Guid featureId)
         {
             // Blocks on the task through Result; First throws if no feature comes back for the id.
-            var result = BO.Get(ProjectId, new Guid[] { featureId }).Result.First();
-            return result;
+            return BO.Get(ProjectId, new Guid[] { featureId }).Result.First();
         }
 
         [HttpGet]
         [Route("dash/{featureId:guid}")]
         public async Task<FeatureDash> GetDash(Guid featureId)
         {
-            var result = await BO.GetDash(featureId);
-            return result;
+            return await BO.GetDash(featureId);
         }
 
         [HttpPost]
         [Route("{projectId:guid}/get")]
         public async Task<IEnumerable<FeatureDetails>> GetFeatures(Guid projectId, [FromBody] IEnumerable<Guid> featureIds)
         {
-            var result = await BO.Get(projectId, featureIds);
-            return result;
+            return await BO.Get(projectId, featureIds);
         }
 
         [HttpGet]
         [Route("default/{projectId:guid}")]
         public async Task<FeatureInfo> Default(Guid projectId)
         {
-            var result = await BO.Default(projectId);
-            return result;
+            return await BO.Default(projectId);
         }
 
         [HttpPost]
@@ -185,8 +175,7 @@ namespace Torridor.Api.Controllers
         {
             // SearchFeatures is synchronous; FromResult only wraps its result. Page and PageSize
             // may be null and are passed on as null.
-            var result = await Task.FromResult(BO.SearchFeatures(SearchParams, Page, PageSize));
-            return result;
+            return await Task.FromResult(BO.SearchFeatures(SearchParams, Page, PageSize));
         }
     }
 }

@@ -38,15 +38,13 @@ public class ImageryController : Controller
         // The stream is disposed when the method returns, so UploadAsync must finish reading it
         // before then.
         using var stream = file.OpenReadStream();
-        var result = await BO.UploadAsync(stream, file.FileName, file.Length, name);
-        return result;
+        return await BO.UploadAsync(stream, file.FileName, file.Length, name);
     }
 
     [HttpGet("list")]
     public async Task<IEnumerable<HostedImageryInfo>> List()
     {
-        var result = await BO.ListForCurrentUserAsync();
-        return result;
+        return await BO.ListForCurrentUserAsync();
     }
 
     [HttpGet("serve/{id:guid}")]
@@ -70,15 +68,13 @@ public class ImageryController : Controller
     [HttpGet("admin/list/{customerId:guid}")]
     public async Task<IEnumerable<HostedImageryInfo>> AdminList(Guid customerId)
     {
-        var result = await BO.ListForCustomerAsync(customerId);
-        return result;
+        return await BO.ListForCustomerAsync(customerId);
     }
 
     [HttpPost("admin/rename/{id:guid}")]
     public async Task<HostedImageryInfo> AdminRename(Guid id, [FromBody] ImageryRenameRequest request)
     {
-        var result = await BO.AdminRenameAsync(id, request.Name);
-        return result;
+        return await BO.AdminRenameAsync(id, request.Name);
     }
 
     [HttpPost("admin/delete/{id:guid}")]

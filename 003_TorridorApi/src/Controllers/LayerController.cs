@@ -65,8 +65,7 @@ public class LayerController : Controller
     [Route("{Id:guid}/details")]
     public async Task<ProjectDetailsDto.LayerInfo> GetLayerDetails(Guid Id)
     {
-        var x = await BO.GetLayerDetails(Id);
-        return x;
+        return await BO.GetLayerDetails(Id);
     }
 
     [HttpGet]
@@ -109,10 +108,9 @@ public class LayerController : Controller
     [FromServices] ISortLayersCommand sortLayersCommand,
     [FromServices] ICommandBusinessObject commandBo)
     {
-        var result = await commandBo.DoAuthorizedCommand(
+        return await commandBo.DoAuthorizedCommand(
             ProjectId,
             () => sortLayersCommand.Do(ProjectId, LayerIds));
-        return result;
     }
 
     [HttpPost]

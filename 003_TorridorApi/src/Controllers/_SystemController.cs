@@ -77,8 +77,7 @@ namespace Torridor.Api.Controllers
         {
             Logger.LogInformation("Enter Healthcheck.Account");
             var user = AuthService.AuthorizeActiveUser();
-            var result = await Task.FromResult(user.Name);
-            return result;
+            return await Task.FromResult(user.Name);
         }
 
         /// <summary>
@@ -89,8 +88,7 @@ namespace Torridor.Api.Controllers
         [TorridorAuth]
         public Task<SystemMessage> SystemMessage([FromServices] IAuthService AuthService)
         {
-            var msg = SystemStateService.SystemMessage;
-            return Task.FromResult(new SystemMessage() { Message = msg});
+            return Task.FromResult(new SystemMessage() { Message = SystemStateService.SystemMessage });
         }
 
         /// <summary>

@@ -28,16 +28,14 @@ namespace Torridor.Api.Controllers.admin.Torridor.Api.Controllers
         [Route("add")]
         public async Task<CustomerDetailsDto> Add([FromBody] CustomerDetailsDto template)
         {
-            var result = await _adminCustomerBo.AddAsync(template);
-            return result;
+            return await _adminCustomerBo.AddAsync(template);
         }
 
         [HttpPost]
         [Route("update")]
         public async Task<CustomerDetailsDto> Update([FromBody] CustomerDetailsDto template)
         {
-            var result = await _adminCustomerBo.UpdateAsync(template);
-            return result;
+            return await _adminCustomerBo.UpdateAsync(template);
         }
 
         [HttpPost]
@@ -50,8 +48,7 @@ namespace Torridor.Api.Controllers.admin.Torridor.Api.Controllers
         [Route("details/{id:guid}")]
         public async Task<CustomerDetailsDto> Details(Guid id)
         {
-            var result = await _adminCustomerBo.DetailsAsync(id);
-            return result;
+            return await _adminCustomerBo.DetailsAsync(id);
         }
 
         /// <summary>
