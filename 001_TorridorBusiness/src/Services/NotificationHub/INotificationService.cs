@@ -15,9 +15,9 @@ namespace Torridor.Business.Services.NotificationHub
     {
         Task NotifyAnalysisProgress(Guid ProjectId, AnalysisProgress status);
         Task NotifyFeaturesDeanalyzed(Guid ProjectId, IEnumerable<Guid> ids);
-        Task NotifyFeaturesDeleted(Guid ProjectId, IEnumerable<FeatureInfo> ids);
-        Task NotifyFeaturesAdded(Guid ProjectId, IEnumerable<FeatureDetails> ids);
-        Task NotifyFeaturesUpdated(Guid ProjectId, IEnumerable<FeatureDetails> ids);
+        Task NotifyFeaturesDeleted(Guid ProjectId, IEnumerable<FeatureInfo> features);
+        Task NotifyFeaturesAdded(Guid ProjectId, IEnumerable<FeatureDetails> features);
+        Task NotifyFeaturesUpdated(Guid ProjectId, IEnumerable<FeatureDetails> features);
         Task NotifyFeaturesSynced(Guid ProjectId, IEnumerable<FeatureDetails> partners);
         Task NotifyDrawingsDeleted(Guid ProjectId, IEnumerable<Guid> ids);
         Task NotifyDrawingsAdded(Guid ProjectId, IEnumerable<Torridor.Business.DTO.Projects.DrawingInfo> drawings);

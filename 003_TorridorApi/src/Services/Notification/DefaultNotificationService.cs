@@ -80,16 +80,16 @@ public class DefaultNotificationService : Torridor.Business.Services.Notificatio
         var payload = Snapshot(ids);
         await Send("NotifyFeaturesDeanalyzed", ProjectId, () => target.FeaturesDeanalyzed(payload));
     }
-    public async System.Threading.Tasks.Task NotifyFeaturesAdded(System.Guid ProjectId, System.Collections.Generic.IEnumerable<FeatureDetails> ids)
+    public async System.Threading.Tasks.Task NotifyFeaturesAdded(System.Guid ProjectId, System.Collections.Generic.IEnumerable<FeatureDetails> features)
     {
         var target = Clients.Group(ProjectId.ToString());
-        var payload = Snapshot(ids);
+        var payload = Snapshot(features);
         await Send("NotifyFeaturesAdded", ProjectId, () => target.FeaturesAdded(payload));
     }
-    public async System.Threading.Tasks.Task NotifyFeaturesDeleted(System.Guid ProjectId, System.Collections.Generic.IEnumerable<FeatureInfo> ids)
+    public async System.Threading.Tasks.Task NotifyFeaturesDeleted(System.Guid ProjectId, System.Collections.Generic.IEnumerable<FeatureInfo> features)
     {
         var target = Clients.Group(ProjectId.ToString());
-        var payload = Snapshot(ids);
+        var payload = Snapshot(features);
         await Send("NotifyFeaturesDeleted", ProjectId, () => target.FeaturesDeleted(payload));
     }
     public async System.Threading.Tasks.Task NotifyFeaturesUpdated(System.Guid ProjectId, System.Collections.Generic.IEnumerable<FeatureDetails> features)
@@ -181,8 +181,8 @@ public class DefaultNotificationService : Torridor.Business.Services.Notificatio
     public async System.Threading.Tasks.Task NotifyCustomerUpdated(CustomerDetailsDto customer)
     {
         // The group is named by the customer Id, the same name ConnectCustomer joins.
-        var target = Clients.Group(((CustomerInfo)customer).Id.ToString());
-        await Send("NotifyCustomerUpdated", ((CustomerInfo)customer).Id, () => target.NotifyCustomerUpdated(customer));
+        var target = Clients.Group(customer.Id.ToString());
+        await Send("NotifyCustomerUpdated", customer.Id, () => target.NotifyCustomerUpdated(customer));
     }
 
     public async System.Threading.Tasks.Task NotifyCustomerDeleted(System.Guid customerId)
@@ -225,8 +225,8 @@ public class DefaultNotificationService : Torridor.Business.Services.Notificatio
 
     public async System.Threading.Tasks.Task NotifyUserUpdated(UserDetailsDto userDetails)
     {
-        var target = Clients.User(((UserInfo)userDetails).Id.ToString());
-        await Send("NotifyUserUpdated", ((UserInfo)userDetails).Id, () => target.UserUpdated(userDetails));
+        var target = Clients.User(userDetails.Id.ToString());
+        await Send("NotifyUserUpdated", userDetails.Id, () => target.UserUpdated(userDetails));
     }
 
     public async System.Threading.Tasks.Task NotifyUserDeleted(System.Guid userId)

@@ -35,11 +35,11 @@ public interface IEditsHub
     /// </summary>
     Task FeaturesDeanalyzed(IEnumerable<Guid> ids);
 
-    Task FeaturesAdded(IEnumerable<FeatureDetails> ids);
+    Task FeaturesAdded(IEnumerable<FeatureDetails> features);
 
-    Task FeaturesDeleted(IEnumerable<FeatureInfo> ids);
+    Task FeaturesDeleted(IEnumerable<FeatureInfo> features);
 
-    Task FeaturesUpdated(IEnumerable<FeatureDetails> ids);
+    Task FeaturesUpdated(IEnumerable<FeatureDetails> features);
 
     Task FeaturesSynced(IEnumerable<FeatureDetails> partners);
     #endregion partners
