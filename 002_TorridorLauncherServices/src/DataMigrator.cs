@@ -148,8 +148,8 @@ public class DataMigrator
             {
                 // SELECT INTO creates a fresh copy, so this relies on the schema having just been
                 // emptied; a leftover migrate table would make this statement fail.
-                var selectCmd = $"SELECT * INTO migrate.[{table}] FROM dbo.[{table}]";
-                await using var cmd = new SqlCommand(selectCmd, conn);
+                var selectSql = $"SELECT * INTO migrate.[{table}] FROM dbo.[{table}]";
+                await using var cmd = new SqlCommand(selectSql, conn);
                 cmd.CommandTimeout = 300;
                 await cmd.ExecuteNonQueryAsync(ct);
             }
@@ -188,8 +188,8 @@ public class DataMigrator
     {
         try
         {
-            var cmd = $"SELECT {columns} INTO migrate.[{table}] FROM dbo.[{table}]";
-            await using var sqlCmd = new SqlCommand(cmd, conn);
+            var sql = $"SELECT {columns} INTO migrate.[{table}] FROM dbo.[{table}]";
+            await using var sqlCmd = new SqlCommand(sql, conn);
             sqlCmd.CommandTimeout = 300;
             await sqlCmd.ExecuteNonQueryAsync(ct);
         }
@@ -272,14 +272,14 @@ public class DataMigrator
     {
         var columns = new List<ColumnInfo>();
 
-        var cmd = @"
+        var sql = @"
             SELECT c.name, t.name as type_name, c.max_length, c.precision, c.scale, c.is_nullable
             FROM sys.columns c
             JOIN sys.types t ON c.user_type_id = t.user_type_id
             WHERE c.object_id = OBJECT_ID(@tableName)
             ORDER BY c.column_id";
 
-        await using var sqlCmd = new SqlCommand(cmd, conn);
+        await using var sqlCmd = new SqlCommand(sql, conn);
         // Columns are read from the staged copy, not from dbo. For spatial tables this means the
         // text form is described, so the shape columns arrive in PostgreSQL as TEXT.
         sqlCmd.Parameters.AddWithValue("@tableName", $"migrate.{tableName}");

@@ -481,14 +481,14 @@ public class Program
             // Seeding needs the migrated schema, and SA creation needs the default customer.
             using (var scope = app.Services.CreateScope())
             {
-                var devDb = scope.ServiceProvider.GetService<TorridorDbContext>()!;
+                var dbContext = scope.ServiceProvider.GetService<TorridorDbContext>()!;
                 var licensing = scope.ServiceProvider.GetService<ILicensingService>()!;
 
-                app.Logger.LogInformation("DB: {0}", devDb.Database.GetDbConnection().Database);
-                MigrateDb(devDb, builder.Configuration, app.Logger);
-                devDb.SeedRefData(); devDb.SaveChanges();   // sync the reference base maps
-                await CreateStandardDataIfRequired(devDb, licensing, app.Logger);   // seed the default customer
-                await SeedSuperAdminAsync(devDb, builder.Configuration, licensing, app.Logger);  // bootstrap SA login/user
+                app.Logger.LogInformation("DB: {0}", dbContext.Database.GetDbConnection().Database);
+                MigrateDb(dbContext, builder.Configuration, app.Logger);
+                dbContext.SeedRefData(); dbContext.SaveChanges();   // sync the reference base maps
+                await CreateStandardDataIfRequired(dbContext, licensing, app.Logger);   // seed the default customer
+                await SeedSuperAdminAsync(dbContext, builder.Configuration, licensing, app.Logger);  // bootstrap SA login/user
                 app.Logger.LogDebug("test of a debug statement");
             }
 
@@ -649,31 +649,31 @@ public class Program
         // UseStaticFiles so the rewritten path is then served.
         app.UseDefaultFiles();
 
-        var wwws = config.GetValue<string>("wwwRoot");
-        if (!string.IsNullOrEmpty(wwws))
+        var wwwRoot = config.GetValue<string>("wwwRoot");
+        if (!string.IsNullOrEmpty(wwwRoot))
         {
             // A wwwRoot that is not an existing directory is retried relative to the content root.
             // Path.Combine returns an absolute path unchanged, so both cases resolve the same way
             // below.
-            if (!Directory.Exists(wwws))
-                wwws = Path.Combine(app.Environment.ContentRootPath, wwws);
+            if (!Directory.Exists(wwwRoot))
+                wwwRoot = Path.Combine(app.Environment.ContentRootPath, wwwRoot);
 
-            if (Directory.Exists(wwws))
+            if (Directory.Exists(wwwRoot))
             {
                 app.UseStaticFiles(new StaticFileOptions
                 {
                     FileProvider = new Microsoft.Extensions.FileProviders.PhysicalFileProvider(
-                        Path.Combine(app.Environment.ContentRootPath, wwws)),
+                        Path.Combine(app.Environment.ContentRootPath, wwwRoot)),
                     RequestPath = new PathString("")
                 });
 
 
-                app.Logger.LogInformation("Static wwwRoot redirected to folder '" + wwws + "'");
+                app.Logger.LogInformation("Static wwwRoot redirected to folder '" + wwwRoot + "'");
             }
             else
             {
                 app.UseStaticFiles();
-                app.Logger.LogInformation("Custom wwwRoot folder dos not exist: '" + wwws + "'");
+                app.Logger.LogInformation("Custom wwwRoot folder dos not exist: '" + wwwRoot + "'");
             }
         }
         else

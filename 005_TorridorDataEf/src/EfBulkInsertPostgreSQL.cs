@@ -8,7 +8,7 @@ namespace Torridor.DataEf
     /// </summary>
     public class EfBulkInsertPostgreSQL(TorridorDbContext DbContext) : IBulkInsert
     {
-        private TorridorDbContext wk = DbContext;
+        private TorridorDbContext _dbContext = DbContext;
 
         /// <summary>
         /// Bulk insert of <paramref name="Data"/> into <paramref name="TableName"/>
@@ -17,8 +17,8 @@ namespace Torridor.DataEf
         {
             // Data goes through the change tracker and SaveChanges; BatchSize, TableName and cols
             // have no effect here.
-            wk.Set<T>().AddRange(Data);
-            wk.SaveChanges();
+            _dbContext.Set<T>().AddRange(Data);
+            _dbContext.SaveChanges();
         }
 
         /// <summary>
@@ -27,7 +27,7 @@ namespace Torridor.DataEf
         public void Dispose()
         {
             // Drops only the reference; the context is not disposed by this class.
-            wk = null;
+            _dbContext = null;
         }
     }
 }

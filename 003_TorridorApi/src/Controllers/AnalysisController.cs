@@ -18,13 +18,13 @@ namespace Torridor.Api.Controllers
     public class AnalysisController : ControllerBase
     {
         private IAnalysisBusinessObject bo;
-        private ICriteriaDictionary criteriaData;
+        private ICriteriaDictionary _criteriaDictionary;
         public AnalysisController(
             IAnalysisBusinessObject BO,
             ICriteriaDictionary criteriaDictionary)
         {
             bo = BO;
-            criteriaData = criteriaDictionary;
+            _criteriaDictionary = criteriaDictionary;
         }
 
         [HttpPost]
@@ -46,7 +46,7 @@ namespace Torridor.Api.Controllers
         public Task<string[]> GetCriteriaDictionary() { 
             // Returns only the dictionary values, so the client gets the criteria list without its
             // keys.
-            return Task.FromResult(criteriaData.CriteriaData.Values.ToArray());
+            return Task.FromResult(_criteriaDictionary.CriteriaData.Values.ToArray());
         }
 
         [HttpPost]

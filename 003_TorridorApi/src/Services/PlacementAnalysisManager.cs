@@ -198,8 +198,8 @@ namespace Torridor.Api.Services
             var signal = new SemaphoreSlim(ConcurrentRequests, ConcurrentRequests);
             while (!stopToken.IsCancellationRequested)
             {
-                var path = Queue.Queue.TryDequeue(out var progress);
-                if (path)
+                var dequeued = Queue.Queue.TryDequeue(out var progress);
+                if (dequeued)
                 {
                     // The entry is listed as active before it waits for a slot, so the active
                     // count can exceed ConcurrentRequests by the one entry being held.

@@ -69,7 +69,7 @@ public RelationshipBuildManager(IServiceScopeFactory scopeFactory, ILogger<Relat
         try
         {
             using (var scope = this.ScopeFactory.CreateScope())
-            using (var model = scope.ServiceProvider.GetRequiredService<ITorridorRepository>())
+            using (var repo = scope.ServiceProvider.GetRequiredService<ITorridorRepository>())
             {
                 // Insert the queued row
                 var run = new RelationshipBuildRun
@@ -82,19 +82,19 @@ public RelationshipBuildManager(IServiceScopeFactory scopeFactory, ILogger<Relat
                     PairsProcessed = 0,
                 };
 
-                model.Add(run);
+                repo.Add(run);
 
                 // Pin the project to this run until the run finishes, so other surfaces know a
                 // build is in flight (see `Project.ActiveBuildRunId`).
-                var project = model.Get<Business.DomainEntities.Projects.Project>()
+                var project = repo.Get<Business.DomainEntities.Projects.Project>()
                                    .FirstOrDefault(p => p.Id == projectId);
                 if (project != null)
                 {
                     project.ActiveBuildRunId = buildRunId;
-                    model.Update(project);
+                    repo.Update(project);
                 }
 
-                model.SaveChanges();
+                repo.SaveChanges();
 
                 // Enqueue only after SaveChanges succeeds, so a worker never picks up a run whose
                 // row is not yet stored.
@@ -273,8 +273,6 @@ public RelationshipBuildManager(IServiceScopeFactory scopeFactory, ILogger<Relat
                 return linkedCts;
             });
 
-        CancellationTokenSource temp;
-
         // Acquire the project lock. If the run is cancelled while waiting, exit
         try
         {
@@ -286,7 +284,7 @@ public RelationshipBuildManager(IServiceScopeFactory scopeFactory, ILogger<Relat
         {
             // A run cancelled before it started still clears the project pin and its pending slot.
             await this.ClearActive(request);
-            this.activeRuns.TryRemove(request.BuildRunId, out temp);
+            this.activeRuns.TryRemove(request.BuildRunId, out _);
             linkedCts.Dispose();
             return;
         }
@@ -320,7 +318,7 @@ public RelationshipBuildManager(IServiceScopeFactory scopeFactory, ILogger<Relat
             // pin is being cleared.
             projectSemaphore.Release();
             await this.ClearActive(request);
-            this.activeRuns.TryRemove(request.BuildRunId, out temp);
+            this.activeRuns.TryRemove(request.BuildRunId, out _);
             linkedCts.Dispose();
         }
     }
@@ -335,9 +333,9 @@ public RelationshipBuildManager(IServiceScopeFactory scopeFactory, ILogger<Relat
     {
         try
         {
-            var model = scope.ServiceProvider.GetRequiredService<ITorridorRepository>();
+            var repo = scope.ServiceProvider.GetRequiredService<ITorridorRepository>();
 
-            var run = await model.Get<RelationshipBuildRun>()
+            var run = await repo.Get<RelationshipBuildRun>()
                     .FirstOrDefaultAsync(r => r.Id == request.BuildRunId);
 
             // Only a completed run goes on the command stack; missing, failed or cancelled runs

@@ -26,10 +26,10 @@ public static class AuthExtensions
     /// </summary>
     public static Guid GetGuidUserIdFromClaims(this ClaimsPrincipal user)
     {
-        var x = user.FindFirst(c => c.Type == AuthManager.userIdClaim);
-        return x == null
+        var claim = user.FindFirst(c => c.Type == AuthManager.userIdClaim);
+        return claim == null
             ? Guid.Empty
-            : Guid.Parse(x.Value);
+            : Guid.Parse(claim.Value);
     }
 
     /// <summary>
@@ -38,9 +38,9 @@ public static class AuthExtensions
     /// </summary>
     public static int GetIntUserIdFromClaims(this ClaimsPrincipal user)
     {
-        var x = user.FindFirst(c => c.Type == AuthManager.userIdClaim);
-        return x == null
+        var claim = user.FindFirst(c => c.Type == AuthManager.userIdClaim);
+        return claim == null
             ? 0
-            : int.Parse(x.Value);
+            : int.Parse(claim.Value);
     }
 }
