@@ -929,7 +929,7 @@ namespace Torridor.DataEf
             modelBuilder.Entity<Layout>()
                 .Property(e => e.Name)
                 .IsRequired()
-                .HasMaxLength(200);
+                .HasMaxLength(Layout.NameMaxLength);
 
             modelBuilder.Entity<Layout>()
                 .Property(e => e.Spec)
