@@ -52,7 +52,7 @@ public partial class FeatureEditService : IFeatureEditService
             .ToList())
         {
             var scheme = FaceApplicability.SchemeFor(before.Cats,
-                criterionGroup.Key, adq);
+                criterionGroup.Key, criteriaDictionary);
             // Ids carry over only when the criteria's scheme is the same before and after the
             // edit; otherwise the sides no longer line up.
             if (!SameScheme(before.Cats, cats,
@@ -135,7 +135,7 @@ public partial class FeatureEditService : IFeatureEditService
                 .Select(f => f.Criteria).Distinct().ToList())
             {
                 var beforeCode = FaceApplicability.SchemeFor(
-                    before.Cats, criteria, adq)?.Code;
+                    before.Cats, criteria, criteriaDictionary)?.Code;
                 var afterScheme = SchemeFor(criteria);
                 var afterCode = afterScheme?.Code;
                 // A scheme change is only acted on when both the old and new schemes resolve; a
@@ -252,7 +252,7 @@ public partial class FeatureEditService : IFeatureEditService
             batch.BarricadeChangedIds.Add(target.Id);
 
         var afterActive = FaceApplicability.ActiveFaceIds(faces,
-            cats, adq);
+            cats, criteriaDictionary);
         var removedDefaults = before.Faces.Keys.Where(id
                 => before.Faces[id].FaceType
                     == FeatureFace.FacilityFaceType.Default
@@ -301,7 +301,7 @@ public partial class FeatureEditService : IFeatureEditService
 
         // Returns true when results went stale or any face geometry is invalid, so the caller
         // knows the facility needs attention.
-        return stale || faces.Any(f => !adq.GeomsValid(f.FaceShape,
+        return stale || faces.Any(f => !criteriaDictionary.GeomsValid(f.FaceShape,
             f.CrownShape));
 
         FeatureFace OwnedFace(FeatureFace face)
@@ -311,7 +311,7 @@ public partial class FeatureEditService : IFeatureEditService
                 : null;
 
         SideScheme SchemeFor(string criteria)
-            => FaceApplicability.SchemeFor(cats, criteria, adq);
+            => FaceApplicability.SchemeFor(cats, criteria, criteriaDictionary);
 
         bool ChangedOrNew(FeatureFace face)
             => OwnedFace(face) is not { } owned
@@ -328,7 +328,7 @@ public partial class FeatureEditService : IFeatureEditService
         {
             DeleteFaceResults(batch.PurgeFaceIds.Distinct()
                 .ToList());
-            await adp.SaveChangesAsync();
+            await repository.SaveChangesAsync();
         }
 
         // Partners of facilities whose barricades changed are stamped and reported even when no
@@ -359,13 +359,13 @@ public partial class FeatureEditService : IFeatureEditService
         // back over the SQL update.
         foreach (var id in partners)
         {
-            var tracked = adp.FindTracked<MapFeature>(f
+            var tracked = repository.FindTracked<MapFeature>(f
                 => f.Id == id);
             if (tracked != null)
                 tracked.AnalysisTimestamp = null;
         }
-        await adp.SaveChangesAsync();
-        await adp.ExecuteSql(
+        await repository.SaveChangesAsync();
+        await repository.ExecuteSql(
             "update \"MapFeatures\" set \"AnalysisTimestamp\" = null where \"Id\" = ANY({0})",
             ids);
         touchedPartners?.UnionWith(partners);

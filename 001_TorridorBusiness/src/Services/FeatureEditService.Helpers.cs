@@ -48,7 +48,7 @@ namespace Torridor.Business.Services
             // The rectangle takes the SRID of the first face; the faces are assumed to share one
             // spatial reference.
             area.SRID = targets[0].FaceShape.SRID;
-            var faceQuery = adp.Get<FeatureFace>().AsNoTracking()
+            var faceQuery = repository.Get<FeatureFace>().AsNoTracking()
                 .Where(f => f.ParentFeature.HostProjectId == projectId
                     && criteria.Contains(f.Criteria)
                     && f.ParentFeature.Layer.LayerType == MapLayerType.FacilityShapes
@@ -73,7 +73,7 @@ namespace Torridor.Business.Services
 
             // Keep analysable PES only.
             var pesIds = candidates.Select(c => c.ParentFeatureId).Distinct().ToList();
-            var cats = adp.Get<FeatureCat>().AsNoTracking()
+            var cats = repository.Get<FeatureCat>().AsNoTracking()
                 .Where(c => pesIds.Contains(c.HostFeatureId))
                 .Select(c => new { c.HostFeatureId, c.Criteria, c.Cat })
                 .ToList()
@@ -81,7 +81,7 @@ namespace Torridor.Business.Services
             // Keeps only (PES, criteria) pairs whose categories can act as PES; the lookup
             // yields an empty sequence for a pair with no category rows, and that empty set is
             // what CanActAsPes then judges.
-            return candidates.Where(cat => adq.CanActAsPes(cat.Criteria, cats[cat])).ToList();
+            return candidates.Where(cat => criteriaDictionary.CanActAsPes(cat.Criteria, cats[cat])).ToList();
         }
 
         // A search zone whose intersection test fails with a topology error is
@@ -186,13 +186,13 @@ namespace Torridor.Business.Services
 
         public string GetDefaultName()
         {
-			return ado.CreateNameTemplate(DefaultName);
+			return entityNameGenerator.CreateNameTemplate(DefaultName);
         }
 
         // Names of the features in the project, for suffix numbering.
         protected virtual IOrderedQueryable<string> GetFeatureSiblingProjectNames(Guid HostProjectId)
         {
-            return adp.Get<MapFeature>()
+            return repository.Get<MapFeature>()
                 .Where(f => f.HostProjectId == HostProjectId)
                 .Select(p => p.Name)
                 .OrderBy(name => name);
@@ -218,8 +218,8 @@ namespace Torridor.Business.Services
             {
                 // The pending batch first: selecting a layout being created
                 // later in the same save, which a store query cannot see.
-                found = adp.FindTracked<Layout>(layout => layout.Id == id && layout.HostProjectId == projectId) != null
-                    || adp.Get<Layout>().Any(layout => layout.Id == id && layout.HostProjectId == projectId);
+                found = repository.FindTracked<Layout>(layout => layout.Id == id && layout.HostProjectId == projectId) != null
+                    || repository.Get<Layout>().Any(layout => layout.Id == id && layout.HostProjectId == projectId);
                 layoutProjectCache[key] = found;
             }
 
@@ -236,13 +236,13 @@ namespace Torridor.Business.Services
                 return template.Name;
 
             // Check if this is a newly named feature that needs a name assigned
-            if (ado != null && ado.IsEntityNameTemplate(template.Name, out var template2))
+            if (entityNameGenerator != null && entityNameGenerator.IsEntityNameTemplate(template.Name, out var template2))
             {
                 // When a set of names already handed out in this batch is given, it is used
                 // instead of the store, so several new features in one save get distinct numbers;
                 // each new name is added to it.
                 HashSet<string> projectNames = assignedNames ?? GetFeatureSiblingProjectNames(HostProjectId).Where(n => n != null).ToHashSet();
-                string name = ado.GetNextEntityName(template2, projectNames, FeatureNumberingFormat);
+                string name = entityNameGenerator.GetNextEntityName(template2, projectNames, FeatureNumberingFormat);
                 assignedNames?.Add(name);
                 return name;
             }

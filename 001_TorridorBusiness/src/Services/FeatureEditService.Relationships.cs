@@ -38,7 +38,7 @@ namespace Torridor.Business.Services
             // foreign one. For example, 3 ids with 2 matches fails the whole request before
             // anything changes.
             if (desired.Any() &&
-                adp.Get<Torridor.Business.DomainEntities.OperatingLines.OperatingLine>()
+                repository.Get<Torridor.Business.DomainEntities.OperatingLines.OperatingLine>()
                    .Count(l => desired.Contains(l.Id) &&
                                l.ProjectId == target.HostProjectId) !=
                 desired.Count)
@@ -60,10 +60,10 @@ namespace Torridor.Business.Services
                                                    o.OperatingLineId))
                                         .ToList())
             {
-                // The row is removed from the navigation list and also deleted through adp, so it
+                // The row is removed from the navigation list and also deleted through repository, so it
                 // leaves both the in-memory graph and storage.
                 target.OperatingLineAssignments.Remove(stale);
-                adp.Delete(stale);
+                repository.Delete(stale);
             }
             // Only rows whose lines are still wanted remain at this point. Lines already assigned
             // are skipped, so re-sending the same list adds nothing.
@@ -83,7 +83,7 @@ namespace Torridor.Business.Services
                     ProjectId = target.HostProjectId
                 };
                 target.OperatingLineAssignments.Add(assignment);
-                adp.Add(assignment);
+                repository.Add(assignment);
             }
         }
         /// <summary>
@@ -119,20 +119,20 @@ namespace Torridor.Business.Services
                                 // sited record row by row; they go with the
                                 // site. The planning results carry the same
                                 // reference too.
-                                adp.Delete(adp
+                                repository.Delete(repository
                                     .Get<DomainEntities.Analysis.
                                         PesEsCalculationResult>()
                                     .Where(e => e.SitedHzdId == deleted.Id));
                                 // Planning results also point to the sited hazard. Without this
                                 // delete they would keep a reference to a removed site.
-                                adp.Delete(adp
+                                repository.Delete(repository
                                     .Get<DomainEntities.Analysis.
                                         PlanningCalculationResult>()
                                     .Where(e => e.SitedHzdId == deleted.Id));
                                 // Placement results name the opposing site
                                 // the same way. The run they belong to is
                                 // flagged stale, not deleted.
-                                var placementSetIds = adp
+                                var placementSetIds = repository
                                         .Get<DomainEntities.PlacementAnalysis
                                             .PlacementCalculationResult>()
                                         .Where(c => c.OpposingSitedExplosiveId == deleted.Id)
@@ -143,7 +143,7 @@ namespace Torridor.Business.Services
                                 // result actually names this site.
                                 if (placementSetIds.Any())
                                 {
-                                    foreach (var set in adp
+                                    foreach (var set in repository
                                                  .Get<DomainEntities.
                                                      PlacementAnalysis.
                                                      PlacementAnalysisSet>()
@@ -155,7 +155,7 @@ namespace Torridor.Business.Services
                                         // results stay stored.
                                         set.IsStale = true;
                                     }
-                                    adp.Delete(adp
+                                    repository.Delete(repository
                                         .Get<DomainEntities.PlacementAnalysis
                                             .PlacementCalculationResult>()
                                         .Where(c => c.OpposingSitedExplosiveId == deleted.Id));
@@ -299,7 +299,7 @@ namespace Torridor.Business.Services
             }
             if (claimedFaceIds.Any())
             {
-                var claimedOwners = adp.Get<Torridor.Business.DomainEntities.
+                var claimedOwners = repository.Get<Torridor.Business.DomainEntities.
                         Facilities.FeatureFace>()
                     .Where(f => claimedFaceIds.Contains(f.Id))
                     .Select(f => new { f.Id, f.ParentFeatureId })
@@ -322,10 +322,10 @@ namespace Torridor.Business.Services
             if (!featureIds.Any()) return batch;
 
             // Stored state is read untracked.
-            var facesByFeature = adp.Get<Torridor.Business.DomainEntities.Facilities.FeatureFace>().AsNoTracking()
+            var facesByFeature = repository.Get<Torridor.Business.DomainEntities.Facilities.FeatureFace>().AsNoTracking()
                 .Where(f => featureIds.Contains(f.ParentFeatureId))
                 .ToList().ToLookup(f => f.ParentFeatureId);
-            var catsByFeature = adp.Get<FeatureCat>().AsNoTracking()
+            var catsByFeature = repository.Get<FeatureCat>().AsNoTracking()
                 .Where(c => featureIds.Contains(c.HostFeatureId))
                 .ToList().ToLookup(c => c.HostFeatureId);
             foreach (var fid in featureIds)
@@ -337,7 +337,7 @@ namespace Torridor.Business.Services
                 batch.Before[fid] = new FaceReconcileBatch.FeatureBefore(
                     faces.ToDictionary(f => f.Id),
                     cats,
-                    FaceApplicability.ActiveFaceIds(faces, cats, adq));
+                    FaceApplicability.ActiveFaceIds(faces, cats, criteriaDictionary));
             }
 
             // KeepDefaultFaceIds runs only after batch.Before is filled for every facility.
@@ -347,7 +347,7 @@ namespace Torridor.Business.Services
             }
 
             // PESs of this project that encumber the facilities' faces.
-            var encumberancePairs = adp.Get<Torridor.Business.DomainEntities.
+            var encumberancePairs = repository.Get<Torridor.Business.DomainEntities.
                     Analysis.EncumberanceResult>()
                 .Where(e => e.ProjectId == hostProjectId &&
                             featureIds.Contains(e.EsFace.ParentFeatureId))
@@ -374,9 +374,9 @@ namespace Torridor.Business.Services
             IEnumerable<FeatureCat> newCats, string criteria)
         {
             var oldScheme = FaceApplicability.SchemeFor(
-                oldCats, criteria, adq)?.Code;
+                oldCats, criteria, criteriaDictionary)?.Code;
             var newScheme = FaceApplicability.SchemeFor(
-                newCats, criteria, adq)?.Code;
+                newCats, criteria, criteriaDictionary)?.Code;
             if (oldScheme != null && newScheme != null)
             {
                 return oldScheme == newScheme;

@@ -31,7 +31,7 @@ public partial class FeatureEditService : IFeatureEditService
         // example, two templates sharing one id, or one reusing a stored facility's id, reject the
         // whole request before anything is added.
         if ((awaitedIds.Distinct().Count() != awaitedIds.Count)
-            || adp.Get<MapFeature>().Any(f => awaitedIds.Contains(f.Id)))
+            || repository.Get<MapFeature>().Any(f => awaitedIds.Contains(f.Id)))
         {
             throw new TorridorValidationException("One or more facility ids in this request cannot be used.");
         }
@@ -44,7 +44,7 @@ public partial class FeatureEditService : IFeatureEditService
         var reconcileBatch = BeginFaceReconcile(templateList, HostProjectId, restoring);
 
         // Facilities within a project must have unique names. Track the names already used in the project and those claimed within this batch.
-        var assignedNames = adp.Get<MapFeature>().Where(f => f.HostProjectId == HostProjectId && f.Name != null).Select(f => f.Name).ToList().ToHashSet();
+        var assignedNames = repository.Get<MapFeature>().Where(f => f.HostProjectId == HostProjectId && f.Name != null).Select(f => f.Name).ToList().ToHashSet();
         var result = new List<MapFeature>(templateList.Count);
         foreach (var template in templateList)
         {
@@ -67,8 +67,8 @@ public partial class FeatureEditService : IFeatureEditService
             feature.AnalysisEditTimestamp = feature.EditTimestamp;
             // Reserve the name for the rest of this batch.
             if (!string.IsNullOrEmpty(feature.Name)) assignedNames.Add(feature.Name!);
-            // The result holds what adp.Add returns rather than the local instance.
-            result.Add(adp.Add(feature));
+            // The result holds what repository.Add returns rather than the local instance.
+            result.Add(repository.Add(feature));
         }
         return result;
     }
@@ -255,17 +255,17 @@ public partial class FeatureEditService : IFeatureEditService
     {
         // This query reaches e.Encumberance.PesFaceId and e.Encumberance.EsFaceId through the
         // navigation. It therefore runs before the EncumberanceResult rows themselves are deleted.
-        adp.Delete(adp.Get<PesEsCalculationResult>().Where(e => faceIds.Contains(e.Encumberance.PesFaceId) || faceIds.Contains(e.Encumberance.EsFaceId)));
-        adp.Delete(adp.Get<PlanningCalculationResult>().Where(e => faceIds.Contains(e.PesFaceId)));
-        adp.Delete(adp.Get<EncumberanceResult>().Where(e => faceIds.Contains(e.PesFaceId) || faceIds.Contains(e.EsFaceId)));
+        repository.Delete(repository.Get<PesEsCalculationResult>().Where(e => faceIds.Contains(e.Encumberance.PesFaceId) || faceIds.Contains(e.Encumberance.EsFaceId)));
+        repository.Delete(repository.Get<PlanningCalculationResult>().Where(e => faceIds.Contains(e.PesFaceId)));
+        repository.Delete(repository.Get<EncumberanceResult>().Where(e => faceIds.Contains(e.PesFaceId) || faceIds.Contains(e.EsFaceId)));
 
         // The set ids come from the placement result rows, so they are read before those rows are
         // deleted below.
-        var placementSetIds = adp.Get<PlacementCalculationResult>().Where(c => faceIds.Contains(c.OpposingFaceId)).Select(c => c.PlacementAnalysisSetId).Distinct().ToList();
+        var placementSetIds = repository.Get<PlacementCalculationResult>().Where(c => faceIds.Contains(c.OpposingFaceId)).Select(c => c.PlacementAnalysisSetId).Distinct().ToList();
         if (placementSetIds.Any())
         {
-            foreach (var set in adp.Get<PlacementAnalysisSet>().Where(s => placementSetIds.Contains(s.Id)).ToList()) set.IsStale = true;
-            adp.Delete(adp.Get<PlacementCalculationResult>().Where(c => faceIds.Contains(c.OpposingFaceId)));
+            foreach (var set in repository.Get<PlacementAnalysisSet>().Where(s => placementSetIds.Contains(s.Id)).ToList()) set.IsStale = true;
+            repository.Delete(repository.Get<PlacementCalculationResult>().Where(c => faceIds.Contains(c.OpposingFaceId)));
             // This accumulates across every face deleted in the request, so all affected sets can
             // be reported together.
             stalePlacementSetIds.UnionWith(placementSetIds);
@@ -333,7 +333,7 @@ public partial class FeatureEditService : IFeatureEditService
                 target.RelationsAsPes.Remove(deleted);
                 // The row is deleted from the store as well as from this collection. Removing it
                 // from the collection alone would only detach this end.
-                adp.Delete(deleted);
+                repository.Delete(deleted);
             },
             (added) =>
             {
@@ -343,7 +343,7 @@ public partial class FeatureEditService : IFeatureEditService
                 // When both features in one request list the same relationship id, the first side
                 // to sync creates the row and the second side finds it tracked here. Without this
                 // lookup the second side would add a second entity with the same key.
-                var tracked = adp.FindTracked<FeatureRelationship>(r => r.Id == added.Id);
+                var tracked = repository.FindTracked<FeatureRelationship>(r => r.Id == added.Id);
                 if (tracked != null)
                 {
                     // On the PES side the far end is EsId and the end being filled in is PesId.
@@ -368,7 +368,7 @@ public partial class FeatureEditService : IFeatureEditService
                 };
                 // The row is added to the store and linked to this feature. When the ES side runs
                 // later in the same request, its tracked lookup finds this row.
-                adp.Add(newRelationship);
+                repository.Add(newRelationship);
                 if (!target.RelationsAsPes.Contains(newRelationship)) target.RelationsAsPes.Add(newRelationship);
                 newRelationship.Pes = target;
                 return newRelationship;
@@ -402,14 +402,14 @@ public partial class FeatureEditService : IFeatureEditService
                 // The PES partner is recorded before the row is removed and deleted.
                 touchedPartners?.Add(deleted.PesId);
                 target.RelationsAsEs.Remove(deleted);
-                adp.Delete(deleted);
+                repository.Delete(deleted);
             },
             (added) =>
             {
                 if (added.Id.IsEmpty()) added.Id = Guid.NewGuid();
                 // Mirror SyncRelationsAsPes — attach a row already tracked from the other end instead of adding it again.
                 touchedPartners?.Add(added.OtherFeatureId);
-                var tracked = adp.FindTracked<FeatureRelationship>(r => r.Id == added.Id);
+                var tracked = repository.FindTracked<FeatureRelationship>(r => r.Id == added.Id);
                 if (tracked != null)
                 {
                     AssertStitchable(tracked, added, tracked.PesId, tracked.EsId, target.Id);
@@ -428,7 +428,7 @@ public partial class FeatureEditService : IFeatureEditService
                     IsUserOverridden = added.IsUserOverridden,
                     BuildBatchId = added.BuildBatchId,
                 };
-                adp.Add(newRelationship);
+                repository.Add(newRelationship);
                 if (!target.RelationsAsEs.Contains(newRelationship)) target.RelationsAsEs.Add(newRelationship);
                 newRelationship.Es = target;
                 return newRelationship;

@@ -27,7 +27,7 @@ public partial class FeatureEditService : IFeatureEditService
 		// An empty layer id is rejected up front, because it would only lower the expected count
 		// by one and could otherwise slip through.
 		if (layerIds.Contains(Guid.Empty) ||
-			adp.Get<MapLayer>().Count(l => layerIds.Contains(l.Id) && l.HostProjectId == hostProjectId) != layerIds.Count)
+			repository.Get<MapLayer>().Count(l => layerIds.Contains(l.Id) && l.HostProjectId == hostProjectId) != layerIds.Count)
 		{
 			throw new TorridorValidationException("One or more layers in this request cannot be used.");
 		}
@@ -133,7 +133,7 @@ public partial class FeatureEditService : IFeatureEditService
 		// case.
 		HashSet<Guid> alreadySelf = rowIds.Count == 0
 			? new HashSet<Guid>()
-			: adp.Get<Torridor.Business.DomainEntities.Facilities.FeatureRelationship>()
+			: repository.Get<Torridor.Business.DomainEntities.Facilities.FeatureRelationship>()
 				.Where(r => rowIds.Contains(r.Id) && r.PesId == template.Id && r.EsId == template.Id)
 				.Select(r => r.Id).ToHashSet();
 
@@ -177,7 +177,7 @@ public partial class FeatureEditService : IFeatureEditService
 		}
 
 		List<Guid> rowIds = withPes.Select(p => p.Row.Id).Distinct().ToList();
-		var existing = adp.Get<Torridor.Business.DomainEntities.Facilities.FeatureRelationship>()
+		var existing = repository.Get<Torridor.Business.DomainEntities.Facilities.FeatureRelationship>()
 			.Where(r => rowIds.Contains(r.Id))
 			.Select(r => new { r.Id, r.PesId, r.EsId })
 			.ToList();
@@ -286,7 +286,7 @@ public partial class FeatureEditService : IFeatureEditService
 
 		// Partners in the batch or already tracked in the context are resolved without a query;
 		// only the rest reach the store.
-		List<Guid> unresolved = partnerIds.Where(id => !batchIds.Contains(id) && adp.FindTracked<MapFeature>(f => f.Id == id && f.HostProjectId == hostProjectId) == null).ToList();
+		List<Guid> unresolved = partnerIds.Where(id => !batchIds.Contains(id) && repository.FindTracked<MapFeature>(f => f.Id == id && f.HostProjectId == hostProjectId) == null).ToList();
 		if (!unresolved.Any())
 		{
 			return;
@@ -294,7 +294,7 @@ public partial class FeatureEditService : IFeatureEditService
 
 		// Found ids must also belong to this project, so a facility from another project counts as
 		// unresolved.
-		HashSet<Guid> found = adp.Get<MapFeature>()
+		HashSet<Guid> found = repository.Get<MapFeature>()
 			.Where(f => f.HostProjectId == hostProjectId && unresolved.Contains(f.Id))
 			.Select(f => f.Id).ToHashSet();
 		if (unresolved.Any(id => !found.Contains(id)))

@@ -49,13 +49,6 @@ public partial class FeatureEditService : IFeatureEditService
 
   private readonly HashSet<Guid> stalePlacementSetIds = new HashSet<Guid>();
 
-  // The partial files read the three services above as adp, adq and ado.
-  private ITorridorRepository adp => repository;
-
-  private ICriteriaDictionary adq => criteriaDictionary;
-
-  private IEntityNameGenerator ado => entityNameGenerator;
-
   #endregion
 
   public FeatureEditService(IEntityNameGenerator EntityNameGenerator, ITorridorRepository Repository, ICriteriaDictionary CriteriaDictionary)
