@@ -94,7 +94,7 @@ namespace Torridor.Business.Analysis
             var faces = (facesOfOneFeature ?? Enumerable.Empty<FaceRuleInput>()).ToList();
             // The perimeter flag applies only to this criteria; faces of other criteria are
             // evaluated as non-perimeter, which cannot affect the sides counted below.
-            var active = ActiveFaceIds(faces, critCriteria => critCriteria == criteria && scheme.IsPerimeter);
+            var active = ActiveFaceIds(faces, faceCriteria => faceCriteria == criteria && scheme.IsPerimeter);
             var criteriaFaces = faces.Where(f => f.Criteria == criteria).ToList();
 
             var uncovered = new List<int>();

@@ -344,7 +344,7 @@ namespace Torridor.Business.Analysis
             {
                 // One scheme per criteria group, resolved from the feature's cats.
                 var scheme = FaceApplicability.SchemeFor(cats, group.Key, this.CriteriaDictionary);
-                var unchecked_ = 0;
+                var uncheckedFaceCount = 0;
                 foreach (var face in group)
                 {
                     var side = FaceApplicability.CheckSide(face.Segment, scheme);
@@ -352,7 +352,7 @@ namespace Torridor.Business.Analysis
                     // criteria can say how many.
                     if (side == FaceApplicability.SideCheck.Unchecked)
                     {
-                        unchecked_ += 1;
+                        uncheckedFaceCount += 1;
                         analyzedFaceIds.Add(face.Id);
                     }
                     else if (side == FaceApplicability.SideCheck.NoSide ||
@@ -367,18 +367,18 @@ namespace Torridor.Business.Analysis
                         analyzedFaceIds.Add(face.Id);
                     }
                 }
-                if (unchecked_ > 0)
+                if (uncheckedFaceCount > 0)
                 {
                     if (logWarnings)
                     {
                         Logger?.LogWarning(
                             "Feature {FeatureId}: no side scheme is known for its criteria {Criteria} type; {Count} face(s) analyzed without a side check.",
-                            feature.Id, SafeCode(group.Key), unchecked_);
+                            feature.Id, SafeCode(group.Key), uncheckedFaceCount);
                     }
                     // The warning is stored as an AnalysisError so users see it. The log line is
                     // suppressed when re-running for text details.
                     errors.Add(SideSkipError(analysisFeature, feature, group.Key,
-                        $"Warning: the criteria dictionary has no side definitions for this facility's type, so {unchecked_} face{(unchecked_ == 1 ? " was" : "s were")} analyzed without checking the analysis side."));
+                        $"Warning: the criteria dictionary has no side definitions for this facility's type, so {uncheckedFaceCount} face{(uncheckedFaceCount == 1 ? " was" : "s were")} analyzed without checking the analysis side."));
                 }
             }
             return (analyzedFaceIds, errors);

@@ -77,17 +77,17 @@ namespace Torridor.Business.BO
                                      .Where(e => pIds.Contains(e.PesFace.ParentFeatureId)))
                                      .ToList();
 
-            var af = Repo.Get<MapFeature>(FeatureEditService.FeatureDetailRelations.ToArray())
+            var sitedFeature = Repo.Get<MapFeature>(FeatureEditService.FeatureDetailRelations.ToArray())
                          .AsNoTracking()
                          .First(f => f.Id == SitedFeatureId);
-            pkg.SitedFeature = Mapper.Map<FeatureDetails>(af);
+            pkg.SitedFeature = Mapper.Map<FeatureDetails>(sitedFeature);
 
             var otherFeatures = Repo.Get<MapFeature>(FeatureEditService.FeatureDetailRelations.ToArray())
                                     .AsNoTracking()
                                     .Where(f => otherFeatureIds.Contains(f.Id))
                                     .ToList();
 
-            var allFeatures = otherFeatures.Prepend(af).ToList();
+            var allFeatures = otherFeatures.Prepend(sitedFeature).ToList();
 
             var analyzedFaceIds = allFeatures
                                     .SelectMany(f => FaceApplicability.AnalyzableFaceIds(
@@ -182,11 +182,11 @@ namespace Torridor.Business.BO
             }
 
             // an unanalyzed sited feature makes each criterion it is a PES for stale
-            if (af.AnalysisTimestamp == null)
+            if (sitedFeature.AnalysisTimestamp == null)
             {
                 // Null Cats is treated as no categories, so EvaluatePes is still called for each
                 // criterion with an empty set.
-                var sitedCats = af.Cats ?? new List<FeatureCat>();
+                var sitedCats = sitedFeature.Cats ?? new List<FeatureCat>();
 
                 foreach (var c in pkg.Criteria)
                 {
@@ -200,7 +200,7 @@ namespace Torridor.Business.BO
                 }
             }
 
-            var sitedFaces = (af.Faces ?? new List<FeatureFace>()).ToList();
+            var sitedFaces = (sitedFeature.Faces ?? new List<FeatureFace>()).ToList();
 
             // Reaching PES faces of other features mark criteria stale only when the criterion
             // belongs to this project; hits from the sited feature itself and null criteria are

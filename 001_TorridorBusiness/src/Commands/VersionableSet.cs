@@ -90,7 +90,7 @@ namespace Torridor.Business.Commands
                 {
                     // A layout outside the set becomes null instead of keeping a link into the
                     // source project.
-                    feature.LayoutId = versionDictionary.TryGetNewId(feature.LayoutId.Value, out Guid distropLayoutId) ? distropLayoutId : (Guid?)null;
+                    feature.LayoutId = versionDictionary.TryGetNewId(feature.LayoutId.Value, out Guid newLayoutId) ? newLayoutId : (Guid?)null;
                 }
                 versionDictionary.VersionEntities(feature.Cats);
                 versionDictionary.VersionEntities(feature.Faces);

@@ -236,13 +236,13 @@ namespace Torridor.Business.Services
                 return template.Name;
 
             // Check if this is a newly named feature that needs a name assigned
-            if (entityNameGenerator != null && entityNameGenerator.IsEntityNameTemplate(template.Name, out var template2))
+            if (entityNameGenerator != null && entityNameGenerator.IsEntityNameTemplate(template.Name, out var nameToken))
             {
                 // When a set of names already handed out in this batch is given, it is used
                 // instead of the store, so several new features in one save get distinct numbers;
                 // each new name is added to it.
                 HashSet<string> projectNames = assignedNames ?? GetFeatureSiblingProjectNames(HostProjectId).Where(n => n != null).ToHashSet();
-                string name = entityNameGenerator.GetNextEntityName(template2, projectNames, FeatureNumberingFormat);
+                string name = entityNameGenerator.GetNextEntityName(nameToken, projectNames, FeatureNumberingFormat);
                 assignedNames?.Add(name);
                 return name;
             }

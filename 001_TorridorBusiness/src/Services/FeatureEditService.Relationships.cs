@@ -178,7 +178,7 @@ namespace Torridor.Business.Services
                                         {
                                             added.Id = Guid.NewGuid();
                                         }
-                                        var sHazard = new DomainEntities.Facilities.SitedExplosive
+                                        var newExplosive = new DomainEntities.Facilities.SitedExplosive
                                         {
                                             Id = added.Id,
                                             Criteria = added.Criteria,
@@ -187,10 +187,10 @@ namespace Torridor.Business.Services
                                         };
                                         // Attributes are synced after the id is fixed, because
                                         // each new attribute takes target.Id as its host.
-                                        SyncExplosiveAttributes(added, sHazard);
-                                        target.Explosives.Add(sHazard);
+                                        SyncExplosiveAttributes(added, newExplosive);
+                                        target.Explosives.Add(newExplosive);
 
-                                        return sHazard;
+                                        return newExplosive;
                                     }),
                         // updater of items
                         (updated, original) =>
@@ -241,16 +241,16 @@ namespace Torridor.Business.Services
                                 {
                                     added.Id = Guid.NewGuid();
                                 }
-                                var sHazard = new DomainEntities.Facilities.ExplosiveAttribute()
+                                var newAttribute = new DomainEntities.Facilities.ExplosiveAttribute()
                                 {
                                     Id = added.Id,
                                     Name = added.Name,
                                     HostExposiveId = target.Id,
                                     Value = added.Value
                                 };
-                                target.Attributes.Add(sHazard);
+                                target.Attributes.Add(newAttribute);
 
-                                return sHazard;
+                                return newAttribute;
                             }),
                 // updater of items
                 (updated, original) =>

@@ -152,17 +152,17 @@ public partial class FeatureEditService : IFeatureEditService
 	{
 		// Pairs each row with the template that sends it; rows without an id are new and have
 		// nothing to match or clash with.
-		List<(Guid TemplateId, FeatureDetails.FeatureRelationship Row)> withPes = batch.SelectMany(t => t.RelationsAsPes.Select(pes => (TemplateId: t.Id, Row: (FeatureDetails.FeatureRelationship) pes)))
+		List<(Guid TemplateId, FeatureDetails.FeatureRelationship Row)> rowsWithIds = batch.SelectMany(t => t.RelationsAsPes.Select(pes => (TemplateId: t.Id, Row: (FeatureDetails.FeatureRelationship) pes)))
 			.Concat(batch.SelectMany(t => t.RelationsAsEs.Select(es => (TemplateId: t.Id, Row: (FeatureDetails.FeatureRelationship) es))))
 			.Where(x => !x.Row.Id.IsEmpty()).ToList();
-		if (withPes.Count == 0)
+		if (rowsWithIds.Count == 0)
 		{
 			return;
 		}
 
 		// The same Id carrying different values means a client put two different rows under
 		// one Id.
-		foreach (IGrouping<Guid, (Guid TemplateId, FeatureDetails.FeatureRelationship Row)> g in withPes.GroupBy(p => p.Row.Id))
+		foreach (IGrouping<Guid, (Guid TemplateId, FeatureDetails.FeatureRelationship Row)> g in rowsWithIds.GroupBy(p => p.Row.Id))
 		{
 			FeatureDetails.FeatureRelationship first = g.First().Row;
 			// Sending one id on both sides, or from both templates of a pair, is allowed as long
@@ -176,7 +176,7 @@ public partial class FeatureEditService : IFeatureEditService
 			}
 		}
 
-		List<Guid> rowIds = withPes.Select(p => p.Row.Id).Distinct().ToList();
+		List<Guid> rowIds = rowsWithIds.Select(p => p.Row.Id).Distinct().ToList();
 		var existing = repository.Get<Torridor.Business.DomainEntities.Facilities.FeatureRelationship>()
 			.Where(r => rowIds.Contains(r.Id))
 			.Select(r => new { r.Id, r.PesId, r.EsId })
@@ -190,7 +190,7 @@ public partial class FeatureEditService : IFeatureEditService
 		Dictionary<Guid, (Guid Id, Guid PesId, Guid EsId)> existingById = existing.ToDictionary(
 			e => e.Id, e => (e.Id, e.PesId, e.EsId));
 
-		foreach ((Guid TemplateId, FeatureDetails.FeatureRelationship Row) p in withPes)
+		foreach ((Guid TemplateId, FeatureDetails.FeatureRelationship Row) p in rowsWithIds)
 		{
 			// A stored row may be sent by either of its two endpoints, and never by a third
 			// facility.

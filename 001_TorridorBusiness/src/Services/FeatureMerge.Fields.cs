@@ -55,8 +55,8 @@ internal sealed partial class FeatureMerge
     private string? Text(string? b, string? e, string? c, Guid featureId, string key, string label)
     {
         // Null and empty text are one value, so clearing a field one side never set is no change.
-        var c1 = Decide(NullIfEmpty(b), NullIfEmpty(e), NullIfEmpty(c), featureId, key, label);
-        return c1 == Side.Mine ? e : c;
+        var pick = Decide(NullIfEmpty(b), NullIfEmpty(e), NullIfEmpty(c), featureId, key, label);
+        return pick == Side.Mine ? e : c;
     }
 
     private static string? NullIfEmpty(string? value) => string.IsNullOrEmpty(value) ? null : value;

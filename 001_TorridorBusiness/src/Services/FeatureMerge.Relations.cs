@@ -26,17 +26,17 @@ internal sealed partial class FeatureMerge
         var mentions = new Dictionary<Guid, List<Guid>>(); // row id -> batch members whose base or edit holds it
         foreach (var id in batch)
         {
-            var b = bases[id]; var m = edited[id];
+            var b = bases[id]; var e = edited[id];
             // A side the client did not send is not read from base either, so it registers no
             // change.
-            var compareP = b.RelationsAsPes is not null && m.RelationsAsPes is not null;
-            var compareE = b.RelationsAsEs is not null && m.RelationsAsEs is not null;
+            var compareP = b.RelationsAsPes is not null && e.RelationsAsPes is not null;
+            var compareE = b.RelationsAsEs is not null && e.RelationsAsEs is not null;
             var baseRows = new Dictionary<Guid, RowValue>();
             foreach (var (rowId, row) in RowsOf(b, compareP, compareE))
                 if (!rowId.IsEmpty()) baseRows.TryAdd(rowId, row);
             var editRows = new Dictionary<Guid, RowValue>();
             var added = new List<RowValue>();
-            foreach (var (rowId, row) in RowsOf(m, compareP, compareE))
+            foreach (var (rowId, row) in RowsOf(e, compareP, compareE))
             {
                 // Id-less posted rows are creations and are gathered apart, so different clients'
                 // new rows are never matched by id.

@@ -474,9 +474,9 @@ public partial class EditLayoutCommand : IDisposable, IEditLayoutCommand, IComma
             // Every legacy member that remains must be in this save with a non-legacy hint.
             // Otherwise the layout would keep version-one members under a spec that is no longer
             // version one.
-            foreach (var road in remaining.Where(member => member.Hint.Legacy))
+            foreach (var legacyMember in remaining.Where(member => member.Hint.Legacy))
             {
-                var upgraded = mergedById.TryGetValue(road.Id, out var row) ? PathLayoutRead.ReadHint(row.LayoutHint) : null;
+                var upgraded = mergedById.TryGetValue(legacyMember.Id, out var row) ? PathLayoutRead.ReadHint(row.LayoutHint) : null;
                 if (upgraded == null || upgraded.Legacy)
                 {
                     throw new TorridorValidationException(ReopenMessage);

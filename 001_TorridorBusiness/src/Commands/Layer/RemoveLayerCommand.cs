@@ -77,11 +77,11 @@ namespace Torridor.Business.Commands.Layer
                     };
 
                     var LayerGraph = await LayerBo.GetLayerDetails(LayerId);
-                    var FeatureGraps = FeatureBo.SearchFeatures(searchParams, null, null).Items;
+                    var FeatureGraphs = FeatureBo.SearchFeatures(searchParams, null, null).Items;
 
                     // The snapshot must be written before RemoveLayer runs; after removal the
                     // layer details and features can no longer be read.
-                    serializeDto(LayerGraph, FeatureGraps, HostProjectId);
+                    serializeDto(LayerGraph, FeatureGraphs, HostProjectId);
                     await LayerBo.RemoveLayer(HostProjectId, LayerId);
 
                     // The result captures Serializer.SerializationData before commit. A failed

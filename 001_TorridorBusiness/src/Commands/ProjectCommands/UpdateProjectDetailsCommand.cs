@@ -79,14 +79,14 @@ namespace Torridor.Business.Commands.ProjectCommands
 		/// </summary>
 		private void serializeRestorationDto(ProjectDetailsDto TemplateProjectGraph,
             List<FeatureDetails> TemplateFeatures,
-            ProjectDetailsDto OrignalProjectGraph,
+            ProjectDetailsDto OriginalProjectGraph,
             List<FeatureDetails> OriginalFeatureGraphs,
             bool facesOnly)
         {
             Serializer.SerializeObject(facesOnly, FacesOnlyKey);
             Serializer.SerializeObject(TemplateProjectGraph, TemplateProjectKey);
             Serializer.SerializeObject(TemplateFeatures, TemplateFeaturesKey);
-            Serializer.SerializeObject(OrignalProjectGraph, OriginalProjectKey);
+            Serializer.SerializeObject(OriginalProjectGraph, OriginalProjectKey);
             Serializer.SerializeObject(OriginalFeatureGraphs, OriginalFeaturesKey);
             // The schema version is written last, after every key, and the CommandPayloadSchema
             // reads of the same keys come after it.
