@@ -297,7 +297,7 @@ namespace Torridor.Business.Analysis
                         ff.Name,
                         ff.FaceType,
                         ff.Criteria,
-                        Included = (bool?)ff.Included,
+                        Included = ff.Included,
                         // The feature's first non-blank cat for the face's criteria, resolved through the criteria
                         // dictionary below.
                         Cat = ff.ParentFeature.Cats

@@ -6,7 +6,6 @@ using Torridor.Business.DomainEntities;
 using Torridor.Business.DomainEntities.Projects;
 using Torridor.Business.DTO.Projects;
 using Torridor.Business.Services;
-using ITorridorRepo = Torridor.Business.Services.ITorridorRepository;
 
 namespace Torridor.Business.BO;
 
