@@ -543,7 +543,7 @@ namespace Torridor.Business.BO
 
             // There must be at least one opposing facility feature on the host project.
             var hasOpposingFeature = _torridorRepo.Get<MapFeature>()
-                .Any(f => f.HostProjectId == set.HostProjectId && (int)f.Layer.LayerType == 1);
+                .Any(f => f.HostProjectId == set.HostProjectId && f.Layer.LayerType == MapLayerType.FacilityShapes);
             // With no opposing features, neither pass has anything to pair with.
             if (!hasOpposingFeature)
                 throw new TorridorValidationException("Host project has no opposing facility features to analyze against.");
@@ -585,7 +585,7 @@ namespace Torridor.Business.BO
             // Reverse pass: an opposing facility with sited explosives that, under a selected criteria, has explosives, a PES face with a search zone, and types that make it a PES.
             var opposingPesFeatures = _torridorRepo.Get<MapFeature>()
                 .Where(f => f.HostProjectId == set.HostProjectId
-                    && (int)f.Layer.LayerType == 1
+                    && f.Layer.LayerType == MapLayerType.FacilityShapes
                     && f.Explosives.Any())
                 .Select(f => new
                 {

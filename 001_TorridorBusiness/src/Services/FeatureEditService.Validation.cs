@@ -228,9 +228,9 @@ public partial class FeatureEditService : IFeatureEditService
 
 		if (row.Name != RelationshipTypeConstants.Note)
 		{
-			if (row.Value.Length > 2000)
+			if (row.Value.Length > RelationshipValueMaxLength)
 			{
-				throw new TorridorValidationException($"A relationship value can be at most {2000} characters.");
+				throw new TorridorValidationException($"A relationship value can be at most {RelationshipValueMaxLength} characters.");
 			}
 
 			return true;
@@ -255,9 +255,9 @@ public partial class FeatureEditService : IFeatureEditService
 			return false;
 		}
 
-		if (row.Value.Length > 2000)
+		if (row.Value.Length > RelationshipNoteMaxLength)
 		{
-			throw new TorridorValidationException($"A relationship note can be at most {2000} characters.");
+			throw new TorridorValidationException($"A relationship note can be at most {RelationshipNoteMaxLength} characters.");
 		}
 
 		return true;

@@ -451,7 +451,7 @@ namespace Torridor.Business.Services
             // The limit is in UTF-8 bytes, not chars: 64 * 1024 = 65,536 bytes. For example,
             // 40,000 two-byte characters make 80,000 bytes and are rejected. Null means "no style"
             // and passes.
-            if (Encoding.UTF8.GetByteCount(value) > 64 * 1024)
+            if (Encoding.UTF8.GetByteCount(value) > ProjectDecorationStylesDto.DecorationStylesMaxBytes)
                 throw new TorridorValidationException("Markup style is too large.");
         }
         static string NormalizeOptional(string value)
@@ -482,7 +482,7 @@ namespace Torridor.Business.Services
         static void ValidateMetadataLength(string value, string fieldName)
         {
             // The limit counts UTF-16 chars. A 256-char value is rejected, and null passes.
-            if (value != null && value.Length > 255)
+            if (value != null && value.Length > ProjectMetadataDto.ProjectMetadataMaxLength)
                 throw new TorridorValidationException(
                     $"{fieldName} must be 255 characters or fewer.");
         }

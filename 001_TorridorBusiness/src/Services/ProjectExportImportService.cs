@@ -417,7 +417,7 @@ namespace Torridor.Business.Services
             {
                 if (string.IsNullOrWhiteSpace(layout.Kind) || !Layout.Kinds.Contains(layout.Kind))
                     throw new TorridorValidationException("Not a valid Torridor project snapshot: a layout has an unknown kind.");
-                if ((layout.Name?.Trim().Length ?? 0) > 200)
+                if ((layout.Name?.Trim().Length ?? 0) > Layout.NameMaxLength)
                     throw new TorridorValidationException("Not a valid Torridor project snapshot: a layout name is longer than 200 characters.");
                 if (layout.Spec == null)
                     throw new TorridorValidationException("Not a valid Torridor project snapshot: a layout has no board.");

@@ -74,7 +74,7 @@ public class UserPreferencesService : IUserPreferencesService
         var stored = Serialize(document);
 
         // The limit is in UTF-8 bytes, not characters. 65,536 bytes is 16,384 four-byte emoji.
-        if (System.Text.Encoding.UTF8.GetByteCount(stored) > 65536)
+        if (System.Text.Encoding.UTF8.GetByteCount(stored) > PreferenceSectionWriteDto.DocumentMaxBytes)
             throw new TorridorValidationException("Preference document is too large.");
 
         // The depth check parses the serialised text, the same form GetAll later reads back.

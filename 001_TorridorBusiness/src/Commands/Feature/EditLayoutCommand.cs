@@ -191,7 +191,7 @@ public partial class EditLayoutCommand : IDisposable, IEditLayoutCommand, IComma
             throw new TorridorValidationException("A path layout needs a map projection in metres.");
         }
         // A version-one spec comes from an outdated client: the client asks to reload.
-        var spec = PathLayoutRead.ReadSpec(request.Spec, 16384);
+        var spec = PathLayoutRead.ReadSpec(request.Spec, PathLayoutRead.MaxSpecLength);
         // A version-one spec is refused outright, even though stored version-one specs are still
         // read and upgraded in the lock.
         if (spec?.Version == 1)
@@ -214,7 +214,7 @@ public partial class EditLayoutCommand : IDisposable, IEditLayoutCommand, IComma
             .Concat(edits.Select(edit => (edit.Feature, edit.Base))).ToList();
         // The hint length limit is 65536 characters per member, the same limit the stored spec is
         // read with.
-        if (members.Any(member => (member.Feature.LayoutHint?.Length ?? 0) > 65536))
+        if (members.Any(member => (member.Feature.LayoutHint?.Length ?? 0) > PathLayoutRead.MaxHintLength))
         {
             throw new TorridorValidationException(HintTooLargeMessage);
         }
@@ -278,7 +278,7 @@ public partial class EditLayoutCommand : IDisposable, IEditLayoutCommand, IComma
         // stored is null only for a new layout. Every check below that reads the stored spec or
         // the stored members is skipped in that case.
         if (stored != null && stored.Kind != "path") { throw new TorridorValidationException(NotPathLayoutMessage); }
-        var storedSpec = stored == null ? null : PathLayoutRead.ReadSpec(stored.Spec, 65536);
+        var storedSpec = stored == null ? null : PathLayoutRead.ReadSpec(stored.Spec, PathLayoutRead.MaxStoredSpecLength);
         if (stored != null && storedSpec == null) { throw new TorridorValidationException("A path layout needs a centerline, a width, and a target layer."); }
         Guid? storedTarget = storedSpec != null && Guid.TryParse(storedSpec.TargetLayerId, out var parsed) ? parsed : null;
         IReadOnlyDictionary<string, string> storedCats = storedSpec?.Cats ?? new Dictionary<string, string>();

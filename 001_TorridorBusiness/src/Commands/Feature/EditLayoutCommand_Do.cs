@@ -446,7 +446,7 @@ public partial class EditLayoutCommand
         }
         // The length limit is checked after trimming, so surrounding spaces do not count toward
         // 200.
-        if (trimmed.Length > 200)
+        if (trimmed.Length > Layout.NameMaxLength)
         {
             throw new TorridorValidationException("A layout name can be at most 200 characters.");
         }

@@ -38,7 +38,7 @@ namespace Torridor.Business.Commands.Feature
 
                 // Safety valve: a request could touch a lot of partners.
                 // Drop those graphs and let the client refetch the project instead.
-                if (partnerIds.Count > 50)
+                if (partnerIds.Count > UpdateFeaturesCommand.MaxPartnerPush)
                 {
                     await NotificationService.NotifyRelationshipsRefreshNeeded(HostProjectId);
                     return;
