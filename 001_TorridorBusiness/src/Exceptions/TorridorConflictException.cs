@@ -13,7 +13,7 @@ public class TorridorConflictException : Exception
     public const string FeatureConflictCode = "feature-conflict";
 
     /// <summary>
-    /// The machine-readable code for lost-lock contention. Its message is re-exported (Case 16) —
+    /// The machine-readable code for lost-lock contention. Its message is re-exported —
     /// the desktop alert and the browser dialog show the same words.
     /// </summary>
     public const string BusyCode = "busy";

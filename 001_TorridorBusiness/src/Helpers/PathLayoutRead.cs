@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace Torridor.Business.Helpers;
 
 /// <summary>
-/// What a path placement CALCULATION carries: the projection-target id (schema review rule 6) and the layer's cats, plus the
+/// What a path placement CALCULATION carries: the projection-target id and the layer's cats, plus the
 /// centerline and width of a legacy (v1) spec. One shape for the v2 and legacy readers, so the calculation
 /// dispatch is a single read whichever generation the frame was written by.
 /// </summary>

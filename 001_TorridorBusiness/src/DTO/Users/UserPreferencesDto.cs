@@ -5,8 +5,8 @@ using Torridor.Business.DomainEntities.Projects;
 namespace Torridor.Business.DTO.Users;
 
 /// <summary>
-/// The six server-owned preference sections (contract review: section LIST with PER-SECTION
-/// document and revision fields). The known sections are ALWAYS present — a never-used section
+/// The six server-owned preference sections (a section LIST with PER-SECTION document and
+/// revision fields). The known sections are ALWAYS present — a never-used section
 /// reads as an empty document at revision 0 — so a client distinguishes "nothing stored" from
 /// "must fetch"; an unknown stored section is ignored on read. Every section is THIS USER'S OWN
 /// setting (reader=self, writer=self), matching the verticals these sections carry.
@@ -69,7 +69,7 @@ public class PreferenceSectionUpdatedDto
 
 /// <summary>
 /// The "newProject" section's document shape — everything the projects web's create dialog had no
-/// truthful place to read from (findings #5 and #17): the default map layers' spatial reference and
+/// truthful place to read from: the default map layers' spatial reference and
 /// the analysis attributes every project is seeded with. The basemap is a plain int holding the same
 /// reserved standard ids the desktop's create dialog and the project-seed stored procedure already
 /// treat as system constants. BOTH are OPTIONAL: a section written by an older client — or one that
@@ -126,8 +126,7 @@ public static class PreferenceSections
 }
 
 /// <summary>
-/// The "mapBehavior" section's full document shape (contract-review product decision, desktop
-/// migration): the web map's working units, restored across sessions from this the server-owned
+/// The "mapBehavior" section's full document shape (desktop migration): the web map's working units, restored across sessions from this the server-owned
 /// store (was a <c>--color--map-units</c> CSS custom property there — never intended as durable
 /// state, but the document still reserved a SLOT for it, shipped as nothing, until now: the web
 /// cannot write arbitrary document fields, every write replacing the WHOLE document). OPTIONAL

@@ -13,7 +13,7 @@ public class UserProjectInfo
     public string? InstallationDescription { get; set; }
     public string? Organization { get; set; }
 
-    // === Submittal-package contact (contract review). May be null on a project added before the
+    // === Submittal-package contact. May be null on a project added before the
     // packaging contract: clients must prompt for it then, never assume values.
     public string? SubmittalContactName { get; set; }
     public string? SubmittalContactTitle { get; set; }
