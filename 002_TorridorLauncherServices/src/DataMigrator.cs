@@ -360,7 +360,6 @@ public class DataMigrator
             for (var i = 0; i < row.Length; i++)
             {
                 var val = row[i];
-                var col = columns[i];
 
                 if (val == null)
                 {

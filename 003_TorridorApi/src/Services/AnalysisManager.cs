@@ -69,7 +69,6 @@ namespace Torridor.Api.Services
                     await notifier.NotifyAnalysisProgress(analysis.ProjectId, analysis); //batch started
 
                     //Analyze feature in parallel threads
-                    int idx = 0;
                     // Each batch runs at most ConcurrentPes features at once. With the defaults, 3
                     // batches × 10 features gives up to 30 analyses at a time.
                     await Parallel.ForEachAsync(analyzableFeatures, new ParallelOptions()
@@ -82,7 +81,6 @@ namespace Torridor.Api.Services
                         {
                             return;
                         }
-                        idx++;
                         feat.StartTime = DateTime.UtcNow;
                         // Each feature gets its own scope, so parallel iterations never share an
                         // analyzer or its scoped dependencies.
