@@ -14,7 +14,7 @@ namespace Torridor.Business.Helpers
         public const string ProjectionMessage = "A path layout needs a map projection in metres.";
         public const string BoardMessage = "A path layout needs a centerline, a width, and a target layer.";
         public const string WktMessage = "A path facility's centerline or shape could not be read.";
-        public static string? CheckSticker(PathHintRead hint, out Geometry? centerline)
+        public static string? CheckHint(PathHintRead hint, out Geometry? centerline)
         {
             centerline = null;
 

@@ -20,7 +20,7 @@ internal sealed partial class FeatureMerge
         m.LabelText = Text(b.LabelText, e.LabelText, c.LabelText, featureId, "labelText", "Label text");
         m.FacilityNarrative = Text(b.FacilityNarrative, e.FacilityNarrative, c.FacilityNarrative, featureId, "facilityNarrative", "Facility narrative");
         // With the hint following the shape it is decided after MergeShapeGroup instead, by
-        // PathSticker.
+        // MergePathLayoutHint.
         if (!layoutHintFollowsShape)
             m.LayoutHint = Text(b.LayoutHint, e.LayoutHint, c.LayoutHint, featureId, "layoutHint", "Layout position");
         // Guid.Empty and null both count as no layout, so a change between them is not a conflict.
@@ -30,17 +30,17 @@ internal sealed partial class FeatureMerge
         // CustomStyle stays, including its other fields.
         if (Decide(Style(b.CustomStyle), Style(e.CustomStyle), Style(c.CustomStyle), featureId, "labelPosition", "Label position") == Side.Mine)
             m.CustomStyle = e.CustomStyle;
-        // Must run before PathSticker, which reads the outcome this records in shapeGroups.
+        // Must run before MergePathLayoutHint, which reads the outcome this records in shapeGroups.
         MergeShapeGroup(b, e, c, m);
         if (layoutHintFollowsShape)
-            m.LayoutHint = PathSticker(b, e, c, featureId);
+            m.LayoutHint = MergePathLayoutHint(b, e, c, featureId);
         MergeAttributes(b, e, c, m);
         MergeExplosives(b, e, c, m);
         MergeOperatingLines(b, e, c, m);
     }
 
     // A layout hint that follows the shape goes with whichever side's shape won.
-    private string? PathSticker(FeatureDetails b, FeatureDetails e, FeatureDetails c, Guid featureId)
+    private string? MergePathLayoutHint(FeatureDetails b, FeatureDetails e, FeatureDetails c, Guid featureId)
     {
         // When mine changed the shape, the hint follows whichever shape was applied; when only
         // theirs changed and moved the hint, theirs stands; otherwise the hint merges like text.

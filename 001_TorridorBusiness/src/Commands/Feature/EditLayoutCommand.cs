@@ -248,7 +248,7 @@ public partial class EditLayoutCommand : IDisposable, IEditLayoutCommand, IComma
         for (var i = 0; i < members.Count; i += 1)
         {
             var member = members[i];
-            var error = PathLayoutCheck.CheckSticker(pathInputs[i], out var checkedShape);
+            var error = PathLayoutCheck.CheckHint(pathInputs[i], out var checkedShape);
             if (error != null) { throw new TorridorValidationException(error); }
             var hintChanged = member.Base == null || !string.Equals(member.Feature.LayoutHint, member.Base.LayoutHint, StringComparison.Ordinal);
             if (ShapeChanged(member) || hintChanged)
@@ -378,7 +378,7 @@ public partial class EditLayoutCommand : IDisposable, IEditLayoutCommand, IComma
             if (!(storedSpec?.Version == 1) || !PathLayoutCheck.SameLine(upgrade.CenterlineWkt, storedSpec.V1CenterlineWkt)
                 || !(Math.Abs(upgrade.WidthM - storedSpec.V1WidthMetres) <= 1e-6))
             {
-                var shapeError = PathLayoutCheck.CheckSticker(upgrade, out var upgradeShape)
+                var shapeError = PathLayoutCheck.CheckHint(upgrade, out var upgradeShape)
                     ?? PathLayoutCheck.CheckShape(editByFeatureId[featureId].wkt, upgradeShape, upgrade.WidthM);
                 if (shapeError != null)
                 {
@@ -432,7 +432,7 @@ public partial class EditLayoutCommand : IDisposable, IEditLayoutCommand, IComma
                 {
                     throw new TorridorValidationException("A path facility's shape does not match its centerline and width. Rebuild the path and save again.");
                 }
-                if ((PathLayoutCheck.CheckSticker(read, out var checkedShape) ?? PathLayoutCheck.CheckShape(row.wkt, checkedShape, read.WidthM)) != null)
+                if ((PathLayoutCheck.CheckHint(read, out var checkedShape) ?? PathLayoutCheck.CheckShape(row.wkt, checkedShape, read.WidthM)) != null)
                 {
                     throw new TorridorValidationException("A path facility's shape does not match its centerline and width. Rebuild the path and save again.");
                 }
