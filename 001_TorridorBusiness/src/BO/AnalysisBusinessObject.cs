@@ -219,8 +219,8 @@ public class AnalysisBusinessObject : IAnalysisBusinessObject
             //get the result out
             response.Wait();
             using HttpResponseMessage responseMessage = response.Result;
-            string result = await response.Result.Content.ReadAsStringAsync();
-            if (response.Result.StatusCode != HttpStatusCode.OK) {
+            string result = await responseMessage.Content.ReadAsStringAsync();
+            if (responseMessage.StatusCode != HttpStatusCode.OK) {
                 throw new Exception(result);
             }
             //deserialize
