@@ -147,10 +147,7 @@ namespace Torridor.Business.Analysis.Helpers
             foreach (var c in cells) {
                 // A later cell with the same normalised (low, high, criteria) key overwrites an
                 // earlier one, so duplicate rows keep the last value read.
-                var key = c.FromOperatingLineId.CompareTo(c.ToOperatingLineId) <= 0
-                    ? (c.FromOperatingLineId, c.ToOperatingLineId, c.Criteria)
-                    : (c.ToOperatingLineId, c.FromOperatingLineId, c.Criteria);
-                result[key] = c.Value;
+                result[PairKey(c.FromOperatingLineId, c.ToOperatingLineId, c.Criteria)] = c.Value;
             }
             return result;
         }
@@ -174,14 +171,13 @@ namespace Torridor.Business.Analysis.Helpers
                 throw new ArgumentNullException(nameof(matrix));
             }
 
-            // Ordering by Guid.CompareTo makes (a, b) and (b, a) map to the same key; equal ids
-            // give (a, a, criteria).
-            var key = fromId.CompareTo(toId) <= 0
-                ? (fromId, toId, criteria)
-                : (toId, fromId, criteria);
-
-            return matrix.TryGetValue(key, out var code) ? code : null;
+            return matrix.TryGetValue(PairKey(fromId, toId, criteria), out var code) ? code : null;
         }
+
+        // Ordering by Guid.CompareTo makes (a, b) and (b, a) map to the same key; equal ids give
+        // (a, a, criteria).
+        private static (Guid, Guid, string) PairKey(Guid fromId, Guid toId, string criteria)
+            => fromId.CompareTo(toId) <= 0 ? (fromId, toId, criteria) : (toId, fromId, criteria);
 
         /// <summary>
         /// Resolves the winning <c>(pairLineId, other, kind)</c> tuple for two sets of segment
