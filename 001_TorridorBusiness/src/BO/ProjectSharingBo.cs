@@ -49,8 +49,8 @@ namespace Torridor.Business.BO;
                     .FirstOrDefault(p => p.ShareToken == Token);
             if (p == null)
                 throw new TorridorAuthorizationException("This is not a valid project share.");
-            if (on && (p.ShareExpires == null || p.ShareExpires < DateTime.UtcNow))
-                throw new TorridorAuthorizationException("This project share has expired.");
+            if (on)
+                AssertShareOpen(p);
             if (p.Users.Any(pu => pu.UserId == u.Id))
                 throw new TorridorAuthorizationException("This user already has an account for this project.");
             // The value of on chooses between creating a request (true) and withdrawing it
@@ -124,6 +124,16 @@ namespace Torridor.Business.BO;
         }
 
         /// <summary>
+        /// A share with no expiry is treated the same as an expired one. Turning sharing off
+        /// clears ShareExpires, so a withdrawn share is refused too.
+        /// </summary>
+        private static void AssertShareOpen(Project project)
+        {
+            if (project.ShareExpires == null || project.ShareExpires < DateTime.UtcNow)
+                throw new TorridorAuthorizationException("This project share has expired.");
+        }
+
+        /// <summary>
         /// Loads the request and allows only the user who submitted it. An unknown id is rejected
         /// before the caller is authorized.
         /// </summary>
@@ -143,11 +153,8 @@ namespace Torridor.Business.BO;
         public async Task AdministerShareRequest(Guid RequestId, ProjectRole Role, string? Memo)
         {
             var theRequest = AuthorizeRequestAdmin(RequestId, out User AdminUser);
-            // A share with no expiry is treated the same as an expired one. Turning sharing off
-            // clears ShareExpires, so requests cannot be accepted or rejected once the share is
-            // withdrawn.
-            if (theRequest.Project.ShareExpires == null || (theRequest.Project.ShareExpires < DateTime.UtcNow))
-                throw new TorridorAuthorizationException("This project share has expired.");
+            // Requests cannot be accepted or rejected once the share has expired or been withdrawn.
+            AssertShareOpen(theRequest.Project);
             if (theRequest.Status != ProjectAccessRequest.RequestStatus.Open)
                 throw new TorridorAuthorizationException("This project request has already been processed.");
             if (Repo.Get<ProjectUser>().Any(pu => pu.UserId == theRequest.UserId && pu.ProjectId == theRequest.ProjectId))
