@@ -110,8 +110,9 @@ public class DataMigrator
         // Failures are logged and then thrown, so a caller can tell that some tables are missing.
         if (failedTables.Count > 0)
         {
-            Log.Warning("Failed tables: {Tables}", string.Join(", ", failedTables));
-            throw new InvalidOperationException($"Failed to migrate tables: {string.Join(", ", failedTables)}");
+            var failed = string.Join(", ", failedTables);
+            Log.Warning("Failed tables: {Tables}", failed);
+            throw new InvalidOperationException($"Failed to migrate tables: {failed}");
         }
 
         return totalRows;
@@ -238,16 +239,9 @@ public class DataMigrator
             var values = new object?[colNames.Count];
             for (var i = 0; i < colNames.Count; i++)
             {
-                // A 16-byte binary value is read as a Guid only when its column is a
-                // uniqueidentifier; binary and varbinary values stay as bytes and are written as
-                // BYTEA.
-                var val = reader.IsDBNull(i) ? null : reader.GetValue(i);
-                if (val is Guid g)
-                    values[i] = g;
-                else if (val is byte[] b && b.Length == 16 && columns[i].TypeName.Equals("uniqueidentifier", StringComparison.OrdinalIgnoreCase))
-                    values[i] = new Guid(b);
-                else
-                    values[i] = val;
+                // A uniqueidentifier arrives as a Guid; binary and varbinary values stay as bytes,
+                // whatever their length, and are written as BYTEA.
+                values[i] = reader.IsDBNull(i) ? null : reader.GetValue(i);
             }
             batch.Add(values);
             rowCount++;
