@@ -361,17 +361,19 @@ public class ProjectJobsTests(ApiFactory api)
         var (owner, ownerId) = await Register(api);
         var (requester, requesterId) = await Register(api);
         var project = await Add(owner, "Shared");
-        string token;
-        using (var scope = Behind(api, ownerId))
+        var token = new InviteCodeGenerator { CodeLength = 6 }.GenerateCode();
+        async Task StoreShare(DateTime expires)
         {
             // What ProjectSharingBo.Share(on) does after its Authorize call.
+            using var scope = Behind(api, ownerId);
             var repo = api.Resolve<ITorridorRepository>(scope);
             var stored = repo.Get<Project>().Single(p => p.Id == project.Id);
-            stored.ShareToken = token = new InviteCodeGenerator { CodeLength = 6 }.GenerateCode();
-            stored.ShareExpires = DateTime.UtcNow + TimeSpan.FromHours(24);
+            stored.ShareToken = token;
+            stored.ShareExpires = expires;
             repo.Update(stored);
             await repo.SaveChangesAsync();
         }
+        await StoreShare(DateTime.UtcNow + TimeSpan.FromHours(24));
 
         await AssertRefused(await requester.PostAsJsonAsync("/api/myprojects/share/requests/NOSUCH/true", "hi"), "This is not a valid project share.");
         var request = await (await requester.PostAsJsonAsync($"/api/myprojects/share/requests/{token}/true", "please")).Content.ReadFromJsonAsync<ProjectAccessRequestInfo>(Json);
@@ -392,14 +394,7 @@ public class ProjectJobsTests(ApiFactory api)
         Assert.Empty((await owner.GetFromJsonAsync<List<AdministrableRequestInfo>>("/api/myprojects/share/requests/administrable", Json))!);
         await AssertRefused(await requester.PostAsJsonAsync($"/api/myprojects/share/requests/{token}/false", "x"), "This project has not already been requested.");
 
-        using (var scope = Behind(api, ownerId))
-        {
-            var repo = api.Resolve<ITorridorRepository>(scope);
-            var stored = repo.Get<Project>().Single(p => p.Id == project.Id);
-            stored.ShareExpires = DateTime.UtcNow - TimeSpan.FromHours(1);
-            repo.Update(stored);
-            await repo.SaveChangesAsync();
-        }
+        await StoreShare(DateTime.UtcNow - TimeSpan.FromHours(1));
         await AssertRefused(await requester.PostAsJsonAsync($"/api/myprojects/share/requests/{token}/true", "late"), "This project share has expired.");
     }
 }
