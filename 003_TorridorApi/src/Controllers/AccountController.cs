@@ -124,7 +124,7 @@ namespace Torridor.Api.Controllers
           // If the login is sucssfully completed we need to return a token back
           var externId = string.IsNullOrEmpty(expectedClientId)
             ? await MsftProvider.AuthenticateMsftToken(login.token)
-            : await MsftProvider.AuthenticateMsftToken(login.token, cloudType, expectedClientId);
+            : await MsftProvider.AuthenticateMsftToken(login.token, cloudType, expectedClientId, msftConfig.TenantId);
           if (string.IsNullOrEmpty(externId))
           {
             return this.BadRequest("Could not verify user credentials.");
@@ -172,7 +172,7 @@ namespace Torridor.Api.Controllers
           }
           externId = string.IsNullOrEmpty(expectedClientId)
             ? await MsftProvider.AuthenticateMsftToken(userRequest.idToken)
-            : await MsftProvider.AuthenticateMsftToken(userRequest.idToken, cloudType, expectedClientId);
+            : await MsftProvider.AuthenticateMsftToken(userRequest.idToken, cloudType, expectedClientId, msftConfig.TenantId);
 
           if (string.IsNullOrEmpty(externId)) return this.BadRequest("Could not verify user credentials.");
 

@@ -45,7 +45,7 @@ public class MsftProvider
     /// <returns>The user's email address if validation succeeds, null otherwise</returns>
     public async Task<string> AuthenticateMsftToken(string msftToken)
     {
-        return await AuthenticateMsftToken(msftToken, "commercial", _defaultOptions.ClientId);
+        return await AuthenticateMsftToken(msftToken, "commercial", _defaultOptions.ClientId, _defaultOptions.TenantId);
     }
 
     /// <summary>
@@ -54,8 +54,9 @@ public class MsftProvider
     /// <param name="msftToken">The JWT token received from Microsoft Azure AD</param>
     /// <param name="cloudType">The cloud type (commercial, gcchigh, etc.)</param>
     /// <param name="expectedClientId">Expected client ID for audience validation</param>
+    /// <param name="expectedTenantId">Tenant whose tokens are accepted; "common" accepts any tenant</param>
     /// <returns>The user's email address if validation succeeds, null otherwise</returns>
-    public async Task<string> AuthenticateMsftToken(string msftToken, string cloudType, string expectedClientId)
+    public async Task<string> AuthenticateMsftToken(string msftToken, string cloudType, string expectedClientId, string expectedTenantId)
     {
         try
         {
@@ -89,7 +90,7 @@ public class MsftProvider
                 // Custom issuer validation for single-tenant
                 IssuerValidator = (issuer, securityToken, parameters) =>
                 {
-                    return ValidateIssuer(issuer, cloudType);
+                    return ValidateIssuer(issuer, cloudType, expectedTenantId);
                 }
             };
 
@@ -182,8 +183,9 @@ public class MsftProvider
     /// </summary>
     /// <param name="issuer">The token issuer</param>
     /// <param name="cloudType">The MS cloud type</param>
+    /// <param name="expectedTenantId">The configured tenant, or "common" (or empty) for any tenant</param>
     /// <returns>The validated issuer</returns>
-    private string ValidateIssuer(string issuer, string cloudType)
+    private string ValidateIssuer(string issuer, string cloudType, string expectedTenantId)
     {
         // Expected issuers by cloud type
         var expectedIssuers = cloudType.ToLowerInvariant() switch
@@ -199,8 +201,11 @@ public class MsftProvider
             {
                 var issuerTenant = issuer.Substring(expectedPattern.Length).TrimEnd('/').Replace("/v2.0", "");
                     
-                // Allow GUIDs for single-tenant applications
-                if (Guid.TryParse(issuerTenant, out _) || issuerTenant == "9188040d-6c67-4c5b-b112-36a304b66dad")
+                // A single-tenant configuration accepts only its own tenant; "common" accepts any
+                // tenant GUID and personal accounts.
+                bool anyTenant = string.IsNullOrEmpty(expectedTenantId) || expectedTenantId.Equals("common", StringComparison.OrdinalIgnoreCase);
+                if (anyTenant ? Guid.TryParse(issuerTenant, out _) || issuerTenant == "9188040d-6c67-4c5b-b112-36a304b66dad"
+                    : issuerTenant.Equals(expectedTenantId, StringComparison.OrdinalIgnoreCase))
                 {
                     return issuer;
                 }
