@@ -194,6 +194,10 @@ public class MsftProvider
             _ => new[] { "https://login.microsoftonline.com/", "https://sts.windows.net/" }
         };
 
+        // A single-tenant configuration accepts only its own tenant; "common" accepts any tenant
+        // GUID and personal accounts.
+        bool anyTenant = string.IsNullOrEmpty(expectedTenantId) || expectedTenantId.Equals("common", StringComparison.OrdinalIgnoreCase);
+
         // Check the issuer against the expected issuer prefixes
         foreach (var expectedPattern in expectedIssuers)
         {
@@ -201,9 +205,6 @@ public class MsftProvider
             {
                 var issuerTenant = issuer.Substring(expectedPattern.Length).TrimEnd('/').Replace("/v2.0", "");
                     
-                // A single-tenant configuration accepts only its own tenant; "common" accepts any
-                // tenant GUID and personal accounts.
-                bool anyTenant = string.IsNullOrEmpty(expectedTenantId) || expectedTenantId.Equals("common", StringComparison.OrdinalIgnoreCase);
                 if (anyTenant ? Guid.TryParse(issuerTenant, out _) || issuerTenant == "9188040d-6c67-4c5b-b112-36a304b66dad"
                     : issuerTenant.Equals(expectedTenantId, StringComparison.OrdinalIgnoreCase))
                 {
